@@ -305,7 +305,7 @@ namespace Ralbenex.Oracle.Transport {
             // The range check relies on Control through Clipboard being contiguous enum values.
             // The scope is sent as its byte value.
             if (scope < PermissionScope.Control || scope > PermissionScope.Clipboard) throw new ArgumentOutOfRangeException("scope");
-            Packet response = Exchange(MessageType.RevokePermission, new[] { (byte)scope });
+            Packet response = Exchange(MessageType.RevokeScope, new[] { (byte)scope });
             if (response.Type != MessageType.Status) throw new InvalidDataException();
             ReadStatus(response.Data);
         }
@@ -373,7 +373,7 @@ namespace Ralbenex.Oracle.Transport {
 
         public void SetDisplayQuality(DisplayQuality quality) {
             DisplayProfile.For(quality);
-            Packet response = Exchange(MessageType.SetDisplayQuality, new[] { (byte)quality });
+            Packet response = Exchange(MessageType.DisplayQuality, new[] { (byte)quality });
             if (response.Type != MessageType.Status) throw new InvalidDataException();
             ReadStatus(response.Data);
         }
@@ -387,7 +387,7 @@ namespace Ralbenex.Oracle.Transport {
                 // acknowledgements pending, because their replies would be misread as setup
                 // replies.
                 using (var batch = new MemoryStream(MaxInputBurst)) {
-                    Wire.Send(batch, MessageType.SetDisplayQuality, new[] { (byte)quality });
+                    Wire.Send(batch, MessageType.DisplayQuality, new[] { (byte)quality });
                     var empty = new byte[0];
                     if (requestControl) Wire.Send(batch, MessageType.RequestControl, empty);
                     if (requestClipboard) Wire.Send(batch, MessageType.RequestClipboard, empty);
@@ -413,7 +413,7 @@ namespace Ralbenex.Oracle.Transport {
             Packet response = PollAfterInput();
             // A download message can answer the poll. It is passed to Files, and a fresh Poll is
             // exchanged to get the real frame or status.
-            if (response.Type >= MessageType.DownloadRequest && response.Type <= MessageType.DownloadReply) {
+            if (response.Type >= MessageType.FileOffer && response.Type <= MessageType.FileCancel) {
                 Files.Receive(response); response = Exchange(MessageType.Poll, new byte[0]); }
             // A Status instead of a Frame means the host desktop is paused. Such a status must
             // grant no rights, and chat is switched off.

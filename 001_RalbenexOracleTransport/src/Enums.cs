@@ -117,5 +117,7 @@ namespace Ralbenex.Oracle.Transport {
 		ScrollUp = 4,
 		ScrollDown = 5,
 		Click = 6,
+		DoubleClick = 7,
+		RightClick = 8,
 	}
 }

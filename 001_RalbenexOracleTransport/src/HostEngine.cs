@@ -468,7 +468,7 @@ namespace Ralbenex.Oracle.Transport
                 // The session object exists only after viewing consent. A stop during the prompt
                 // returns here, and the finally block still runs Stop.
                 lock(gate){if(stopped)return;session=new LiveSession(pin,TimeSpan.FromMinutes(10),TimeSpan.FromSeconds(8),chatAllowed);}
-                Wire.Send(tls,MessageType.Status,Wire.Encode(writer=>
+                Wire.Send(tls,MessageType.Hello,Wire.Encode(writer=>
                 {
                     writer.Write(Status());
                     SharedDisplay.WriteList(writer,SharedDisplays);
@@ -776,7 +776,7 @@ namespace Ralbenex.Oracle.Transport
                         notify("Shared-display selection changed. Only host-approved screens are available.");
                         Wire.Send(tls,MessageType.Status,Status());
                     }
-                    else if(request.Type>=MessageType.FileStart &&
+                    else if(request.Type>=MessageType.FileOffer &&
                         request.Type<=MessageType.FileCancel)
                     {
                         if(!fileTransfersAllowed)

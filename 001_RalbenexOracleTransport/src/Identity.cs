@@ -21,7 +21,7 @@ namespace Ralbenex.Oracle.Transport {
     using(var selfSigned=req.CreateSelfSigned(DateTimeOffset.UtcNow.AddMinutes(-5),DateTimeOffset.UtcNow.AddDays(90))) {
      // The PFX round trip imports the key into the user key set instead of leaving it tied to the
      // rsa object disposed below.
-     byte[] pfx=selfSigned.Export(X509ContentType.Pfx);
+     byte[] pfx=selfSigned.Export(X509ContentType.Pfx,"");
      try {
       var certificate=new X509Certificate2(pfx,(string)null,X509KeyStorageFlags.UserKeySet|X509KeyStorageFlags.Exportable);
       try { RequireStrongIdentity(certificate); return certificate; } catch { certificate.Dispose(); throw; }
@@ -37,7 +37,7 @@ namespace Ralbenex.Oracle.Transport {
    // it.
    if(File.Exists(file)) pfx=ProtectedData.Unprotect(File.ReadAllBytes(file),null,DataProtectionScope.CurrentUser);
    else {
-    using(var fresh=Create()) pfx=fresh.Export(X509ContentType.Pfx);
+    using(var fresh=Create()) pfx=fresh.Export(X509ContentType.Pfx,"");
     // CreateNew throws if another process created the file after the Exists check, rather than
     // overwriting that identity.
     try { using(var stream=new FileStream(file,FileMode.CreateNew,FileAccess.Write,FileShare.None)) { byte[] protectedBytes=ProtectedData.Protect(pfx,null,DataProtectionScope.CurrentUser); stream.Write(protectedBytes,0,protectedBytes.Length); } }

@@ -87,7 +87,7 @@ public sealed class LiveSession {
     }
     public static bool ValidateInput(InputAction action,int a,int b){
         // Pointer coordinates must both fall in 0..65535.
-        if(action>=InputAction.MouseMove&&action<=InputAction.RightUp)return a>=0&&a<=65535&&b>=0&&b<=65535;
+        if(action>=InputAction.Move&&action<=InputAction.RightUp)return a>=0&&a<=65535&&b>=0&&b<=65535;
         if(action==InputAction.TextCharacter)return b==0&&ValidTextCharacter(a);
         // Only the listed key codes pass, and b must be zero.
         if(action==InputAction.KeyDown||action==InputAction.KeyUp)return b==0&&((a>=48&&a<=90)||a==32||a==8||a==13||a==9||a==16||a==17||a==18||(a>=33&&a<=36)||(a>=37&&a<=40)||a==46||(a>=186&&a<=192)||(a>=219&&a<=222));

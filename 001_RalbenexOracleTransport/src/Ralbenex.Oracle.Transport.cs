@@ -157,6 +157,7 @@ public static DesktopFailureException Decode(byte[] data){if(data==null||data.Le
 DesktopFailureException failure=null;Wire.Decode(data,reader=>{int code=reader.ReadInt32();int error=reader.ReadInt32();if(!Enum.IsDefined(typeof(DesktopFailureCode),code)||error<0)throw new InvalidDataException("Invalid desktop failure code.");
 failure=new DesktopFailureException((DesktopFailureCode)code,error);});return failure;}}
 public static class DeviceAccessProfile{public const string ViewOnly="view-only";public const string AttendedFull="attended-full";public const string UnattendedFull="unattended-full";
+public const string InvitedView="invited-view";public const string InvitedControl="invited-control";
 public static string Validate(string value){if(value!=ViewOnly&&value!=AttendedFull&&value!=UnattendedFull)throw new InvalidDataException("Choose a supported device access profile.");
 return value;}
 public static bool IsInvited(string value){return value=="invited-view"||value=="invited-control";}

@@ -447,7 +447,7 @@ namespace Ralbenex.Oracle.Windows
         public static void RequireInteractive()
         {
             if (!Boundary.Interactive)
-                throw new DesktopFailureException(DesktopFailureCode.Unavailable, 0);
+                throw new DesktopFailureException(DesktopFailureCode.DesktopUnavailable, 0);
         }
         public static bool OnInteractiveDesktop()
         {

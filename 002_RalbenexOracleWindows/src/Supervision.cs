@@ -134,7 +134,7 @@ public static class PointerGeometry {
  /// Targets over this program's own window are refused. The cursor must land within 1 pixel of the
  /// target, and the move still counts as failed if the reported point is over the own window.
  /// </summary>
- public static bool MoveVerified(System.Drawing.Point target,Func<System.Drawing.Point,bool> ownWindow,Func<System.Drawing.Point,bool> move,Func<System.Drawing.Point> read){if(ownWindow(target))return false;if(!move(target))throw new DesktopFailureException(DesktopFailureCode.ActionFailed,0);var reported=read();if(Math.Abs((long)reported.X-target.X)>1||Math.Abs((long)reported.Y-target.Y)>1)throw new DesktopFailureException(DesktopFailureCode.EnvironmentChanged,0);return !ownWindow(reported);}
+ public static bool MoveVerified(System.Drawing.Point target,Func<System.Drawing.Point,bool> ownWindow,Func<System.Drawing.Point,bool> move,Func<System.Drawing.Point> read){if(ownWindow(target))return false;if(!move(target))throw new DesktopFailureException(DesktopFailureCode.PointerMoveRejected,0);var reported=read();if(Math.Abs((long)reported.X-target.X)>1||Math.Abs((long)reported.Y-target.Y)>1)throw new DesktopFailureException(DesktopFailureCode.PointerPositionMismatch,0);return !ownWindow(reported);}
 }
 public sealed class OracleRelease {public string Version,Url,Sha256,Title,PublisherCertificateSha256;public string[] Notes;public long Bytes,PublishedAt;public bool PublisherSigned;}
 public sealed class ReleaseCatalog {

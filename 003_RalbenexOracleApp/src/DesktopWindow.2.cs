@@ -34,25 +34,11 @@ namespace Ralbenex.Oracle.App
             EnsureAudioStopKey();
             voiceTarget = target;
             // Each start captures the run number here. A countdown tick returns early if voiceRun
-            // no longer matches, and the posted phrases carry this number so the interface can
-            // tell which run they belong to.
+            // no longer matches, and the voice callbacks carry this number so those of a replaced
+            // run are ignored.
             var current = Interlocked.Read(ref voiceRun);
-            var begin = new Action(delegate {
-                // Dck phrases are reported as "dictation"; every other kind is reported as
-                // "command".
-                var local = new LocalSpeech(this, voiceTarget, mode, language, delegate (Ralbenex.Oracle.Windows.LocalSpeechPhrase phrase) {
-                    Post<long, string, string>("voice-phrase", current, phrase.Kind == SpeechPhraseKind.Dck ? "dictation" : "command", phrase.Typed);
-                }, delegate (string message) { StopVoice(true, message); });
-                // AssertReady runs before VoiceStart is sent, so the peer is never told voice
-                // started when local recognition cannot run. On failure the recognizer is
-                // disposed, the stop is reported with the error text, and the exception is
-                // rethrown.
-                try { local.AssertReady(); session.send(new OracleMessage { type = MessageType.VoiceStart, mode = mode, text = language }); }
-                catch (Exception exc) { local.Dispose(); StopVoice(true, exc.Message); throw; }
-                // speech and voiceListening are set only after readiness and the start message
-                // both succeed.
-                speech = local; voiceListening = true; PushState();
-            });
+            var voice = new VoiceSession { owner = this, current = current, target = target, mode = mode, language = language };
+            var begin = voice.begin = new Action(voice.StartVoice2);
             // Local voice waits ten ticks of 1000 ms, so it starts 10 seconds after the request.
             // Every tick except the last pushes state so the interface can show the remaining
             // seconds. While countdown is non-zero, neither TrayIdle nor UpdateIdle counts as
@@ -232,7 +218,7 @@ namespace Ralbenex.Oracle.App
                             {
                                 var available = false;
                                 try { available = IntegrationProbe.Check(); } catch { }
-                                Ui(delegate { integrationChecking = false; if (!IsDisposed) Post("integrations", available); });
+                                Ui(new IntegrationCheckContext { owner = this, ok = available }.ReportHealth);
                             };
                             var thread = new System.Threading.Thread(probe) { IsBackground = true };
                             thread.Start();
@@ -513,24 +499,7 @@ namespace Ralbenex.Oracle.App
                         // on the UI thread first, so a bad address fails before any thread starts.
                         var checkedAddress = new Uri(ReadText(data, "endpoint", 512));
                         RelayStream.ValidateEndpoint(checkedAddress);
-                        var probeCheck = new System.Threading.Thread(delegate()
-                        {
-                            try
-                            {
-                                using (var relay = new RelayStream(this, checkedAddress, true))
-                                {
-                                    // A relay that cannot write is reported as a timeout.
-                                    if (!relay.ReadyToWrite()) throw new TimeoutException("No gateway response");
-                                    relay.Shutdown(SocketShutdown.Both);
-                                }
-                                Post("gateway-probe", true, "The gateway address is reachable. Access and credential names remain hidden.");
-                            }
-                            catch (Exception exc)
-                            {
-                                var message = RelayStream.NetworkMessage(exc);
-                                Post("gateway-probe", false, message);
-                            }
-                        });
+                        var probeCheck = new System.Threading.Thread(new GatewayCheckContext { address = checkedAddress, owner = this }.RunProbe);
                         probeCheck.IsBackground = true; probeCheck.Start();
                         break;
                     case "createInvitation":
@@ -544,28 +513,13 @@ namespace Ralbenex.Oracle.App
                         // The gateway, key and screen list are copied on the UI thread, so later
                         // changes do not affect an invitation already being created.
                         var requestedScreens = (string[])sharedDisplayIds.Clone();
-                        // busy makes RequireIdle refuse other changes until the finally block
+                        // busy makes RequireIdle refuse other changes until FinishInvitation
                         // clears it on the UI thread.
                         busy = true;
                         PushState();
                         var invitationAddress = settings.Gateway;
                         var invitationKey = ownerKey;
-                        var work = new System.Threading.Thread(delegate()
-                        {
-                            try
-                            {
-                                string created;
-                                created = Gateway.CreateInvitation(invitationAddress, invitationKey, selected.Pin, requestedScreens, delegate(DesktopRequest request)
-                                {
-                                    // Desktop requests that arrive while the invitation is being
-                                    // created are deferred rather than handled inline.
-                                    DeferInboundDesktopRequest(request);
-                                });
-                                Post("invitation", created);
-                            }
-                            catch (Exception exception) { Post("error", exception.Message); }
-                            finally { Ui(delegate { busy = false; PushState(); }); }
-                        });
+                        var work = new System.Threading.Thread(new InvitationContext { pin = hostPin, device = selected, requestedScreens = requestedScreens, address = invitationAddress, key = invitationKey, owner = this }.CreateInvitation);
                         work.IsBackground = true; work.Start();
                         break;
                     case "reviewInvitation":
@@ -620,9 +574,10 @@ namespace Ralbenex.Oracle.App
             if (Visible) PushState();
         }
 
-        private async void UpdateTrayIdle()
+        private void UpdateTrayIdle()
         {
-            if (tray != null) tray.SetIdle(await Windows.TrustedDeveloperCredential.Verified());
+            var machine = new TrayIdleStateMachine { builder = System.Runtime.CompilerServices.AsyncVoidMethodBuilder.Create(), window2 = this, state = -1 };
+            machine.builder.Start(ref machine);
         }
 
         protected override void OnFormClosing(FormClosingEventArgs e)

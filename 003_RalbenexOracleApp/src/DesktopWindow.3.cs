@@ -33,10 +33,11 @@ sealed partial class DesktopWindow:Form{
   return new{status=unattendedStatus,enrolled=unattendedLocal!=null,active=UnattendedReceiving,paused=unattendedLocal==null||unattendedLocal.Paused,pending=unattendedLocal!=null&&!unattendedLocal.Activated,
    approvalState=UnattendedApprovalState(),controller=unattendedLocal?.Policy.Controller,expiresAt=unattendedLocal?.Policy.ExpiresAt??0,policies=accountSnapshot?.Unattended?.Policies.Where(p=>p.Controller==session.OwnPin).Select(p=>new{host=p.Host,enabled=p.Enabled,control=p.AllowControl,clipboard=p.AllowClipboard,files=p.AllowFiles,automatic=p.AutomaticConnections,expiresAt=p.ExpiresAt}).ToArray()??Array.Empty<object>()};
  }
- SavedTrustedConnection ResolveTrustedConnection(NativeAccountDevice device){
+ NativeUnattendedPolicy? ResolveTrustedConnection(NativeAccountDevice device){
   var unattended=accountSnapshot!.Unattended;
-  var host=unattended?.Policies.FirstOrDefault(p=>p.HostId==device.Id);
-  return SavedTrustedConnection.Choose(device,host,session.OwnPin);
+  var host=unattended?.Policies.FirstOrDefault(new TrustedConnectionContext{Window=this,device=device}.MatchesPolicy);
+  // Only a current policy is chosen: enabled and unexpired.
+  return host is{Enabled:true}&&host.ExpiresAt>NativeAccountClient.Now?host:null;
  }
  void PauseUnattendedLocally(){
   // Bumping the epoch before anything else means results from background threads started earlier
@@ -78,8 +79,8 @@ sealed partial class DesktopWindow:Form{
   if(!AccountLinked||accountBusy||accountSnapshot==null)throw new InvalidOperationException("Link the host account and refresh its devices first.");
   peer=Identity.NormalizePin(peer);
   // SingleOrDefault throws if two devices share the fingerprint. This device itself is excluded by
-  // its grant device id.
-  var device=accountSnapshot.Devices.SingleOrDefault(d=>d.Platform=="windows"&&d.Id!=accountGrant!.DeviceId
+  // its own pin.
+  var device=accountSnapshot.Devices.SingleOrDefault(d=>d.Platform=="windows"&&d.Fingerprint!=session.OwnPin
    &&string.Equals(d.Fingerprint,peer,StringComparison.Ordinal))??throw new InvalidOperationException("Select an account-linked Windows controller.");
   if(unattendedLocal!=null&&unattendedLocal.Policy.Controller!=peer)
    throw new InvalidOperationException("Remove the existing controller approval before choosing another controller.");
@@ -96,10 +97,8 @@ sealed partial class DesktopWindow:Form{
   // request.
   var epoch=unattendedEpoch;accountBusy=true;unattendedStatus="Preparing owner verification.";var grant=accountGrant!;
   PushState();
-  new Thread(()=>{try{var pending=accountClient!.EnrollUnattended(grant,peer,screens,layout,control,minutes);
-    Post("unattended-preview",pending,epoch);}
-   catch(Exception exception){Post("unattended-prepare-error",exception.Message,epoch);}
-   finally{accountBusy=false;}}){IsBackground=true}.Start();
+  // Full access covers clipboard and files as well, and the policy allows automatic connections.
+  new Thread(new EnrollmentContext{screens=screens,layout=layout,control=control,minutes=minutes,policyEpoch=epoch,grant=grant,Window=this,peer=peer}.EnrollUnattended){IsBackground=true}.Start();
  }
  void OpenUnattendedReview(){
   if(!AccountLinked||UnattendedApprovalState()!="pending")
@@ -136,17 +135,15 @@ sealed partial class DesktopWindow:Form{
   // No new activation starts while one is running or after a local pause has withdrawn permission.
   if(unattendedActivationBusy||!local.AllowActivation)return;
   var now=NativeAccountClient.Now;
-  var enrollment=u.Enrollments.FirstOrDefault(e=>e.Id==local.Policy.EnrollmentId);
+  var starter=new UnattendedActivationStarter{local=local,now=now,policyEpoch=unattendedEpoch,grant=accountGrant!,Window=this};
+  var enrollment=u.Enrollments.FirstOrDefault(starter.MatchesEnrollment);
   unattendedReviewCurrent=enrollment!=null;
   // If the account already holds the finished policy, activation completes locally without another
   // request.
   if(local.CanFinishApprovedPolicy(current,now)){FinishUnattendedActivation(local,current!);return;}
   if(enrollment==null||enrollment.State!="approved")return;
-  unattendedActivationBusy=true;accountBusy=true;var epoch=unattendedEpoch;var grant=accountGrant!;
-  new Thread(()=>{try{var p=accountClient!.FinishUnattended(grant,enrollment);
-    Post("unattended-finished",p.Policy,p.EnrollmentId,p.Controller,p.ScreenIds,p.Layout,new[]{p.DisplayIndex},p.AllowAutomaticConnections,p.AllowClipboard,p.AllowFiles,p.PolicyReservationToken,p.ExpiresAt,epoch);}
-   catch(Exception exception){Post("unattended-finish-error",exception.Message,epoch);}
-   finally{accountBusy=false;}}){IsBackground=true}.Start();
+  unattendedActivationBusy=true;accountBusy=true;
+  new Thread(starter.ActivateUnattended){IsBackground=true}.Start();
  }
  void FinishUnattendedActivation(NativeUnattendedLocal local,NativeUnattendedPolicy current){
   try{
@@ -202,20 +199,17 @@ sealed partial class DesktopWindow:Form{
  }
  void ChangeUnattendedHost(string operation){if(accountBusy)throw new InvalidOperationException("Wait for the account request.");
   var epoch=unattendedEpoch;var local=unattendedLocal;var grant=accountGrant!;
-  // Revoke removes the policy. Any other operation pauses it on the account.
-  accountBusy=true;new Thread(()=>{try{if(operation=="Revoke")accountClient!.Revoke(grant,local!.Policy);else accountClient!.PauseUnattended(grant,local!.Policy);
-     Post("unattended-local",operation,epoch);}
-   catch(Exception exception){Post("unattended-local-error",operation,exception.Message,epoch);}
-   finally{accountBusy=false;}}){IsBackground=true}.Start();
+  // The operation (Pause, Resume or Revoke) goes to the account under its own name.
+  accountBusy=true;new Thread(new UnattendedChangeContext{policyEpoch=epoch,local=local!,grant=grant,Window=this,operation=operation}.Run){IsBackground=true}.Start();
  }
  void RequestUnattendedConnection(string peer,bool control,bool full=false){
   RequireIdle();
   if(!AccountLinked||accountBusy||accountSnapshot==null||accountSnapshot.Unattended==null)throw new InvalidOperationException("Refresh the linked account first.");
   peer=Identity.NormalizePin(peer);
-  var policy=accountSnapshot.Unattended.Policies.FirstOrDefault(p=>p.Controller==peer);
+  var policy=accountSnapshot.Unattended.Policies.FirstOrDefault(p=>p.Host==peer&&p.Controller==session.OwnPin);
   // Full access needs both full-access and automatic-connection permission on the policy. Control
   // needs control permission.
-  if(policy==null||!policy.Enabled||policy.ExpiresAt<=NativeAccountClient.Now||(control&&!policy.AllowControl)||(full&&(!policy.FullAccess||!policy.AutomaticConnections)))
+  if(policy==null||!policy.Enabled||policy.ExpiresAt<=NativeAccountClient.Now||(control&&!policy.AllowControl)||(full&&(!(policy.AllowControl&&policy.AllowClipboard&&policy.AllowFiles)||!policy.AutomaticConnections)))
    throw new InvalidOperationException("Trusted access requires a current approval for this device and these permissions.");
   var device=accountSnapshot.Devices.FirstOrDefault(d=>d.Fingerprint==peer&&d.Platform=="windows");
   // Only an explicit false blocks here. A missing device or an unknown accepting state lets the
@@ -224,20 +218,12 @@ sealed partial class DesktopWindow:Form{
   long epoch=accountConnections.BeginRequest();
   accountTimer.Interval=1500;
   var grant=accountGrant!;accountBusy=true;accountStatus="Authorizing the saved device…";PushState();
-  new Thread(()=>{try{var hello=accountClient!.RequestUnattended(grant,peer,control,full);
-   // Only one outstanding request id is kept. Any id it replaces is sent for cancellation.
-   var sent=Interlocked.Exchange(ref accountConnections.Requested,hello.RequestId);
-   if(sent!=null)Post("account-cancel-request",grant,sent);
-   Post("account-connection-hello",hello.ToJson(),epoch);}
-   catch(Exception exception){Post("account-connection-error",exception.Message,epoch);}
-   finally{accountBusy=false;}}){IsBackground=true}.Start();
+  // Only one outstanding request id is kept. A reply the guard refuses is sent for cancellation.
+  new Thread(new UnattendedAccessRequest{epoch=epoch,grant=grant,Window=this,peer=peer,control=control,full=full}.Run){IsBackground=true}.Start();
  }
  void StartBrowserAccountHost(NativeSessionRequest request){
   var epoch=accountConnectionEpoch;var grant=accountGrant!;var screens=(string[])sharedDisplayIds.Clone();accountBusy=true;accountStatus="Verifying browser session identity…";
-  new Thread(()=>{try{var account=new NativeAccountClient(NativeAccountClient.AuthenticatedServerOrigin(request.BrowserOrigin));var offer=account.CreateBrowserOffer(grant,request,screens);
-   Post("browser-account-offer",offer.ToJson(),epoch);}
-  catch(Exception exception){Post("browser-account-error",epoch,exception.Message);}
-  finally{accountBusy=false;}}){IsBackground=true}.Start();
+  new Thread(new BrowserAccountHostContext{epoch=epoch,grant=grant,screens=screens,Window=this,request=request}.Run){IsBackground=true}.Start();
  }
  void BrowserBridge(Dictionary<string,object?>data){
   // Events for any other offer id are dropped. Text lengths are capped per field.
@@ -248,9 +234,7 @@ sealed partial class DesktopWindow:Form{
   else if(kind=="chat-send")session.BrowserChatSendResult(value);
   else if(kind=="answer"&&!browserAnswerBusy){
    browserAnswerBusy=true;var offer=browserOffer;var grant=accountGrant!;var epoch=accountConnectionEpoch;
-   new Thread(()=>{try{new NativeAccountClient(NativeAccountClient.AuthenticatedServerOrigin(offer.BrowserOrigin)).DeliverBrowserAnswer(grant,offer,value);}
-    catch(Exception exception){Post("browser-account-answer-error",epoch,exception.Message);}
-    finally{browserAnswerBusy=false;}}){IsBackground=true}.Start();
+   new Thread(new BrowserAnswerRequest{value=value,offer=offer,grant=grant,epoch=epoch,Window=this}.Run){IsBackground=true}.Start();
   }
   else throw new ArgumentException("Invalid browser transport event.");
  }
@@ -258,7 +242,7 @@ sealed partial class DesktopWindow:Form{
  void CancelBrowserRequest(NativeAccountGrant? grant,string? id){
   if(grant==null||id==null)return;
   // Cancellation is best-effort. Failures are swallowed.
-  new Thread(()=>{try{accountClient!.CancelRequest(grant,id);}catch{}}){IsBackground=true}.Start();
+  new Thread(new BrowserRequestCancelContext{Window=this,grant=grant,id=id}.Run){IsBackground=true}.Start();
  }
  void StopBrowserAccount(){
   StopBrowserViewer();
@@ -285,11 +269,8 @@ sealed partial class DesktopWindow:Form{
   else if(action!="configuration"){ReplyBrowserViewer(viewer,id,null);return;}
   viewer.Busy=true;
   // Stop closes the viewer whether the operation succeeds or fails.
-  new Thread(()=>{try{var result=viewer.Operate(action,payload);ReplyBrowserViewer(viewer,id,result);
-   if(action=="stop")CloseBrowserViewer(viewer.Token);}
-  catch(Exception exception){ReplyBrowserViewer(viewer,id,new{code=exception is NativeAccountException account?account.Code:"browser-error",message=exception.Message});
-   if(action=="stop")CloseBrowserViewer(viewer.Token);}
-  finally{viewer.Busy=false;}}){IsBackground=true}.Start();
+  new Thread(()=>{new BrowserViewerRequest2{viewer=viewer,id=id,action=action,payload=payload,Window=this}.Run();
+   if(action=="stop")Ui(()=>CloseBrowserViewer(viewer.Token));}){IsBackground=true}.Start();
  }
  void ReplyBrowserViewer(BrowserViewerContext viewer,int id,object? result){Post(new{type="browser-viewer-result",token=viewer.Token,id,ok=result!=null,result});}
  void CloseBrowserViewer(string token){
@@ -306,8 +287,7 @@ sealed partial class DesktopWindow:Form{
   Post(new{type="browser-viewer-closed",token=viewer.Token});
  }
  void CancelBrowserViewer(NativeAccountGrant? grant,string id){
-  new Thread(()=>{try{if(grant!=null)new NativeAccountClient(NativeAccountClient.AuthenticatedServerOrigin(NativeAccountClient.BrowserServerOrigin)).CancelBrowserRequest(grant,id);}
-   catch{}}){IsBackground=true}.Start();
+  if(grant!=null)new Thread(new BrowserViewerCancelContext{Window=this,grant=grant,id=id}.Run){IsBackground=true}.Start();
  }
  bool ShouldCloseToTray(){
   // An unset preference means closing goes to the tray.

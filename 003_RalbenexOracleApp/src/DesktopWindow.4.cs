@@ -47,6 +47,14 @@ namespace Ralbenex.Oracle.App {
                 catch (IOException) { e.Response = environment.CreateWebResourceResponse(new MemoryStream(), 404, "Missing asset", "Content-Type: text/plain"); }
             }
         }
+        private static EventHandler<CoreWebView2PermissionRequestedEventArgs> PermissionRequestedHandler;
+        private static EventHandler<CoreWebView2NewWindowRequestedEventArgs> NewWindowRequestedHandler;
+        private static EventHandler<CoreWebView2DownloadStartingEventArgs> DownloadStartingHandler;
+        private static EventHandler<CoreWebView2NavigationStartingEventArgs> NavigationStartingHandler;
+        /// <summary>
+        /// Starts the WebView2 set-up, an async void method whose body is AsyncHandlerState.
+        /// </summary>
+        private void InitializeInterface() { var machine = new AsyncHandlerState { builder = AsyncVoidMethodBuilder.Create(), window3 = this, state = -1 }; machine.builder.Start(ref machine); }
         private struct AsyncHandlerState : IAsyncStateMachine {
             public int state;
             public AsyncVoidMethodBuilder builder;

@@ -87,20 +87,10 @@ sealed partial class DesktopWindow
         updateBusy = true;
         updateStatus = "Checking the Oracle release catalog…";
         PushState();
-        // The sequence is read on the UI thread. The worker changes no update fields itself and
-        // reports only through an update-result message with sanitized errors.
+        // The sequence is read on the UI thread. The worker changes no update fields itself; its
+        // verified catalog, or none, is applied back on the UI thread.
         var sequence = settings.UpdateCatalogSequence;
-        new System.Threading.Thread(() =>
-        {
-            try
-            {
-                var downloader = new ReleaseDownloader(new Uri(ReleaseCatalog.DefaultUrl),
-                    new CachedReleaseTransport(new ReleaseVerifier(), new HttpReleaseTransport()), UpdateCache);
-                var (catalog, remote) = downloader.DiscoverWithCatalog(CurrentVersion, sequence);
-                Post(new { type = "update-result", ok = true, catalog, remote, error = (string?)null }, true);
-            }
-            catch (Exception error) { Post(new { type = "update-result", ok = false, catalog = (OracleReleaseCatalog?)null, remote = (OracleRelease?)null, error = Sanitize(error.Message) }, true); }
-        }) { IsBackground = true }.Start();
+        new System.Threading.Thread(new CatalogCheckWork { sequence = sequence, owner = this }.CheckForUpdates) { IsBackground = true }.Start();
     }
 
     /// <summary>
@@ -131,15 +121,7 @@ sealed partial class DesktopWindow
         // The release and cache are captured now, so a later catalog change cannot switch what
         // this worker downloads.
         var selected = availableUpdate; var cache = UpdateCache;
-        new System.Threading.Thread(() =>
-        {
-            try
-            {
-                var file = NativeUpdateDownload.Download(selected, cache);
-                Post(new { type = "update-downloaded", ok = true, version = selected.Version, file, status = DownloadedStatus(selected), error = (string?)null }, true);
-            }
-            catch (Exception error) { Post(new { type = "update-downloaded", ok = false, version = selected.Version, file = (string?)null, status = (string?)null, error = Sanitize(error.Message) }, true); }
-        }) { IsBackground = true }.Start();
+        new System.Threading.Thread(new DownloadWork { selected = selected, cache = cache, Window = this }.Download) { IsBackground = true }.Start();
     }
 
     void InstallUpdate(bool automatic = false)
@@ -154,24 +136,15 @@ sealed partial class DesktopWindow
         }
         updateBusy = true; updateStatus = "Verifying the downloaded installer…"; PushState();
         var selected = availableUpdate!; var file = updateFile!;
-        new System.Threading.Thread(() =>
-        {
-            // The file is validated again right before launch. Any failure, including a failed
-            // launch, quarantines it.
-            try { NativeUpdateDownload.ValidateFinal(selected, file); StartSignedUpdate(selected, file, automatic); }
-            catch (Exception error)
-            {
-                // A quarantine failure is ignored so the install error is still reported.
-                try { NativeUpdateDownload.Quarantine(file, selected.Version); } catch { /* The downloaded file remains excluded from hidden automation. */ }
-                Post(new { type = "update-install", ok = false, automatic, error = Sanitize(error.Message) }, true);
-            }
-        }) { IsBackground = true }.Start();
+        // The file is verified again right before launch and stays locked until setup starts. A
+        // failed verification forgets it.
+        new System.Threading.Thread(new InstallWork { selected = selected, file = file, Window = this, automatic = automatic }.OpenInstaller) { IsBackground = true }.Start();
     }
 
     /// <summary>
     /// The handoff runs on three named manual-reset events in the per-session Local\ namespace. A
     /// fresh token keeps two installs from sharing names, and setup receives this process id and
-    /// the token. The app polls Ready every 250 ms for at most 20 seconds.
+    /// the token. The app polls Ready every 250 ms for at most 30 seconds.
     /// </summary>
     void StartSignedUpdate(OracleRelease selected, string file, bool automatic)
     {
@@ -203,48 +176,15 @@ sealed partial class DesktopWindow
             return;
         }
         updateStatus = "Waiting for Windows setup to confirm it is ready…"; PushState();
-        System.Windows.Forms.Timer? handoffTimer = new System.Windows.Forms.Timer { Interval = 250 };
-        var timeout = Stopwatch.StartNew(); var completed = false;
-        System.Windows.Forms.FormClosingEventHandler? onClose = null;
-
-        // Finish is idempotent through completed, because the timer tick and the close handler can
-        // both reach it. Only the first outcome counts.
-        void Finish(bool proceed)
-        {
-            if (completed) return;
-            completed = true;
-            handoffTimer?.Stop(); handoffTimer?.Dispose(); handoffTimer = null;
-            if (onClose is not null) FormClosing -= onClose;
-            readyEvent?.Dispose(); readyEvent = null;
-            // On success, Proceed and Cancel stay open and updateBusy stays set. Only Ready is
-            // released, so setup can still see the other two handles.
-            if (proceed) { updateStatus = "Windows setup was opened. Choose Install or Cancel there."; PushState(); return; }
-            // Cancel before Close so Windows never sees a recoverable main window.
-            proceedEvent.Set(); cancelEvent.Set();
-            // Both handles are released only after being set, so setup can observe the signals
-            // before the names go away.
-            proceedEvent.Dispose(); proceedEvent = null;
-            cancelEvent.Dispose(); cancelEvent = null;
-            updateBusy = false; automaticInstallFailed = true;
-            automaticNoticeQuiet = true;
-            updateStatus = "Windows did not get the current app's confirmation. Oracle is still running."; PushState();
-        }
-        // During the first 20 seconds of an unfinished handoff, closing the form is cancelled and
-        // quitAfterUpdateCancel is recorded. After that, closing goes ahead normally.
-        onClose = (_, e) => { if (!completed && timeout.Elapsed <= TimeSpan.FromSeconds(20)) { e.Cancel = true; quitAfterUpdateCancel = true; } };
-        FormClosing += onClose;
-        handoffTimer.Tick += (_, _) =>
-        {
-            bool ready;
-            // WaitOne(0) polls without blocking the UI thread. Any failure reading the handle
-            // counts as a failed handoff.
-            try { ready = readyEvent?.WaitOne(0) == true; }
-            catch { Finish(false); return; }
-            if (ready) { Finish(true); return; }
-            // 20 seconds at a 250 ms interval is about 80 ticks before the handoff is given up.
-            if (timeout.Elapsed > TimeSpan.FromSeconds(20)) Finish(false);
-        };
-        handoffTimer.Start();
+        // From here on SignedUpdateWork runs the handoff: on Ready it signals Proceed and exits,
+        // otherwise it signals Cancel. Closing the form during the handoff cancels it.
+        var handoff = new SignedUpdateWork { readyEvent = readyEvent!, proceedEvent = proceedEvent!, cancelEvent = cancelEvent!, Window = this, selected = selected, file = file, automatic = automatic };
+        handoff.handoffTimer = new System.Windows.Forms.Timer { Interval = 250 };
+        handoff.timeout = Stopwatch.StartNew(); handoff.completed = false;
+        handoff.finish = handoff.Finish; handoff.onClose = handoff.OnFormClosing2;
+        FormClosing += handoff.onClose;
+        handoff.handoffTimer.Tick += handoff.CheckReady;
+        handoff.handoffTimer.Start();
     }
 
     void InitializeWindowsSession()
@@ -280,7 +220,7 @@ sealed partial class DesktopWindow
         if (viewer is not null) { viewer.Close(); viewer = null; }
         // Only termination ends the account connection and the session. A lock or disconnect just
         // pauses.
-        if (WindowsSessionMonitor.Boundary.State == HostWindowsState.Terminating)
+        if (WindowsSessionMonitor.Boundary.State == HostWindowsState.SigningOut)
         {
             StopAccountConnection(keepAvailability: false);
             session.Stop();
@@ -361,7 +301,7 @@ sealed partial class DesktopWindow
     {
         var pin = session.OwnPin;
         var snapshot = AccountLinked ? accountSnapshot : null;
-        var own = snapshot?.Devices.FirstOrDefault(d => d.Pin == pin);
+        var own = snapshot?.Devices.FirstOrDefault(d => d.Fingerprint == pin);
         return new
         {
             linked = AccountLinked,
@@ -383,7 +323,7 @@ sealed partial class DesktopWindow
             originalName = own?.Name ?? Environment.MachineName,
             canEditNickname = snapshot?.CanEditOwnNickname == true,
             nicknameSaving = accountNicknameBusy,
-            devices = snapshot?.Devices.Where(d => d.Pin != pin).Select(d => new
+            devices = snapshot?.Devices.Where(d => d.Fingerprint != pin).Select(d => new
             {
                 name = d.Name, nickname = d.Nickname, canEditNickname = d.CanEditNickname,
                 pin = d.Fingerprint, lastSeen = d.LastSeen, busyUntil = d.BusyUntil,
@@ -434,8 +374,7 @@ sealed partial class DesktopWindow
         PushState();
     }
     /// <summary>
-    /// The link code is polled once straight away on the worker. Later polls come from the timer at
-    /// 1 second.
+    /// The link code is polled by the timer at 1 second, starting right after the code is shown.
     /// </summary>
     void StartAccountLink()
     {
@@ -445,8 +384,8 @@ sealed partial class DesktopWindow
         accountBusy = true; accountStatus = "Preparing account link…"; PushState();
         new System.Threading.Thread(() =>
         {
-            NativeLinkStart? result = null; Exception? error = null;
-            try { result = accountClient.StartLink(Environment.MachineName); accountClient.PollLink(result); }
+            NativeLinkRequest? result = null; Exception? error = null;
+            try { result = accountClient.StartLink(Environment.MachineName); }
             catch (Exception caught) { error = caught; }
             Ui(() =>
             {
@@ -454,7 +393,7 @@ sealed partial class DesktopWindow
                 if (error is not null) { accountStatus = "Account link not completed: " + error.Message; PushState(); return; }
                 accountLink = result; accountTimer!.Interval = 1000;
                 accountStatus = "Approve this code on your personal Oracle account.";
-                Msg(new { type = "show-otp", value = result!.Code });
+                Post(new { type = "show-otp", value = result!.Code });
                 PushState();
             });
         }) { IsBackground = true }.Start();
@@ -480,8 +419,8 @@ sealed partial class DesktopWindow
             accountBusy = true;
             new System.Threading.Thread(() =>
             {
-                NativeLinkStart? linked = null; Exception? error = null;
-                try { accountClient.PollLink(pending); linked = pending; } catch (Exception caught) { error = caught; }
+                NativeAccountGrant? linked = null; Exception? error = null;
+                try { linked = accountClient.PollLink(pending); } catch (Exception caught) { error = caught; }
                 Ui(() =>
                 {
                     accountBusy = false;
@@ -493,7 +432,7 @@ sealed partial class DesktopWindow
                         try { accountStore!.Save(linked); accountGrant = linked; accountLink = null; accountRestricted = false; accountRefreshAttempted = false; accountRefreshRetryAt = 0; accountTimer!.Interval = 3000; accountStatus = "Account linked. This PC remains your device."; Log("This PC was linked to an approved Oracle account."); InitializeUnattended(); PollAccount(); }
                         catch (Exception caught) { accountStatus = "Account was approved, but this PC could not save it safely: " + caught.Message; accountLink = null; accountTimer!.Interval = 3000; }
                         PushState();
-                    } else AccountError(error!);
+                    } else if (error is not null) AccountError(error);
                 });
             }) { IsBackground = true }.Start();
             return;
@@ -521,23 +460,14 @@ sealed partial class DesktopWindow
         // accountSyncing marks busy as a background sync, which RequestAccountConnection may work
         // around by deferring.
         accountBusy = accountSyncing = true;
-        new System.Threading.Thread(() =>
-        {
-            NativeAccountSnapshot? result = null; Exception? error = null;
-            try { result = accountClient.Sync(grant!, accepting); }
-            catch (Exception caught) { error = caught; }
-            Ui(() =>
-            {
-                accountBusy = accountSyncing = false;
-                if (error is null) { accountSnapshot = result; ProcessAccountSnapshot(); }
-                else AccountError(error, ownLinkCheck: true);
-                PushState();
-            });
-        }) { IsBackground = true }.Start();
+        // The sync also reports whether this host receives trusted connections. Its result is
+        // applied to the unattended policy, then a deferred request is sent or the snapshot
+        // processed.
+        new System.Threading.Thread(new AccountPollWork { grant = grant, accepting = accepting, Window = this }.SyncAccount) { IsBackground = true }.Start();
     }
     /// <summary>
-    /// The profile is validated before any state changes. Any profile other than view-only is
-    /// logged as full access on.
+    /// The profile is validated before any state changes. On success the local snapshot shows the
+    /// new profile until the next poll reloads it.
     /// </summary>
     void SaveDeviceAccessProfile(string peer, string profile)
     {
@@ -546,20 +476,7 @@ sealed partial class DesktopWindow
             throw new InvalidOperationException("Refresh the linked account first.");
         peer = Identity.NormalizePin(peer);
         var grant = accountGrant!; accountBusy = true; PushState();
-        new System.Threading.Thread(() =>
-        {
-            NativeAccountSnapshot? result = null; Exception? error = null;
-            try { result = accountClient.UpdateAccessProfile(grant, peer, profile); }
-            catch (Exception caught) { error = caught; }
-            Ui(() =>
-            {
-                accountBusy = false;
-                // Any profile other than view-only is logged as full access on.
-                if (error is null) { accountSnapshot = result; AccountMsg(accountSnapshot); Log("This device's full access is " + (profile == "view-only" ? "off." : "on.")); }
-                else AccountError(error);
-                PushState();
-            });
-        }) { IsBackground = true }.Start();
+        new System.Threading.Thread(new AccessProfileSaver { grant = grant, Window = this, peer = peer, profile = profile }.SaveProfile) { IsBackground = true }.Start();
     }
 
     /// <summary>
@@ -571,7 +488,7 @@ sealed partial class DesktopWindow
         pin = Identity.NormalizePin(pin);
         var own = pin == session.OwnPin;
         if (!AccountLinked || accountSnapshot is null || (own
-            ? !accountSnapshot.CanEditOwnNickname : accountSnapshot.Devices.All(d => d.Pin != pin)) || accountNicknameBusy)
+            ? !accountSnapshot.CanEditOwnNickname : accountSnapshot.Devices.All(d => d.Fingerprint != pin)) || accountNicknameBusy)
         { Post(new { type = "device-nickname-result", ok = false, pin, nickname = (string?)null }); return; }
         string nickname;
         // Only InvalidDataException is turned into a failed result, and other exceptions
@@ -579,19 +496,8 @@ sealed partial class DesktopWindow
         try { nickname = DeviceNickname.Normalize(value); }
         catch (InvalidDataException) { Post(new { type = "device-nickname-result", ok = false, pin, nickname = (string?)null }); return; }
         var grant = accountGrant!; accountNicknameBusy = true; PushState();
-        new System.Threading.Thread(() =>
-        {
-            NativeAccountSnapshot? result = null; Exception? error = null;
-            try { result = accountClient.UpdateNickname(grant, pin, nickname); }
-            catch (Exception caught) { error = caught; }
-            Ui(() =>
-            {
-                accountNicknameBusy = false;
-                if (error is null) { accountSnapshot = result; AccountMsg(accountSnapshot); }
-                else AccountError(error);
-                PushState();
-            });
-        }) { IsBackground = true }.Start();
+        // The result, saved or not, is posted to the page as device-nickname-result.
+        new System.Threading.Thread(new NicknameSaver { own = own, nickname = nickname, grant = grant, Window = this, pin = pin }.SaveNickname) { IsBackground = true }.Start();
     }
 
     /// <summary>
@@ -603,10 +509,10 @@ sealed partial class DesktopWindow
         RequireIdle();
         if (!AccountLinked || accountSnapshot is null || (accountBusy && !accountSyncing)) throw new InvalidOperationException("Link this device and wait for the account device list.");
         peer = Identity.NormalizePin(peer);
-        if (accountSnapshot.Devices.All(d => d.Pin != peer)) throw new InvalidOperationException("Select a saved device.");
+        if (accountSnapshot.Devices.All(d => d.Fingerprint != peer)) throw new InvalidOperationException("Select a saved device.");
         // The All check above means Single finds the device. Single still throws if the snapshot
         // lists the same pin twice.
-        var target = accountSnapshot.Devices.Single(d => d.Pin == peer);
+        var target = accountSnapshot.Devices.Single(d => d.Fingerprint == peer);
         // A device with no saved profile is treated as view-only.
         var profile = target.AccessProfile ?? "view-only";
         if (accountSyncing)
@@ -623,7 +529,7 @@ sealed partial class DesktopWindow
             var trusted = ResolveTrustedConnection(target);
             if (trusted is not null)
             {
-                RequestUnattendedConnection(peer, trusted.Control, trusted.Full);
+                RequestUnattendedConnection(peer, trusted.AllowControl, trusted.AllowClipboard && trusted.AllowFiles && trusted.AutomaticConnections);
             }
             else
             {
@@ -639,55 +545,9 @@ sealed partial class DesktopWindow
                 accountStatus = "Requesting an attended session…";
                 var grant = accountGrant!;
                 PushState();
-                new System.Threading.Thread(() =>
-                {
-                    NativeSessionRequest? result = null; Exception? error = null;
-                    try { result = accountClient.Request(grant, peer); } catch (Exception caught) { error = caught; }
-                    Ui(() =>
-                {
-                    var current = error is null && accountConnections.CanStartRequest(epoch);
-                    // Busy is cleared only for a current result in accepted, ready or rejected.
-                    // Any other state or an error leaves it set.
-                    accountBusy = !current || result is not { State: "accepted" or "ready" or "rejected" };
-                    if (error is not null) AccountError(error); else if (!current) accountStatus = "Device selection changed; no request was sent."; else if (result!.State == "rejected") { accountStatus = "The device owner rejected the session request."; StopAccountConnection(); }
-                    else
-                    {
-                        // The peer to join is always the other party: the host when this PC is the
-                        // controller, otherwise the controller.
-                        var joinPin = result.Controller == session.OwnPin ? result.Host : result.Controller;
-                        if (!current || accountNicknameBusy)
-                            accountStatus = "The device changed before joining; no session was started.";
-                        else if (result.Controller == session.OwnPin && result.Mode == "browser")
-                        {
-                            // The controller is the only local connection endpoint for a
-                            // private native browser loopback. The service has already
-                            // opened the host and joined both parties to one room.
-                            StartBrowserViewer(target);
-                        }
-                        else
-                        {
-                        var nickname = accountSnapshot.Devices.Single(d => d.Pin == joinPin).Nickname;
-                        // With no displays chosen, every available display is offered. For
-                        // example, two attached monitors both become shareable.
-                        var displays = sharedDisplayIds.Length > 0 ? sharedDisplayIds : Ralbenex.Oracle.Windows.DesktopAdapter.AvailableDisplays().Select(x => x.Id).ToArray();
-                        // Control comes from the service in unattended mode and from the local
-                        // checkbox otherwise. Full access and the layout fingerprint apply only to
-                        // unattended mode. Missing public keys are passed as empty strings.
-                        session.PrepareUnattendedEndpoint(joinPin, result.HostPublicKey ?? "",
-                            result.Controller == session.OwnPin ? result.ControllerPublicKey ?? "" : result.HostPublicKey ?? "",
-                            result.Mode == "unattended" ? result.Control == true : controlRequested!.Checked,
-                            result.Mode == "unattended" && result.Full == true, displays, result.Mode == "unattended", result.Mode == "unattended" ? result.LayoutFingerprint : null);
-                        session.JoinAccountSession(result.AccessKey!, 0, nickname);
-                        accountConnections.StartAccepted(result.Id);
-                        accountStatus = result.Mode == "unattended" && result.Full == true
-                            ? "Trusted quiet full access is active; consent was not prompted."
-                            : result.Mode == "unattended" ? "Trusted quiet access is active; consent was not prompted." : result.Controller == session.OwnPin ? "Session accepted. Joining…" : "Accepted. Oracle will finish setup when the other PC joins.";
-                        Log((result.Mode == "unattended" && result.Full == true ? "Trusted quiet full access started" : result.Mode == "unattended" ? "Trusted quiet access started" : "Account session was accepted. Joining…") + " with " + nickname + ".");
-                        PushState();
-                        }
-                    }
-                });
-                }) { IsBackground = true }.Start();
+                // The reply id is accepted for this epoch only. The poll then waits for the host
+                // to make the request ready and joins as controller.
+                new System.Threading.Thread(new AccountRequestSender { profile = profile, epoch = epoch, grant = grant, Window = this, peer = peer }.RequestAccess) { IsBackground = true }.Start();
             }
         }
     }
@@ -721,7 +581,7 @@ sealed partial class DesktopWindow
                 }
                 // The peer is the party other than this PC. The session ends if that device leaves
                 // the account list.
-                if (!accountSnapshot.Devices.Any(d => d.Pin == (session.OwnPin == current.Host ? current.Controller : current.Host)))
+                if (!accountSnapshot.Devices.Any(d => d.Fingerprint == (session.OwnPin == current.Host ? current.Controller : current.Host)))
                 { Log("Linked peer no longer available in account; access stopped."); EndAccountSession(); accountStatus = "Device access stopped because the linked peer is unavailable."; }
             }
             else if (current.Controller == session.OwnPin && current.State == "ready") StartAccountController(current);
@@ -762,71 +622,21 @@ sealed partial class DesktopWindow
         var screens = request.Mode == "unattended" ? UnattendedScreens(request) : (string[])sharedDisplayIds.Clone();
         var epoch = accountConnectionEpoch; var grant = accountGrant!;
         accountBusy = true; accountStatus = "Preparing an authenticated session request…";
-        new System.Threading.Thread(() =>
-        {
-            Exception? error = null;
-            try
-            {
-                if (request.Mode != "unattended") session.PrepareHost(null);
-                else session.PrepareUnattendedEndpoint(request.Controller, request.ControllerPublicKey ?? "", request.HostPublicKey ?? "", false, false, screens, false, request.LayoutFingerprint);
-            }
-            catch (Exception caught) { error = caught; }
-            Ui(() =>
-            {
-                if (error is not null) { accountBusy = false; StopAccountConnection(); accountStatus = "Session request unavailable: " + error.Message; return; }
-                var ownNickname = accountSnapshot?.OwnNickname;
-                // The epoch and the request's "requested" state are checked again on the UI
-                // thread, because either may change while the worker prepares the session.
-                if (accountConnections.Epoch != epoch || accountSnapshot?.Requests.Any(r => r.Id == request.Id && r.State == "requested") != true)
-                { accountBusy = false; accountStatus = "Session request ended before it could be accepted."; session.Stop(); return; }
-                // Only attended requests get an invitation.
-                if (request.Mode != "unattended") invitation = session.Invitation(ownNickname);
-                var result = RunGestureSession(0);
-                // The follow-up runs only when the gesture task is still pending when it is
-                // returned.
-                if (!result.IsCompleted) result.ContinueWith(task => Ui(() =>
-                {
-                    // Busy is cleared first so the StartAccountController handoff below is not
-                    // blocked by this method's own flag.
-                    accountBusy = false;
-                    if (accountConnections.Epoch != epoch) return;
-                    var currentRequest = accountSnapshot?.Requests.FirstOrDefault(r => r.Id == request.Id);
-                    if (task.Status == TaskStatus.RanToCompletion && currentRequest is { State: "ready" } && session.Started)
-                    { StartAccountController(currentRequest); return; }
-                    StopAccountConnection();
-                    accountStatus = task.Status == TaskStatus.RanToCompletion ? "Viewer declined the camera check." : "Session request ended.";
-                }));
-            });
-        }) { IsBackground = true }.Start();
+        // The account gives the relay room and, for unattended requests, the authorization that
+        // becomes the session's lease.
+        new System.Threading.Thread(new AccountHostWork { screens = screens, epoch = epoch, grant = grant, Window = this, request = request }.HostSession) { IsBackground = true }.Start();
     }
 
     /// <summary>
-    /// Runs the controller side of a ready request on a worker thread. The follow-up runs only
-    /// while the gesture task is still pending.
+    /// Runs the controller side of a ready request on a worker thread: the account gives the
+    /// invitation for the host's relay room, and the session connects with it.
     /// </summary>
     void StartAccountController(NativeSessionRequest request)
     {
         if (accountBusy || session.Active) return;
         var epoch = accountConnectionEpoch; var grant = accountGrant!;
         accountBusy = true;
-        new System.Threading.Thread(() =>
-        {
-            // Unattended requests pass nanEps. Any other request must carry a JoinToken, which the
-            // null-forgiving operator assumes.
-            var result = RunGestureSession(request.Mode == "unattended" ? nanEps : request.JoinToken!, request.Id, request.Mode == "unattended", request.Full == true);
-            if (!result.IsCompleted) result.ContinueWith(task => Ui(() =>
-            {
-                // Busy is cleared before a possible recursive StartAccountController call, because
-                // that method returns at once while accountBusy is set.
-                accountBusy = false;
-                if (accountConnections.Epoch != epoch) return;
-                var currentRequest = accountSnapshot?.Requests.FirstOrDefault(r => r.Id == request.Id);
-                if (task.Status == TaskStatus.RanToCompletion && currentRequest is { State: "ready" } && session.Started)
-                { StartAccountController(currentRequest); return; }
-                StopAccountConnection();
-                accountStatus = task.Status == TaskStatus.RanToCompletion ? "Request is still waiting for host permission." : "Session ended.";
-            }));
-        }) { IsBackground = true }.Start();
+        new System.Threading.Thread(new AccountControllerWork { epoch = epoch, grant = grant, Window = this, request = request }.JoinSession) { IsBackground = true }.Start();
     }
 
     /// <summary>
@@ -903,7 +713,7 @@ sealed partial class DesktopWindow
         new System.Threading.Thread(() =>
         {
             NativeAccountSnapshot? sync = null; Exception? error = null;
-            try { sync = accountClient.RefreshExpired(grant); }
+            try { sync = accountClient.RefreshAccountLink(grant); }
             catch (Exception caught) { error = caught; }
             Ui(() =>
             {
@@ -913,10 +723,12 @@ sealed partial class DesktopWindow
                     // The flag prevents a tight retry loop after a persistent
                     // failure, but success must permit later automatic refreshes.
                     accountRefreshAttempted = false; accountRefreshRetryAt = 0;
-                    accountRestricted = false; unattendedPolicyCurrent = true;
+                    accountRestricted = false;
                     accountSnapshot = sync;
                     accountStatus = "Device access refreshed. Accepting requests again.";
+                    // Applying the snapshot lengthens the saved grant and checks the local policy.
                     InitializeUnattended();
+                    ApplyUnattendedSnapshot();
                     ProcessAccountSnapshot();
                 }
                 else
@@ -927,8 +739,8 @@ sealed partial class DesktopWindow
                     var scheduledRebuild = account is { Status: 410, Code: "native_link_required" or "authenticator_required" };
                     if (scheduledRebuild)
                     {
-                        try { accountStore!.Delete(); } catch { }
-                        unattendedStore?.Delete();
+                        try { accountStore!.Clear(); } catch { }
+                        unattendedStore?.Clear();
                         accountGrant = null; accountSnapshot = null; unattendedLocal = null;
                         unattendedStatus = "Device access was removed. Start a new account link.";
                     }
@@ -942,9 +754,9 @@ sealed partial class DesktopWindow
                     }
                     else
                     {
-                        // Other failures schedule one automatic retry 900 after the current
+                        // Other failures schedule one automatic retry 15000 after the current
                         // NativeAccountClient.Now.
-                        accountRefreshRetryAt = NativeAccountClient.Now + 900;
+                        accountRefreshRetryAt = NativeAccountClient.Now + 15000;
                         if (account?.Code == "native_account_restricted")
                         {
                             accountRestricted = true;
@@ -996,10 +808,10 @@ sealed partial class DesktopWindow
                 if (error is null || error is NativeAccountException { Status: 401 })
                 {
                     StopAccountConnection();
-                    try { accountStore!.Delete(); } catch { /* Already removed or unreadable. */ }
+                    try { accountStore!.Clear(); } catch { /* Already removed or unreadable. */ }
                     accountGrant = null; accountLink = null; accountSnapshot = null;
                     accountRestricted = false; accountRefreshAttempted = false; accountRefreshRetryAt = 0;
-                    unattendedServiceConfirmed = false; unattendedPolicyCurrent = true; unattendedLeaseExpiresAt = 0; unattendedServiceNow = 0; accountStatus = "This PC is no longer linked to Oracle."; Log("This PC's account link was revoked.");
+                    unattendedPolicyCurrent = true; accountStatus = "This PC is no longer linked to Oracle."; Log("This PC's account link was revoked.");
                 }
                 else AccountError(error);
                 PushState();
@@ -1044,23 +856,13 @@ sealed partial class DesktopWindow
 
     /// <summary>
     /// The ids are sorted ordinally, so selection order never changes the hash. An id that is not
-    /// attached makes First throw.
+    /// attached makes the key builder throw.
     /// </summary>
     static string ScreenLayout(string[] ids)
     {
         var displays = Ralbenex.Oracle.Windows.DesktopAdapter.AvailableDisplays();
-        var canonical = string.Join("\n", ids.OrderBy(x => x, StringComparer.Ordinal).Select(id =>
-        {
-            // For example, a 1920x1080 primary monitor at 0,0 contributes the fields 0, 0, 1920,
-            // 1080, primary, then its hardware id and serial.
-            var d = displays.First(x => x.Id == id);
-            // Layout authorization must survive normal reboot-time Windows
-            // adapter/display renumbering. Bind coordinates, modes and EDID/
-            // monitor serial facts, not the current h1/h2 or \\.\DISPLAYn name.
-            return string.Join("\t", d.X.ToString(System.Globalization.CultureInfo.InvariantCulture), d.Y.ToString(System.Globalization.CultureInfo.InvariantCulture),
-                d.Width.ToString(System.Globalization.CultureInfo.InvariantCulture), d.Height.ToString(System.Globalization.CultureInfo.InvariantCulture),
-                d.Primary ? "primary" : "secondary", NormalizedDisplayValue(d.HardwareId), NormalizedDisplayValue(d.Serial));
-        }));
+        // For example, a 1920x1080 monitor "1" at 0,0 contributes the line "1:0,0,1920,1080".
+        var canonical = string.Join("\n", ids.OrderBy(x => x, StringComparer.Ordinal).Select(new LocalDisplayResolver { displays = displays }.BuildScreenKey));
         // 32 hash bytes become 64 lowercase hex characters once BitConverter's hyphens are
         // removed.
         using var hash = SHA256.Create(); return BitConverter.ToString(hash.ComputeHash(Encoding.UTF8.GetBytes(canonical))).Replace("-", "").ToLowerInvariant();

@@ -170,6 +170,8 @@ namespace Ralbenex.Oracle.App {
             interfaceRecoveryTimer.Tick+=delegate{ShowInterfaceUnavailable();};
             FormClosed+=delegate{interfaceRecoveryTimer.Dispose();};
             web.Dock=DockStyle.Fill;Controls.Add(web);Controls.Add(interfaceNotice);Controls.Add(panic);panic.Controls.Add(liveStatus);
+            // The page loads once the window exists; until then no message is posted or accepted.
+            Load+=delegate{InitializeInterface();};
             var stopAll=new Button{Text="BLOCK ALL ACCESS",Dock=DockStyle.Right,Width=190,BackColor=Color.FromArgb(176,51,45),ForeColor=Color.White,FlatStyle=FlatStyle.Flat};
             stopAll.Click+=delegate{EndSession();};panic.Controls.Add(stopAll);
             // The focus check is queued with BeginInvoke so it runs after deactivation has
@@ -235,9 +237,7 @@ namespace Ralbenex.Oracle.App {
             // The session is ended through FailClosed before recovery is queued. Recovery is
             // deferred with BeginInvoke so it runs after this failure handler returns. The last
             // delegate exits the process with code 1.
-            UiFailurePolicy.FailClosed(EndSession,delegate{
-                BeginInvoke(new Action(delegate{BeginInterfaceRecovery(core);}));
-            },delegate{Environment.Exit(1);});
+            UiFailurePolicy.FailClosed(EndSession,new ProcessFailureContext{recover=recover,owner=this,core=core,kind=kind}.ReportFailure,delegate{Environment.Exit(1);});
         }
         private void BeginInterfaceRecovery(CoreWebView2 core){
             // Guards against a second queued recovery and against recovery after the state became
@@ -310,7 +310,7 @@ namespace Ralbenex.Oracle.App {
             try{store.Save(settings);}catch{settings.DisplayQuality=previous;throw;}
             session.SetDisplayQuality(quality);
         }
-        private void SetViewerZoom(int percent) {ViewerZoom.Validate(percent);session.Release();settings.ViewerZoom=percent;store.Save(settings);if(viewer!=null)viewer.SetZoom(percent);PushState();}
+        private void SetViewerZoom(int percent) {ViewerZoom.Validate(percent);session.Release();var previous=settings.ViewerZoom;settings.ViewerZoom=percent;try{store.Save(settings);}catch{settings.ViewerZoom=previous;throw;}if(viewer!=null)viewer.SetZoom(percent);PushState();}
         private void SetViewerFullscreen(bool enabled) {
             if(!enabled){if(viewer!=null)viewer.Close();PushState();return;}
             if(viewer!=null){viewer.Activate();return;}

@@ -17,7 +17,6 @@ namespace Ralbenex.Oracle.App
 {
     internal sealed partial class DesktopWindow : Form
     {
-        enum InterfaceState { Starting, Ready, RecoveryQueued, Recovering, Unavailable }
         private sealed partial class UnattendedChangeContext
         {
             public void Run()

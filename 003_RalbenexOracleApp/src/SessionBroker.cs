@@ -133,7 +133,7 @@ namespace Ralbenex.Oracle.App
         /// When hosting, the quality the controller chose is reported. Otherwise, or while it is
         /// unknown, the local choice is used.
         /// </summary>
-        public int Quality { get { return (int)(Hosting && host != null && host.Quality != DisplayQuality.Unknown ? host.Quality : displayQuality); } }
+        public int Quality { get { return (int)(Hosting && host != null && host.Quality != default(DisplayQuality) ? host.Quality : displayQuality); } }
         public void SetDisplayQuality(DisplayQuality value)
         {
             // The result is discarded. The call comes before any state change, so a value it
@@ -450,22 +450,22 @@ namespace Ralbenex.Oracle.App
             {
                 Stopwatch streamStopwatch, pollStopwatch;
                 Action<ControllerClient> queuedPointer;
-                SessionWorkStage stage = SessionWorkStage.Connecting;
+                SessionWorkStage stage = SessionWorkStage.Relay;
                 try
                 {
                     connection.ConnectRelay(new Uri(invitation.Endpoint), invitation.JoinKey, identity, invitation.HostPin);
                     // The join key is only needed to open the relay and is dropped right after.
                     invitation.JoinKey = null;
-                    stage = SessionWorkStage.Configuring;
+                    stage = SessionWorkStage.DisplayProfile;
                     if (unattended) connection.ConfigureTrustedViewer(displayQuality, authorization.AllowControl, authorization.AllowClipboard);
                     else
                     {
                         connection.SetDisplayQuality(displayQuality);
                         if (accessProfile == DeviceAccessProfile.AttendedFull)
                         {
-                            stage = SessionWorkStage.RequestingControl;
+                            stage = SessionWorkStage.ControlAuthorization;
                             connection.RequestPermission(PermissionScope.Control);
-                            stage = SessionWorkStage.RequestingClipboard;
+                            stage = SessionWorkStage.ClipboardAuthorization;
                             connection.RequestPermission(PermissionScope.Clipboard);
                         }
                     }
@@ -480,7 +480,7 @@ namespace Ralbenex.Oracle.App
                     while (!token.IsCancellationRequested)
                     {
                         pollStopwatch = Stopwatch.StartNew();
-                        stage = SessionWorkStage.DrainingInput;
+                        stage = SessionWorkStage.Commands;
                         int drainedInputs = 0; long drainStarted = Stopwatch.GetTimestamp();
                         connection.BeginInputBurst();
                         try
@@ -490,14 +490,14 @@ namespace Ralbenex.Oracle.App
                             // the ninth check) or 50 ms, whichever comes first. This keeps polling
                             // going while input floods in.
                             while (drainedInputs++ < 8 && (Stopwatch.GetTimestamp() - drainStarted) * 1000.0 / Stopwatch.Frequency < 50.0 &&
-                                work.TryTake(ref task))
+                                work.TryTake(out task))
                             {
                                 if (token.IsCancellationRequested) break;
                                 task(connection);
                             }
                             if (!token.IsCancellationRequested)
                             {
-                                stage = SessionWorkStage.SendingPointer;
+                                stage = SessionWorkStage.Pointer;
                                 // Pointer moves are kept in a single latest-wins slot and sent
                                 // after the queued tasks. Only the newest position goes out per
                                 // pass, whatever the mouse rate.
@@ -512,12 +512,12 @@ namespace Ralbenex.Oracle.App
                         if (connection.HasPendingInput) streamStopwatch.Restart();
                         if (current == Interlocked.Read(ref generation) && inputDiagnostic != null)
                             inputDiagnostic.PipelineDepth(connection.MaximumInputInFlight);
-                        stage = SessionWorkStage.Polling;
+                        stage = SessionWorkStage.ReceiveFrame;
                         long requestedAt = Stopwatch.GetTimestamp();
                         byte[] jpeg = connection.Poll();
                         // The poll time is clamped so the conversion to int cannot overflow.
                         int elapsed = (int)Math.Min(2147483647.0, (Stopwatch.GetTimestamp() - requestedAt) * 1000.0 / Stopwatch.Frequency);
-                        stage = SessionWorkStage.MeasuringFrame;
+                        stage = SessionWorkStage.ValidateFrame;
                         if (current == Interlocked.Read(ref generation) && inputDiagnostic != null) inputDiagnostic.PollMilliseconds(elapsed);
                         // A null poll result means the host paused the desktop. Every grant is
                         // cleared locally, the pointer slot is emptied, and the microphone stops
@@ -529,7 +529,7 @@ namespace Ralbenex.Oracle.App
                             bool control = connection.HasControl, voice = connection.HasVoice, microphone = connection.HasMicrophone;
                             bool clipboard = connection.HasClipboard;
                             long displayEpoch = connection.DisplayEpoch; int displaySelection = connection.DisplaySelection;
-                            stage = SessionWorkStage.PublishingFrame;
+                            stage = SessionWorkStage.DispatchFrame;
                             // Only one frame can be queued to the UI thread at a time. While
                             // framePending is 1, newer frames are dropped, not stacked behind a
                             // slow UI. The finally below resets it on every path, including the
@@ -555,7 +555,7 @@ namespace Ralbenex.Oracle.App
                                 }
                                 finally { Interlocked.Exchange(ref framePending, 0); }
                             });
-                            stage = SessionWorkStage.Pacing;
+                            stage = SessionWorkStage.RefreshWait;
                             bool keepWarm = connection.HasControl && streamStopwatch.IsRunning && streamStopwatch.ElapsedMilliseconds < 650;
                             int wait = DisplayProfile.For(displayQuality).RemainingDelay(
                                 (int)Math.Min(int.MaxValue, pollStopwatch.ElapsedMilliseconds), keepWarm);
@@ -675,9 +675,9 @@ namespace Ralbenex.Oracle.App
         public void Input(InputAction action, int a, int b)
         {
             if (!Active || !Viewing || !Control || Hosting || RequestPending != null || !LiveSession.ValidateInput(action, a, b))
-                CountInput(InputDiagnosticEvent.Rejected);
-            else if (!FrameFresh) CountInput(InputDiagnosticEvent.Stale);
-            else if (!ViewerFocused) CountInput(InputDiagnosticEvent.Unfocused);
+                CountInput(InputDiagnosticEvent.RejectedAuthority);
+            else if (!FrameFresh) CountInput(InputDiagnosticEvent.RejectedFreshness);
+            else if (!ViewerFocused) CountInput(InputDiagnosticEvent.RejectedFocus);
             else
             {
                 long expected = DisplayEpoch, revision = Interlocked.Read(ref inputRevision);
@@ -686,14 +686,14 @@ namespace Ralbenex.Oracle.App
                     // inputRevision is bumped by Release and by a paused frame. Anything queued
                     // before that is counted as Superseded and never sent. Every grant is
                     // rechecked here because it may have changed while the task waited.
-                    if (revision != Interlocked.Read(ref inputRevision)) CountInput(InputDiagnosticEvent.Superseded);
-                    else if (!Active || !Viewing || !Control || RequestPending != null || !c.HasControl) CountInput(InputDiagnosticEvent.Rejected);
-                    else if (!FrameFresh) CountInput(InputDiagnosticEvent.Stale);
-                    else if (!ViewerFocused) CountInput(InputDiagnosticEvent.Unfocused);
-                    else if (c.DisplayEpoch != expected) CountInput(InputDiagnosticEvent.DisplayChanged);
-                    else { c.SendInput(action, a, b); CountInput(InputDiagnosticEvent.Accepted); }
+                    if (revision != Interlocked.Read(ref inputRevision)) CountInput(InputDiagnosticEvent.RejectedRevision);
+                    else if (!Active || !Viewing || !Control || RequestPending != null || !c.HasControl) CountInput(InputDiagnosticEvent.RejectedAuthority);
+                    else if (!FrameFresh) CountInput(InputDiagnosticEvent.RejectedFreshness);
+                    else if (!ViewerFocused) CountInput(InputDiagnosticEvent.RejectedFocus);
+                    else if (c.DisplayEpoch != expected) CountInput(InputDiagnosticEvent.RejectedDisplay);
+                    else { c.SendInput(action, a, b); CountInput(InputDiagnosticEvent.Sent); }
                 };
-                CountInput(InputDiagnosticEvent.Observed);
+                CountInput(InputDiagnosticEvent.Queued);
                 if (action == InputAction.Move)
                 {
                     var work = commands;
@@ -745,7 +745,7 @@ namespace Ralbenex.Oracle.App
             // Input release and microphone stop happen in every role. The desktop pause below
             // applies only while hosting.
             if (!Active || !Hosting) return;
-            if (BrowserHosting) PauseBrowserDesktop(new DesktopFailureException(DesktopFailureCode.Protected, 0));
+            if (BrowserHosting) PauseBrowserDesktop(new DesktopFailureException(DesktopFailureCode.ProtectedDesktop, 0));
             else if (host != null) host.PauseForWindowsSession();
             DesktopPaused = true; hasViewFrame = false; Microphone = Voice = Control = false; SetClipboardGrant(false);
             changed();

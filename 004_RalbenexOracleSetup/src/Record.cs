@@ -21,8 +21,8 @@ public sealed class Record
 }
 
 sealed class InstalledProcess : IDisposable {
-	const uint QueryAndSynchronize = 0x00101000, TerminateAccess = 1u, TokenQuery = 0x0008,
-		TokenUser = 1, TokenSessionId = 12, TokenIntegrityLevel = 25, InvalidParameter = 87,
+	const uint QueryAndSynchronize = 0x00101000, TerminateAccess = 1u, TokenQuery = 0x0008;
+	const int TokenUser = 1, TokenSessionId = 12, TokenIntegrityLevel = 25; const uint InvalidParameter = 87,
 		WaitSignaled = 0, WaitTimeout = 0x00000102u;
 	const int MaximumPath = 32768;
 	const string InspectionFailed = "Setup could not verify a running copy of Oracle. Exit Oracle from the Windows system tray and try again.";
@@ -135,7 +135,7 @@ sealed class InstalledProcess : IDisposable {
 	static nint TokenValue(SafeAccessTokenHandle token, int info) {
 		// This first call only asks for the needed size. An empty size means the query cannot be
 		// answered.
-		GetTokenInformation(token, info, nint.Zero, 0, out var length);
+		GetTokenInformation(token, info, IntPtr.Zero, 0, out var length);
 		if (length <= 0) throw new IOException(InspectionFailed);
 		nint value = Marshal.AllocHGlobal(length);
 		if (GetTokenInformation(token, info, value, length, out _)) return value;
