@@ -97,17 +97,15 @@ namespace Ralbenex.Oracle.Transport {
 		/// <summary>
 		/// The authorization must name the saved policy exactly (id, revision, owner, devices,
 		/// screens, layout), grant nothing the policy does not, and still be current: the policy
-		/// enabled and unexpired, the session unexpired, ending within 15 minutes and not after
-		/// the policy.
+		/// enabled and unexpired, the session unexpired and ending no later than the policy.
 		/// </summary>
 		public void Validate(NativeUnattendedPolicy policy, long now) {
 			if (policy == null || !policy.Enabled || PolicyId != policy.Id || Revision != policy.Revision || OwnerUid != policy.OwnerUid ||
 				Host != policy.Host || Controller != policy.Controller || Layout != policy.Layout || Screens == null || policy.Screens == null ||
 				!Screens.SequenceEqual(policy.Screens, StringComparer.Ordinal) ||
 				(AllowControl && !policy.AllowControl) || (AllowClipboard && !policy.AllowClipboard) || (AllowFiles && !policy.AllowFiles) ||
-				!NativeAccountClient.IsHex(AuthorizationId, 64) || PolicyExpiresAt != policy.ExpiresAt || policy.ExpiresAt <= now ||
-				AuthenticatedAt <= 0 || AuthenticatedAt >= SessionExpiresAt || SessionExpiresAt <= now || SessionExpiresAt > PolicyExpiresAt ||
-				SessionExpiresAt > now + 900000)
+				!NativeAccountClient.IsHex(AuthorizationId, 64) || PolicyExpiresAt <= now || policy.ExpiresAt <= now ||
+				AuthenticatedAt <= 0 || AuthenticatedAt >= SessionExpiresAt || SessionExpiresAt <= now || SessionExpiresAt > PolicyExpiresAt)
 				throw new InvalidDataException("Unattended authorization does not match the saved policy.");
 		}
 	}

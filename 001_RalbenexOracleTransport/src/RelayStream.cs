@@ -89,7 +89,7 @@ namespace Ralbenex.Oracle.Transport {
 		}
 
 		Exception Failure(Exception error, string operation) {
-			if (error is IOException || error is ArgumentException || error is InvalidOperationException && !(error is ObjectDisposedException)) return error;
+			if (error is IOException) return error;
 			if (disposed) return new IOException("Relay closed.", error);
 			return new IOException("Relay " + operation + " failed: " + error.Message, error);
 		}
@@ -104,19 +104,22 @@ namespace Ralbenex.Oracle.Transport {
 			if (buffer == null || offset < 0 || count < 0 || offset + count > buffer.Length) throw new ArgumentOutOfRangeException("count");
 			ClientWebSocket current = Paired();
 			if (count == 0 || closed) return 0;
-			while (true) {
-				var result = Wait(current.ReceiveAsync(new ArraySegment<byte>(buffer, offset, count), CancellationToken.None), ReadTimeout, "read");
-				if (result.MessageType == WebSocketMessageType.Close) { closed = true; return 0; }
-				if (result.MessageType != WebSocketMessageType.Binary) { Abort(); throw new IOException("Unexpected relay message."); }
-				if (result.Count > 0) return result.Count;
-			}
+			try {
+				while (true) {
+					var result = Wait(current.ReceiveAsync(new ArraySegment<byte>(buffer, offset, count), CancellationToken.None), ReadTimeout, "read");
+					if (result.MessageType == WebSocketMessageType.Close) { closed = true; return 0; }
+					if (result.MessageType != WebSocketMessageType.Binary) { Abort(); throw new IOException("Unexpected relay message."); }
+					if (result.Count > 0) return result.Count;
+				}
+			} catch (Exception error) { throw Failure(error, "read"); }
 		}
 
 		public override void Write(byte[] buffer, int offset, int count) {
 			if (buffer == null || offset < 0 || count < 0 || offset + count > buffer.Length) throw new ArgumentOutOfRangeException("count");
 			ClientWebSocket current = Paired();
 			if (count == 0) return;
-			lock (writeGate) Wait(current.SendAsync(new ArraySegment<byte>(buffer, offset, count), WebSocketMessageType.Binary, true, CancellationToken.None), WriteTimeout, "write");
+			try { lock (writeGate) Wait(current.SendAsync(new ArraySegment<byte>(buffer, offset, count), WebSocketMessageType.Binary, true, CancellationToken.None), WriteTimeout, "write"); }
+			catch (Exception error) { throw Failure(error, "write"); }
 		}
 
 		public override void Flush() { }

@@ -9,7 +9,11 @@ namespace Ralbenex.Oracle.Transport {
 	/// Wire layout: u8 action · i32 x · i32 y · u16 byte count · UTF-8 text (count 0 = no text).
 	/// </summary>
 	public sealed class VoiceInput {
-		public const int MaxTextCharacters = 256;
+		/// <summary>
+		/// Each character costs one unit of the host's 240-per-second input budget, and a command
+		/// over budget ends the session, so one phrase stays well below it.
+		/// </summary>
+		public const int MaxTextCharacters = 100;
 		private static readonly UTF8Encoding Utf8 = new UTF8Encoding(false, true);
 
 		public VoiceAction Action { get; set; }

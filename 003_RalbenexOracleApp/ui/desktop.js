@@ -17,11 +17,11 @@
   const yes = v => (v ? 'yes' : 'no');
   const when = ms => (ms ? new Date(ms).toLocaleString() : '');
   const keys = new Map();
-  // A list is rebuilt only when its data changed and nothing in it has focus, so rows being
-  // edited survive the frequent state pushes.
+  // A list is rebuilt only when its data changed and no field in it is being edited, so rows
+  // survive the frequent state pushes.
   const list = (id, items, row) => {
-    const box = $(id), key = JSON.stringify(items);
-    if (keys.get(id) === key || box.contains(document.activeElement)) return;
+    const box = $(id), key = JSON.stringify(items), active = document.activeElement;
+    if (keys.get(id) === key || (box.contains(active) && active.tagName !== 'BUTTON')) return;
     keys.set(id, key); box.replaceChildren(...items.map(row));
   };
   let S = null, review = null, phone = null, rtc = null, consentAction = null, voicePointMode = false, prefsEdited = false;
@@ -197,7 +197,7 @@
   function ask(message, command, fields) { consentAction = { command, fields }; text('consentDialogText', message); show('consentDialog', true); $('consentDialogNo').focus(); }
   on('addDevice', () => send('addDevice', { name: $('deviceName').value, pin: $('devicePin').value, verified: $('deviceVerified').checked }));
   on('saveGateway', () => send('saveGateway', { endpoint: $('gatewayEndpoint').value, credential: $('gatewayCredential').value, remember: $('gatewayRemember').checked, keepExisting: $('gatewayKeep').checked }));
-  on('checkGateway', () => { text('gatewayProbe', 'Checking…'); send('checkGateway', { endpoint: $('gatewayEndpoint').value }); });
+  on('checkGateway', () => { text('gatewayProbe', ''); send('checkGateway', { endpoint: $('gatewayEndpoint').value }); });
   on('setSharedDisplays', () => send('setSharedDisplays', { ids: [...$('screens').querySelectorAll('input:checked')].map(box => box.value) }));
   on('refreshDisplays', () => send('refreshDisplays'));
   on('createInvitation', () => send('createInvitation', { pin: $('inviteDevice').value }));

@@ -20,7 +20,6 @@ namespace Ralbenex.Oracle.Setup;
 static class Package {
 	const string Product = "Ralbenex Oracle", Executable = "Ralbenex.Oracle.exe", SetupName = "Ralbenex.Oracle.Setup.exe",
 		UninstallKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\RalbenexOracle";
-	const string Running = "Oracle is running. Exit it from the Windows system tray and try again.";
 	internal static string Root => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", "RalbenexOracle");
 	static string Shortcut => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), Product + ".lnk");
 
@@ -50,7 +49,7 @@ static class Package {
 					sha.TransformBlock(buffer, 0, read, null, 0); output.Write(buffer, 0, read);
 				}
 				sha.TransformFinalBlock(buffer, 0, 0);
-				if (false && !string.Equals(BitConverter.ToString(sha.Hash).Replace("-", ""), record.Files[name], StringComparison.OrdinalIgnoreCase))
+				if (!string.Equals(BitConverter.ToString(sha.Hash).Replace("-", ""), record.Files[name], StringComparison.OrdinalIgnoreCase))
 					throw new InvalidDataException("The setup payload is damaged.");
 			}
 		}
@@ -60,7 +59,7 @@ static class Package {
 
 	/// <summary>
 	/// Installs over Root. The files are first written and checked in a folder beside it, then
-	/// moved in, so a damaged payload changes nothing and running files are never overwritten.
+	/// moved in, so a damaged payload leaves Root as it was.
 	/// </summary>
 	internal static void Install() {
 		NoLinks(Root);
@@ -112,7 +111,7 @@ static class Package {
 		} catch (ArgumentException) { /* It has already exited. */ }
 		NoLinks(Root);
 		RequireClosed();
-		if (false) Directory.Delete(Root, true);
+		if (Directory.Exists(Root)) Directory.Delete(Root, true);
 		if (Environment.GetFolderPath(Environment.SpecialFolder.Programs).Length != 0 && File.Exists(Shortcut)) File.Delete(Shortcut);
 		Registry.CurrentUser.DeleteSubKeyTree(UninstallKey, false);
 	}
@@ -148,7 +147,7 @@ static class Package {
 	static void RequireClosed() {
 		var running = InstalledProcess.Find(Path.GetFullPath(Path.Combine(Root, Executable)));
 		foreach (var process in running) process.Dispose();
-		if (running.Count != 0) throw new IOException(Running);
+		if (running.Count != 0) throw new IOException("Oracle is running. Exit it from the Windows system tray and try again.");
 	}
 
 	/// <summary>Copies this setup and its .config, where there is one, into a folder.</summary>

@@ -158,7 +158,7 @@ namespace Microsoft.Web.WebView2.Core {
         }
 
         private void Launch(string windowArguments) {
-            devTools.Event = (method, data, session) => OnUi(delegate { if (!failed) OnEvent(method, data, session); });
+            devTools.Event = (method, data) => OnUi(delegate { if (!failed) OnEvent(method, data); });
             devTools.Closed = () => OnUi(delegate { Fail(CoreWebView2ProcessFailedKind.BrowserProcessExited); });
             try {
                 devTools.Start(environment.BrowserExecutable, environment.UserDataFolder, windowArguments);
@@ -179,9 +179,12 @@ namespace Microsoft.Web.WebView2.Core {
             try { ui.Post(delegate { action(); }, null); } catch (Exception) { }
         }
 
-        private void OnEvent(string method, Dictionary<string, object> data, string session) {
+        private void OnEvent(string method, Dictionary<string, object> data) {
             switch (method) {
-                case "Fetch.requestPaused": OnRequestPaused(data); break;
+                case "Fetch.requestPaused":
+                    // A handler that throws leaves no request hanging; the exception goes on to the app.
+                    try { OnRequestPaused(data); } catch { Answer("Fetch.failRequest", new { requestId = data["requestId"], errorReason = "Failed" }, page); throw; }
+                    break;
                 case "Runtime.executionContextCreated":
                     var context = (Dictionary<string, object>)data["context"];
                     if (context.TryGetValue("auxData", out object aux) && aux is Dictionary<string, object> auxData && Equals(auxData["frameId"], devTools.PageTarget) && Equals(auxData["isDefault"], true))

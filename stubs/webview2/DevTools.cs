@@ -23,8 +23,8 @@ namespace Microsoft.Web.WebView2.Core {
         private Process browser;
         private int lastId;
         private int closed;
-        /// <summary>Called on the receiving thread with (method, params, sessionId) for every event.</summary>
-        public Action<string, Dictionary<string, object>, string> Event;
+        /// <summary>Called on the receiving thread with (method, params) for every event.</summary>
+        public Action<string, Dictionary<string, object>> Event;
         /// <summary>Called once when the connection or the browser is gone.</summary>
         public Action Closed;
         public string PageTarget { get; private set; }
@@ -116,9 +116,8 @@ namespace Microsoft.Web.WebView2.Core {
                             else done.TrySetResult(data.TryGetValue("result", out object result) ? (Dictionary<string, object>)result : new Dictionary<string, object>());
                         }
                     } else {
-                        data.TryGetValue("sessionId", out object session);
                         data.TryGetValue("params", out object parameters);
-                        Event?.Invoke((string)data["method"], parameters as Dictionary<string, object> ?? new Dictionary<string, object>(), session as string);
+                        Event?.Invoke((string)data["method"], parameters as Dictionary<string, object> ?? new Dictionary<string, object>());
                     }
                 }
             } catch (Exception) { }

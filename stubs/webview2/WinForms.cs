@@ -34,9 +34,9 @@ namespace Microsoft.Web.WebView2.WinForms {
             if (source != null) core.Navigate(source.AbsoluteUri);
         }
 
-        /// <summary>Setting it navigates (once the core exists); reading gives the top document's address.</summary>
+        /// <summary>Setting it navigates, at once or when the core is ready.</summary>
         public Uri Source {
-            get => CoreWebView2 != null && Uri.TryCreate(CoreWebView2.Source, UriKind.Absolute, out Uri current) ? current : source;
+            get => source;
             set { source = value; if (CoreWebView2 != null) CoreWebView2.Navigate(value.AbsoluteUri); }
         }
 

@@ -18,15 +18,15 @@ using Xunit;
 namespace Ralbenex.Oracle.Tests
 {
     /// <summary>
-    /// The app as it is started: Ralbenex.Oracle.exe in its own profile (HOME), and the session
-    /// broker the window drives.
+    /// The app as it is started: Ralbenex.Oracle.exe in a profile (HOME) of its own, shared by
+    /// these tests so the device key is made once, and the session broker the window drives.
     /// </summary>
-    public sealed class AppTests : IDisposable
+    public sealed class AppTests
     {
-        private readonly string home = Path.Combine(Path.GetTempPath(), "oracle-app-" + Guid.NewGuid().ToString("N"));
+        private static readonly string home = Path.Combine(Path.GetTempPath(), "oracle-app-" + Guid.NewGuid().ToString("N"));
         private readonly BlockingCollection<Action> ui = new BlockingCollection<Action>();
 
-        public void Dispose() { if (Directory.Exists(home)) Directory.Delete(home, true); }
+        static AppTests() { AppDomain.CurrentDomain.ProcessExit += (sender, e) => { if (Directory.Exists(home)) Directory.Delete(home, true); }; }
 
         private Process Start(params string[] arguments)
         {

@@ -21,7 +21,12 @@ namespace Ralbenex.Oracle.Tests
         public static readonly string HostDirectory = Path.Combine(Path.GetTempPath(), "oracle-identity-" + Guid.NewGuid().ToString("N"));
         private static readonly Task<X509Certificate2> host = Task.Run(() => Identity.LoadOrCreate(HostDirectory));
         private static readonly Task<X509Certificate2> controller = Task.Run(() => Identity.Create());
-        static TestIdentities() { AppDomain.CurrentDomain.ProcessExit += (sender, e) => Directory.Delete(HostDirectory, true); }
+        static TestIdentities()
+        {
+            // The runner unloads the test domain without a process exit event, so both are covered.
+            EventHandler remove = (sender, e) => { if (Directory.Exists(HostDirectory)) Directory.Delete(HostDirectory, true); };
+            AppDomain.CurrentDomain.DomainUnload += remove; AppDomain.CurrentDomain.ProcessExit += remove;
+        }
         public static X509Certificate2 Host { get { return host.Result; } }
         public static X509Certificate2 Controller { get { return controller.Result; } }
         public static string HostPin { get { return Identity.Fingerprint(Host); } }

@@ -236,6 +236,48 @@ namespace Ralbenex.Oracle.Tests
             }
         }
 
+        private static readonly string HostPin = new string('A', 64), ControllerPin = new string('B', 64);
+
+        private static NativeUnattendedPolicy Policy()
+        {
+            return new NativeUnattendedPolicy { Id = new string('1', 64), OwnerUid = "owner", Host = HostPin, Controller = ControllerPin, HostName = "Host", ControllerName = "Desk",
+                Revision = 2, Screens = new[] { "1", "2" }, Layout = new string('c', 64), AllowControl = true, ExpiresAt = NativeAccountClient.Now + 3600000, Enabled = true };
+        }
+
+        [Fact]
+        public void UnattendedAdmissionMustMatchTheSavedPolicyAndGrantNoMore()
+        {
+            long now = NativeAccountClient.Now;
+            Func<NativeUnattendedAuthorization> admission = () => new NativeUnattendedAuthorization { PolicyId = new string('1', 64), OwnerUid = "owner", Host = HostPin, Controller = ControllerPin,
+                Revision = 2, Screens = new[] { "1", "2" }, Layout = new string('c', 64), AllowControl = true, PolicyExpiresAt = now + 3600000, AuthorizationId = new string('d', 64),
+                AuthenticatedAt = now - 1000, SessionExpiresAt = now + 600000 };
+            admission().Validate(Policy(), now);
+
+            var wider = admission(); wider.AllowClipboard = true;
+            var revised = admission(); revised.Revision = 3;
+            var otherScreens = admission(); otherScreens.Screens = new[] { "2", "1" };
+            var ended = admission(); ended.SessionExpiresAt = now - 1;
+            foreach (var refused in new[] { wider, revised, otherScreens, ended })
+                Assert.Throws<InvalidDataException>(() => refused.Validate(Policy(), now));
+            var paused = Policy(); paused.Enabled = false;
+            Assert.Throws<InvalidDataException>(() => admission().Validate(paused, now));
+        }
+
+        [Fact]
+        public void SavedTrustedHostPolicyRoundTripsThroughItsJsonAndStaysBoundToThisHost()
+        {
+            var local = new NativeUnattendedLocal { Version = 1, Policy = Policy(), EnrollmentId = new string('e', 64), EnrollmentExpiresAt = NativeAccountClient.Now + 300000,
+                Nonce = new string('f', 64), AllowActivation = true, LastAuthorizationId = new string('d', 64) };
+            var serializer = new System.Web.Script.Serialization.JavaScriptSerializer();
+            var saved = serializer.Deserialize<NativeUnattendedLocal>(serializer.Serialize(local));
+            saved.Validate(HostPin);
+            Assert.Equal(new string('d', 64), saved.LastAuthorizationId);
+            Assert.True(saved.Policy.SameScope(local.Policy));
+            Assert.Equal("pending", saved.ApprovalState(NativeAccountClient.Now, null));
+            Assert.True(saved.CanFinishApprovedPolicy(Policy(), NativeAccountClient.Now));
+            Assert.Throws<InvalidDataException>(() => saved.Validate(ControllerPin));
+        }
+
         [Fact]
         public void DeviceIdentityIsStoredOnceAndLoadedAgain()
         {

@@ -30,7 +30,8 @@ namespace System.Security.Cryptography.X509Certificates {
 			RSA signer = key is RSACng ? ((RSACng)key).Inner : key;
 			byte[] serial = new byte[16];
 			using (var random = RandomNumberGenerator.Create()) random.GetBytes(serial);
-			serial[0] &= 0x7F;
+			// Positive and without a leading zero byte, so the DER integer stays minimal.
+			serial[0] = (byte)(serial[0] & 0x7F | 0x40);
 			var builder = new X509CertificateBuilder(3) {
 				SerialNumber = serial, IssuerName = subject, SubjectName = subject, SubjectPublicKey = signer,
 				NotBefore = notBefore.UtcDateTime, NotAfter = notAfter.UtcDateTime, Hash = hash.Name,
