@@ -5,9 +5,10 @@
 // trusted-access review, access verification), this stand-in takes the owner's part and approves at the next poll.
 // Session requests get their relay room on the stand-in gateway (Gateway.cs); the request ends with the room.
 // The account also holds a plain stand-in Android phone (the viewer-* actions) whose shared screen is an image drawn
-// here, and a mailbox for browser offers: a remote browser (a later viewer page) posts its WebRTC offer to
-// POST /v1/browser/offers and reads the host's answer at GET /v1/browser/offers/<id> (both with the owner key that
-// ./start prints). Devices, nicknames, access profiles and trusted-access policies persist in account.json.
+// here, and a mailbox for browser offers: a remote browser (the viewer page in viewer/, served at /viewer/) posts its
+// WebRTC offer to POST /v1/browser/offers and reads the host's answer at GET /v1/browser/offers/<id> (both with the
+// owner key that ./start prints; GET /v1/browser/hosts lists the hosts it can ask). Devices, nicknames, access
+// profiles and trusted-access policies persist in account.json.
 using System.Globalization;
 using System.IO.Compression;
 using System.Security.Cryptography;
@@ -93,6 +94,9 @@ public sealed class Account
         app.MapPost("/v1/browser/offers", c => Owner(c, () => Handle(c, 32768, PostOffer))).RequireHost(host);
         app.MapGet("/v1/browser/offers/{id}", (HttpContext c, string id) => Owner(c, () => Handle(c, 0, _ => ReadOffer(id)))).RequireHost(host);
         app.MapDelete("/v1/browser/offers/{id}", (HttpContext c, string id) => Owner(c, () => Handle(c, 0, _ => { offers.RemoveAll(o => o.Id == id); return new JsonObject { ["stopped"] = true }; }))).RequireHost(host);
+        app.MapGet("/v1/browser/hosts", c => Owner(c, () => Handle(c, 0, _ => BrowserHosts()))).RequireHost(host);
+        // The stand-in viewer page (viewer/index.html, viewer.js) that a remote browser opens.
+        app.MapGet("/viewer/{file?}", (HttpContext c, string file) => Viewer(c, file ?? "index.html")).RequireHost(host);
     }
 
     Task Owner(HttpContext context, Func<Task> next) => Http.Bearer(context, gateway.OwnerKey) ? next() : Http.Error(context, 401, "owner_key_required");
@@ -483,6 +487,24 @@ public sealed class Account
                 ["username"] = "oracle-" + id.Substring(0, 8), ["credential"] = Http.Random(16) }) };
         offers.Add(entry);
         return new JsonObject { ["id"] = id, ["controller"] = entry.Controller, ["offerHash"] = entry.Hash, ["expiresAt"] = entry.ExpiresAt, ["iceServers"] = entry.Ice.DeepClone() };
+    }
+
+    /// <summary>The account's Windows devices a browser can ask for now (online and advertising browser hosting).</summary>
+    JsonObject BrowserHosts()
+    {
+        var hosts = new JsonArray();
+        foreach (var d in store.Devices.Where(d => d.Platform == "windows" && d.Certificate != null && d.BrowserHosting && Online(d, Http.Now)))
+            hosts.Add(new JsonObject { ["fingerprint"] = d.Pin, ["name"] = Label(d.Pin) });
+        return new JsonObject { ["hosts"] = hosts };
+    }
+
+    static Task Viewer(HttpContext context, string file)
+    {
+        string type = file == "index.html" ? "text/html; charset=utf-8" : file == "viewer.js" ? "text/javascript; charset=utf-8" : null;
+        if (type == null) return Http.Error(context, 404, "not_found");
+        context.Response.Headers.ContentSecurityPolicy = "default-src 'self'; img-src 'self' data:";
+        context.Response.Headers.CacheControl = "no-store"; context.Response.ContentType = type;
+        return context.Response.SendFileAsync(Path.Combine(AppContext.BaseDirectory, "viewer", file));
     }
 
     JsonObject ReadOffer(string id)

@@ -60,7 +60,7 @@ public static class Updates
             var info = new FileInfo(path);
             using var stream = File.OpenRead(path);
             releases.Add(new JsonObject {
-                ["version"] = version, ["url"] = "https://updates.example/downloads/windows/" + Prefix + version + ".exe",
+                ["version"] = version, ["url"] = "https://downloads.example/downloads/windows/" + Prefix + version + ".exe",
                 ["sha256"] = Http.Hex(SHA256.HashData(stream)), ["bytes"] = info.Length,
                 ["publishedAt"] = Math.Min(now, new DateTimeOffset(info.LastWriteTimeUtc).ToUnixTimeMilliseconds()),
                 ["title"] = "Ralbenex Oracle " + version, ["notes"] = new JsonArray("Setup built on this machine."),
