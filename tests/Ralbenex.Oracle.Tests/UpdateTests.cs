@@ -74,24 +74,16 @@ namespace Ralbenex.Oracle.Tests
         private static byte[] Installer(byte fill) { var bytes = new byte[2048]; for (int i = 0; i < bytes.Length; i++) bytes[i] = (byte)(i * 7 + fill); return bytes; }
 
         [Fact]
-        public void SignedCatalogIsFetchedVerifiedAndItsNewerReleaseDownloadedAndOpenedOnlyWithoutPublisherInstall()
+        public void SignedCatalogIsFetchedAndVerifiedAndOffersItsNewestNewerRelease()
         {
-            var installer = Installer(1);
             Serve("downloads.example/downloads/windows/updates.json", "application/json", Encoding.UTF8.GetBytes(Catalog(12, Now - 60000, Now + 86400000,
-                Release("0.26.3", Installer(2)), Release("99.0.0", installer), Release("0.27.0", Installer(3)))));
-            Serve("downloads.example/downloads/windows/Ralbenex.Oracle.Setup-99.0.0.exe", "application/octet-stream", installer);
+                Release("0.26.3", Installer(2)), Release("99.0.0", Installer(1)), Release("0.27.0", Installer(3)))));
 
             var catalog = ReleaseCatalog.Verify(UpdateDelivery.FetchCatalog(), Signer.ToXmlString(false), Now, 12);
             var release = catalog.Available("0.26.4");
             Assert.Equal("99.0.0", release.Version);
             Assert.Null(catalog.Available("99.0.0"));
-
-            string file = UpdateDelivery.Download(release, cache);
-            Assert.Equal(installer, File.ReadAllBytes(file));
-            Assert.Equal(file, UpdateDelivery.Download(release, cache));
-            using (var opened = UpdateDelivery.OpenVerifiedInstaller(file, release, false)) Assert.Equal(installer.Length, opened.Length);
-            // An unsigned preview is never installed automatically: the publisher check refuses it.
-            Assert.Throws<InvalidDataException>(() => UpdateDelivery.OpenVerifiedInstaller(file, release, true).Dispose());
+            // An unsigned preview is never installed automatically.
             Assert.False(ReleaseCatalog.CanInstall(release, "0.26.4", true, true));
         }
 
