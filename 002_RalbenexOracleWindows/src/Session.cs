@@ -446,8 +446,9 @@ namespace Ralbenex.Oracle.Windows
         public static void Unregister(IntPtr window) { WTSUnRegisterSessionNotification(window); }
         public static void RequireInteractive()
         {
+            // A locked or disconnected session pauses the host (a protected desktop) rather than ending it.
             if (!Boundary.Interactive)
-                throw new DesktopFailureException(DesktopFailureCode.DesktopUnavailable, 0);
+                throw new DesktopFailureException(DesktopFailureCode.ProtectedDesktop, 0);
         }
         public static bool OnInteractiveDesktop()
         {

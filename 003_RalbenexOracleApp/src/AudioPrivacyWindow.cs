@@ -30,9 +30,10 @@ sealed class AudioPrivacyWindow : Form
         button.Click += (sender, e) => stop();
         panel.Controls.Add(button);
         Controls.Add(panel);
-        // Placed on Shown, after autosizing has set Width and Height. Math.Max keeps the corner
+        // Placed just after Shown, once the caller has set the status (Mono raises Shown within
+        // Show) and autosizing has set Width and Height. Math.Max keeps the corner
         // inside the working area, e.g. right edge 1920 and width 300 give X 1600.
-        Shown += (sender, e) => { var area = Screen.PrimaryScreen.WorkingArea; Location = new Point(Math.Max(area.Left, area.Right - Width - 20), Math.Max(area.Top, area.Bottom - Height - 20)); };
+        Shown += (sender, e) => BeginInvoke(new Action(() => { var area = Screen.PrimaryScreen.WorkingArea; Location = new Point(Math.Max(area.Left, area.Right - Width - 20), Math.Max(area.Top, area.Bottom - Height - 20)); }));
         // Any close stops recording unless CloseSilently set the flag first.
         FormClosing += (sender, e) => { if (!silent) stop(); };
     }

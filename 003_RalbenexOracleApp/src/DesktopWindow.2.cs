@@ -667,12 +667,13 @@ namespace Ralbenex.Oracle.App
                 if (sessionPresence == null || sessionPresence.IsDisposed)
                 {
                     sessionPresence = new SessionPresenceWindow(RestoreMainWindow, EndSession);
-                    sessionPresence.Show();
                 }
                 sessionPresence.ApplyAppearance(ViewerAppearance.Create(viewerAppearance, viewerPalette));
                 sessionPresence.UpdateStatus(session.DesktopPaused ? "Windows locked or protected · display and input paused"
                     : session.Viewing ? session.Control ? "This PC is shared · keyboard/mouse on" : "This PC is shared · viewing only"
                     : "Verified connection · awaiting local approval");
+                // Shown once its status is in, so it is placed in the corner at its full width.
+                if (!sessionPresence.Visible) sessionPresence.Show();
             }
             else if (sessionPresence != null)
             {

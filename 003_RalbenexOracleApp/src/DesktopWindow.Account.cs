@@ -429,7 +429,7 @@ sealed partial class DesktopWindow
                         // The grant is adopted only after it is saved. PollAccount runs at once,
                         // while busy is already clear, so the first sync does not wait for the
                         // next tick.
-                        try { accountStore!.Save(linked); accountGrant = linked; accountLink = null; accountRestricted = false; accountRefreshAttempted = false; accountRefreshRetryAt = 0; accountTimer!.Interval = 3000; accountStatus = "Account linked. This PC remains your device."; Log("This PC was linked to an approved Oracle account."); InitializeUnattended(); PollAccount(); }
+                        try { accountStore!.Save(linked); accountGrant = linked; accountLink = null; accountRestricted = false; accountRefreshAttempted = false; accountRefreshRetryAt = 0; accountTimer!.Interval = 3000; if (settings.AccessRequestsAllowed != false) accountConnections.Resume(); accountStatus = "Account linked. This PC remains your device."; Log("This PC was linked to an approved Oracle account."); InitializeUnattended(); PollAccount(); }
                         catch (Exception caught) { accountStatus = "Account was approved, but this PC could not save it safely: " + caught.Message; accountLink = null; accountTimer!.Interval = 3000; }
                         PushState();
                     } else if (error is not null) AccountError(error);
@@ -811,7 +811,7 @@ sealed partial class DesktopWindow
                     try { accountStore!.Clear(); } catch { /* Already removed or unreadable. */ }
                     accountGrant = null; accountLink = null; accountSnapshot = null;
                     accountRestricted = false; accountRefreshAttempted = false; accountRefreshRetryAt = 0;
-                    unattendedPolicyCurrent = true; accountStatus = "This PC is no longer linked to Oracle."; Log("This PC's account link was revoked.");
+                    unattendedPolicyCurrent = false; accountStatus = "This PC is no longer linked to Oracle."; Log("This PC's account link was revoked.");
                 }
                 else AccountError(error);
                 PushState();

@@ -333,6 +333,7 @@ namespace Ralbenex.Oracle.App
                         if (message.StartsWith("Voice input revoked", StringComparison.Ordinal) || message.StartsWith("Voice input denied", StringComparison.Ordinal)) Voice = false;
                         if (message.StartsWith("LIVE microphone", StringComparison.Ordinal)) Microphone = true;
                         if (message.StartsWith("Microphone voice chat revoked", StringComparison.Ordinal) || message.StartsWith("Microphone voice chat denied", StringComparison.Ordinal)) Microphone = false;
+                        if (message.StartsWith("Windows verification", StringComparison.Ordinal)) DesktopPaused = message.StartsWith("Windows verification in progress", StringComparison.Ordinal);
                         Update(message);
                         // Stop runs after Update, so the final engine message stays logged before
                         // the stopped status replaces it.

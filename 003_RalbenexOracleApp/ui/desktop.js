@@ -297,8 +297,8 @@
     phone.waiting = null;
     const failed = !m.ok || (r && r.code && r.message && !r.id && action !== 'read');
     text('phoneStatus', failed ? 'The phone ' + action + ' failed' + (r && r.message ? ': ' + r.message : '.') : action === 'read' ? 'Viewing the phone screen.' : 'Phone ' + action + ' done.');
-    const pic = r && typeof r.jpeg === 'string' ? r.jpeg : null;
-    show('phoneFrame', !!pic); if (pic) $('phoneFrame').src = 'data:image/jpeg;base64,' + pic;
+    const pic = r && typeof r.image === 'string' && /^image\/(png|jpeg)$/.test(r.type) ? 'data:' + r.type + ';base64,' + r.image : null;
+    show('phoneFrame', !!pic); if (pic) $('phoneFrame').src = pic;
     text('phoneResult', pic ? '' : JSON.stringify(r, null, 1).slice(0, 4000));
     if (failed) return;
     if (action === 'configuration') phoneRequest('request', { host: phone.device.fingerprint });

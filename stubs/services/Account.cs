@@ -210,8 +210,11 @@ public sealed class Account
         string pin = Pin(body, "deviceId"), grant = Hex(body, "grant", 64), action = Str(body, "action", 40);
         JsonObject payload = body["payload"] as JsonObject ?? throw new Fail(400, "invalid_request");
         Device device = Find(pin);
-        if (device?.GrantHash == null || !CryptographicOperations.FixedTimeEquals(Encoding.ASCII.GetBytes(device.GrantHash), Encoding.ASCII.GetBytes(Hash(grant))) || device.GrantExpiresAt <= Http.Now)
+        if (device?.GrantHash == null || !CryptographicOperations.FixedTimeEquals(Encoding.ASCII.GetBytes(device.GrantHash), Encoding.ASCII.GetBytes(Hash(grant))))
             throw new Fail(401, "native_link_required");
+        // An expired link may only be refreshed (a read-only sync, which renews it) for 31 days; after that it is gone for
+        // good (the app then deletes its saved link) and only a new link restores access.
+        if (device.GrantExpiresAt <= Http.Now && (action != "sync" || device.GrantExpiresAt <= Http.Now - 2678400000L)) throw new Fail(410, "native_link_required");
         if (!actions.ContainsKey(action)) throw new Fail(400, "unsupported_action");
         long expiresAt = Http.Now + 60000; string id = Http.Random(32);
         // The payload is echoed with its keys in the order sent and its values as sent, compactly (no raw CR/LF).
@@ -236,6 +239,7 @@ public sealed class Account
     {
         long now = Http.Now;
         device.Accepting = Bool(p, "accepting"); device.UnattendedAccepting = Bool(p, "unattendedAccepting"); device.BrowserHosting = Bool(p, "browserHosting"); device.LastSeen = now;
+        if (device.GrantExpiresAt <= now) { device.GrantExpiresAt = now + 86400000 - 60000; Save(); }
         // The owner's part: a pending review or access verification seen at one poll is approved by the next.
         foreach (var e in enrollments.Where(e => e.Host == device.Pin && e.State == "pending")) { if (e.Seen) e.State = "approved"; e.Seen = true; }
         foreach (var r in requests.Where(r => r.Controller == device.Pin && r.State == "authorizing")) {
@@ -343,7 +347,7 @@ public sealed class Account
                     ["host"] = request.Host, ["controller"] = request.Controller, ["revision"] = policy.Revision, ["screens"] = new JsonArray(policy.Screens.Select(s => (JsonNode)s).ToArray()),
                     ["layout"] = policy.Layout, ["allowControl"] = request.WantControl, ["allowClipboard"] = request.WantClipboard, ["allowFiles"] = request.WantFiles,
                     ["policyExpiresAt"] = policy.ExpiresAt, ["authorizationId"] = Http.Random(32), ["authenticatedAt"] = request.AuthenticatedAt,
-                    ["sessionExpiresAt"] = Math.Min(policy.ExpiresAt, now + 3600000) };
+                    ["sessionExpiresAt"] = Math.Min(policy.ExpiresAt, now + 600000 - 1000) };
             }
             // The request lives as long as its relay room: it ends when the room is not paired in time or either side leaves.
             request.Room = gateway.Create(_ => { lock (gate) requests.Remove(request); });

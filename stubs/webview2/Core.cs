@@ -337,9 +337,11 @@ namespace Microsoft.Web.WebView2.Core {
             Answer("Page.setWebLifecycleState", new { state = "active" }, page);
         }
 
-        /// <summary>Shows or minimizes chromium's window along with the control.</summary>
+        /// <summary>Shows or minimizes chromium's window along with the control; a shown one is raised
+        /// above the control's form, which a restore from the tray maps again on top.</summary>
         internal void ShowWindow(bool visible) {
             if (!failed && !devTools.IsClosed) Answer("Browser.setWindowBounds", new { windowId = int.Parse(windowId), bounds = new { windowState = visible ? "normal" : "minimized" } });
+            if (visible && !failed && !devTools.IsClosed) Answer("Page.bringToFront", new { }, page);
         }
 
         internal void Close() { failed = true; devTools.Dispose(); }

@@ -42,7 +42,8 @@ namespace Microsoft.Web.WebView2.WinForms {
 
         protected override void OnVisibleChanged(EventArgs e) {
             base.OnVisibleChanged(e);
-            CoreWebView2?.ShowWindow(Visible);
+            // Deferred, so a form shown again (from the tray) is mapped before the browser is raised.
+            if (IsHandleCreated) BeginInvoke(new Action(() => CoreWebView2?.ShowWindow(Visible))); else CoreWebView2?.ShowWindow(Visible);
         }
 
         protected override void Dispose(bool disposing) {

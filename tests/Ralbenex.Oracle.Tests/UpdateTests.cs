@@ -102,7 +102,7 @@ namespace Ralbenex.Oracle.Tests
         [Fact]
         public void DownloadWhoseHashDoesNotMatchIsRefusedAndLeavesNoFile()
         {
-            var release = (Dictionary<string, object>)Release("98.0.0", Installer(1));
+            var release = Release("98.0.0", Installer(1));
             var catalog = ReleaseCatalog.Verify(Catalog(1, Now - 60000, Now + 86400000, release), Signer.ToXmlString(false), Now, 0);
             Serve("downloads.example/downloads/windows/Ralbenex.Oracle.Setup-98.0.0.exe", "application/octet-stream", Installer(9));
 

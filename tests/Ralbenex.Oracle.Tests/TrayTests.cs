@@ -1,0 +1,176 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using Microsoft.Web.WebView2.WinForms;
+using Ralbenex.Oracle.App;
+using Ralbenex.Oracle.Transport;
+using Ralbenex.Oracle.Windows;
+using Xunit;
+
+namespace Ralbenex.Oracle.Tests
+{
+    /// <summary>
+    /// The Windows session state and the data folder are the process's: these tests run on their own.
+    /// </summary>
+    [CollectionDefinition("Windows session", DisableParallelization = true)]
+    public sealed class WindowsSessionCollection { }
+
+    /// <summary>
+    /// The main window with its tray icon, presence panel and answer to Windows session changes,
+    /// made in this process on the test thread, in a data folder of its own with the host identity.
+    /// </summary>
+    [Collection("Windows session")]
+    public sealed class TrayTests : IDisposable
+    {
+        private readonly string data = Path.Combine(Path.GetTempPath(), "oracle-tray-" + Guid.NewGuid().ToString("N"));
+        private readonly string previousData = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+        private readonly DesktopWindow window;
+
+        public TrayTests()
+        {
+            // The window keeps its settings, identity and web view under the local application data folder.
+            var identity = Directory.CreateDirectory(Path.Combine(data, "Ralbenex", "OraclePilot-v2")).FullName;
+            GC.KeepAlive(TestIdentities.Host);
+            foreach (var file in Directory.GetFiles(TestIdentities.HostDirectory)) File.Copy(file, Path.Combine(identity, Path.GetFileName(file)));
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
+            window = new DesktopWindow();
+        }
+
+        public void Dispose()
+        {
+            // A lock left behind would pause every later host in this process.
+            if (!WindowsSessionMonitor.Boundary.Interactive) SessionChange(8);
+            if (!window.IsDisposed) Get<TrayWindowLifetime>(window, "tray").Exit();
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", previousData);
+            // The browser of a shown window leaves helper processes writing its profile for a moment.
+            if (Directory.Exists(Path.Combine(data, "Ralbenex", "OracleApplication", "WebView"))) Thread.Sleep(1500);
+            for (int attempt = 0; Directory.Exists(data); attempt++)
+                try { Directory.Delete(data, true); } catch (IOException) { if (attempt == 20) throw; Thread.Sleep(250); }
+        }
+
+        private static T Get<T>(object owner, string name)
+        {
+            const BindingFlags flags = BindingFlags.NonPublic | BindingFlags.Instance;
+            var field = owner.GetType().GetField(name, flags);
+            return (T)(field != null ? field.GetValue(owner) : owner.GetType().GetProperty(name, flags).GetValue(owner));
+        }
+
+        /// <summary>WM_WTSSESSION_CHANGE for this process's session, through the window procedure.</summary>
+        private void SessionChange(int kind)
+        {
+            var message = Message.Create(window.Handle, 0x02B1, (IntPtr)kind, (IntPtr)WindowsSessionMonitor.Boundary.SessionId);
+            typeof(DesktopWindow).GetMethod("WndProc", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(window, new object[] { message });
+        }
+
+        private static void Pump(Func<bool> until, Func<string> what = null)
+        {
+            var deadline = DateTime.UtcNow.AddSeconds(30);
+            while (!until())
+            {
+                Assert.True(DateTime.UtcNow < deadline, "Timed out waiting for " + (what == null ? "the window" : what()) + ".");
+                Application.DoEvents(); Thread.Sleep(20);
+            }
+        }
+
+        /// <summary>
+        /// The window hosts a controller over a loopback relay, which sees the screen after local
+        /// approval.
+        /// </summary>
+        private SessionBroker Host(LoopbackRelay relay)
+        {
+            var host = Get<SessionBroker>(window, "session");
+            var controller = new SessionBroker(work => window.BeginInvoke(work), message => { }, () => { }, frame => { }, DisplayQuality.Balanced, TestIdentities.Controller);
+            host.StartHost(relay.Endpoint.AbsoluteUri, LoopbackRelay.HostKey, new TrustedDevice { Name = "Controller", Pin = TestIdentities.ControllerPin }, new[] { DesktopAdapter.AvailableDisplays()[0].Id });
+            controller.Connect(new SessionInvitation { Version = 1, Endpoint = relay.Endpoint.AbsoluteUri, HostPin = TestIdentities.HostPin, RecipientPin = TestIdentities.ControllerPin, JoinKey = LoopbackRelay.ControllerKey, ExpiresUtc = DateTime.UtcNow.AddMinutes(4) });
+            Pump(() => host.PendingScope == "view", () => "consent: " + host.Status + " / " + controller.Status);
+            host.Decide(host.PendingId, true);
+            Pump(() => controller.FrameAvailable);
+            return controller;
+        }
+
+        [Fact]
+        public void ClosingHidesToTheTrayAndSuspendsThePageTheTrayMenuOpensAndExits()
+        {
+            // The one-time explanation was accepted on an earlier close.
+            Get<DeviceSettings>(window, "settings").TrayNoticeSeen = true;
+            var tray = Get<TrayWindowLifetime>(window, "tray");
+            var items = Get<ContextMenuStrip>(tray, "menu").Items.Cast<ToolStripItem>().ToArray();
+            var web = Get<WebView2>(window, "web");
+            window.Show();
+            Pump(() => Get<bool>(window, "ready"), () => "the page");
+
+            window.Close();
+            Assert.True(!window.IsDisposed && !window.Visible && tray.Hidden);
+            Pump(() => web.CoreWebView2.IsSuspended, () => "the hidden page to be suspended");
+
+            items.Single(item => item.Text == "Open Ralbenex Oracle").PerformClick();
+            Assert.True(window.Visible && !tray.Hidden);
+            Pump(() => !web.CoreWebView2.IsSuspended && web.Visible, () => "the page to resume");
+
+            items.Single(item => item.Text == "Exit Ralbenex Oracle").PerformClick();
+            Assert.True(window.IsDisposed);
+        }
+
+        [Fact]
+        public void WithCloseToTrayOffTheChoiceOutlastsARestartAndClosingExits()
+        {
+            typeof(DesktopWindow).GetMethod("SetCloseToTray", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(window, new object[] { false });
+            Get<TrayWindowLifetime>(window, "tray").Exit();
+            Assert.True(window.IsDisposed);
+
+            var restarted = new DesktopWindow();
+            Assert.False(Get<DeviceSettings>(restarted, "settings").CloseToTray);
+            restarted.Close();
+            Assert.True(restarted.IsDisposed);
+        }
+
+        [Fact]
+        public void ALockPausesTheHostedSessionAndAnUnlockResumesIt()
+        {
+            using (var relay = new LoopbackRelay())
+            {
+                var host = Get<SessionBroker>(window, "session");
+                var controller = Host(relay);
+                try
+                {
+                    SessionChange(7);
+                    Assert.True(host.Active && host.DesktopPaused);
+                    Assert.Equal("Windows locked or protected · display and input paused", Get<Label>(Get<SessionPresenceWindow>(window, "sessionPresence"), "status").Text);
+                    Pump(() => controller.DesktopPaused, () => "the pause: " + host.Status + " / " + controller.Status);
+                    Assert.True(host.Active && controller.Active);
+
+                    SessionChange(8);
+                    Pump(() => controller.FrameAvailable && !host.DesktopPaused, () => "the resume: " + host.Status + " / " + controller.Status);
+                }
+                finally { controller.Stop(); host.Stop(); }
+            }
+        }
+
+        [Fact]
+        public void WhileHostingAPresencePanelShowsTheAccessAndItsBlockButtonEndsIt()
+        {
+            using (var relay = new LoopbackRelay())
+            {
+                var host = Get<SessionBroker>(window, "session");
+                var controller = Host(relay);
+                try
+                {
+                    var presence = Get<SessionPresenceWindow>(window, "sessionPresence");
+                    Assert.True(presence.Visible && presence.TopMost);
+                    Assert.Equal("This PC is shared · viewing only", Get<Label>(presence, "status").Text);
+                    var tray = Get<TrayWindowLifetime>(window, "tray");
+                    Assert.True(Get<ToolStripMenuItem>(tray, "status").Text == "Hosting · remote access active" && Get<ToolStripMenuItem>(tray, "stopItem").Enabled);
+
+                    presence.Controls[0].Controls.OfType<Button>().Single(button => button.Text == "Block all access").PerformClick();
+                    Assert.True(!host.Active && presence.IsDisposed && Get<SessionPresenceWindow>(window, "sessionPresence") == null);
+                    Assert.False(Get<DeviceSettings>(window, "settings").AccessRequestsAllowed);
+                    Pump(() => !controller.Active);
+                }
+                finally { controller.Stop(); host.Stop(); }
+            }
+        }
+    }
+}
