@@ -99,8 +99,12 @@ namespace Ralbenex.Oracle.Tests
             var tray = Get<TrayWindowLifetime>(window, "tray");
             var items = Get<ContextMenuStrip>(tray, "menu").Items.Cast<ToolStripItem>().ToArray();
             var web = Get<WebView2>(window, "web");
-            window.Show();
-            Pump(() => Get<bool>(window, "ready"), () => "the page");
+            // Should the browser not start, the window's modal notice is closed so the test fails instead of waiting.
+            using (new System.Threading.Timer(state => window.BeginInvoke(new Action(() => { foreach (var form in Application.OpenForms.Cast<Form>().Where(form => form.Modal).ToArray()) form.Close(); })), null, 40000, Timeout.Infinite))
+            {
+                window.Show();
+                Pump(() => Get<bool>(window, "ready"), () => "the page");
+            }
 
             window.Close();
             Assert.True(!window.IsDisposed && !window.Visible && tray.Hidden);
