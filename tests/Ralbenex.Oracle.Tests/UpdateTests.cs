@@ -60,7 +60,7 @@ namespace Ralbenex.Oracle.Tests
             string sha;
             using (var digest = SHA256.Create()) sha = BitConverter.ToString(digest.ComputeHash(installer)).Replace("-", "").ToLowerInvariant();
             return new Dictionary<string, object> { { "version", version }, { "url", "https://downloads.example/downloads/windows/Ralbenex.Oracle.Setup-" + version + ".exe" },
-                { "sha256", sha }, { "bytes", installer.Length }, { "publishedAt", Now - 60000 }, { "title", "Ralbenex Oracle " + version },
+                { "sha256", sha }, { "bytes", installer.Length }, { "publishedAt", Now - 120000 }, { "title", "Ralbenex Oracle " + version },
                 { "notes", new[] { "Fixes." } }, { "publisherSigned", false }, { "publisherCertificateSha256", null } };
         }
 
