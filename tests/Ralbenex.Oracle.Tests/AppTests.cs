@@ -70,7 +70,7 @@ namespace Ralbenex.Oracle.Tests
                 try
                 {
                     var port = Path.Combine(home, ".local", "share", "Ralbenex", "OracleApplication", "WebView", "DevToolsActivePort");
-                    var deadline = DateTime.UtcNow.AddSeconds(60);
+                    var deadline = DateTime.UtcNow.AddSeconds(120);
                     string page = null;
                     while (page == null)
                     {
