@@ -61,13 +61,7 @@ namespace Ralbenex.Oracle.Tests
 
         private void Pump(Func<bool> until, string what)
         {
-            var deadline = DateTime.UtcNow.AddSeconds(30);
-            while (!until())
-            {
-                Assert.True(DateTime.UtcNow < deadline, "Timed out waiting for " + what + ": " + host.Status + " / " + controller.Status);
-                Action work;
-                if (ui.TryTake(out work, 50)) work();
-            }
+            TestUi.Pump(ui, until, () => what + ": " + host.Status + " / " + controller.Status);
         }
 
         /// <summary>Background polls until the snapshot shows what the caller waits for.</summary>

@@ -136,13 +136,7 @@ namespace Ralbenex.Oracle.Tests
         /// </summary>
         private void Pump(Func<bool> until)
         {
-            var deadline = DateTime.UtcNow.AddSeconds(30);
-            while (!until())
-            {
-                Assert.True(DateTime.UtcNow < deadline, "Timed out waiting for the session.");
-                Action work;
-                if (ui.TryTake(out work, 100)) work();
-            }
+            TestUi.Pump(ui, until, () => "the session");
         }
 
         [Fact]

@@ -42,13 +42,7 @@ namespace Ralbenex.Oracle.Tests
 
         private void Pump(Func<bool> until)
         {
-            var deadline = DateTime.UtcNow.AddSeconds(30);
-            while (!until())
-            {
-                Assert.True(DateTime.UtcNow < deadline, "Timed out waiting for the browser session.");
-                Action work;
-                if (ui.TryTake(out work, 100)) work();
-            }
+            TestUi.Pump(ui, until, () => "the browser session");
         }
 
         [Fact]

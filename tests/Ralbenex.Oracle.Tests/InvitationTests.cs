@@ -35,13 +35,7 @@ namespace Ralbenex.Oracle.Tests
 
         private void Pump(Func<bool> until, string what)
         {
-            var deadline = DateTime.UtcNow.AddSeconds(30);
-            while (!until())
-            {
-                Assert.True(DateTime.UtcNow < deadline, "Timed out waiting for " + what + ": " + host.Status + " / " + controller.Status);
-                Action work;
-                if (ui.TryTake(out work, 50)) work();
-            }
+            TestUi.Pump(ui, until, () => what + ": " + host.Status + " / " + controller.Status);
         }
 
         private static void Set<T>(SessionBroker broker, string field, T value)

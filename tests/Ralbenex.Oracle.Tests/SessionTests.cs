@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -31,6 +32,24 @@ namespace Ralbenex.Oracle.Tests
         public static X509Certificate2 Controller { get { return controller.Result; } }
         public static string HostPin { get { return Identity.Fingerprint(Host); } }
         public static string ControllerPin { get { return Identity.Fingerprint(Controller); } }
+    }
+
+    /// <summary>
+    /// The brokers' UI thread in the tests: runs the queued UI work on the calling thread until
+    /// the condition holds.
+    /// </summary>
+    internal static class TestUi
+    {
+        public static void Pump(BlockingCollection<Action> ui, Func<bool> until, Func<string> what)
+        {
+            var deadline = DateTime.UtcNow.AddSeconds(30);
+            while (!until())
+            {
+                Assert.True(DateTime.UtcNow < deadline, "Timed out waiting for " + what() + ".");
+                Action work;
+                if (ui.TryTake(out work, 50)) work();
+            }
+        }
     }
 
     /// <summary>
