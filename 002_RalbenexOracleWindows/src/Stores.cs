@@ -44,8 +44,8 @@ namespace Ralbenex.Oracle.Windows
         private readonly string path;
         public DeviceStore(string directory) { Directory.CreateDirectory(directory); path = Path.Combine(directory, "device-settings.dpapi"); }
         /// <summary>Defaults when nothing was saved; a damaged file throws rather than resetting choices.</summary>
-        public DeviceSettings Load() { var value = ProtectedJson.Load<DeviceSettings>(path, Limit) ?? new DeviceSettings(); value.Validate(); return value; }
-        public void Save(DeviceSettings settings) { settings.Validate(); ProtectedJson.Save(path, settings, Limit); }
+        public DeviceSettings Load() { var value = ProtectedJson.Load<DeviceSettings>(path, Limit, "Invalid saved data.") ?? new DeviceSettings(); value.Validate(); return value; }
+        public void Save(DeviceSettings settings) { settings.Validate(); ProtectedJson.Save(path, settings, Limit, "Saved data exceeds bounds."); }
     }
 
     /// <summary>The account link of this PC, protected for the current user and bound to its pin.</summary>
@@ -55,33 +55,34 @@ namespace Ralbenex.Oracle.Windows
         private readonly string path, pin;
         public NativeAccountStore(string directory, string ownPin) { Directory.CreateDirectory(directory); pin = Identity.NormalizePin(ownPin); path = Path.Combine(directory, "account-link.dpapi"); }
         /// <summary>Null when no link is saved.</summary>
-        public NativeAccountGrant Load() { var value = ProtectedJson.Load<NativeAccountGrant>(path, Limit); if (value != null) value.Validate(pin); return value; }
-        public void Save(NativeAccountGrant grant) { grant.Validate(pin); ProtectedJson.Save(path, grant, Limit); }
+        public NativeAccountGrant Load() { var value = ProtectedJson.Load<NativeAccountGrant>(path, Limit, "Invalid saved data."); if (value != null) value.Validate(pin); return value; }
+        public void Save(NativeAccountGrant grant) { grant.Validate(pin); ProtectedJson.Save(path, grant, Limit, "Saved data exceeds bounds."); }
         public void Clear() { if (File.Exists(path)) File.Delete(path); }
     }
 
+    /// <summary>JSON protected for the current user (DPAPI) in one file; the stores of this library keep their data this way.</summary>
     internal static class ProtectedJson
     {
-        /// <summary>The size is checked before decrypting, and the plain bytes are cleared after use.</summary>
-        public static T Load<T>(string path, int limit) where T : class
+        /// <summary>The size is checked before decrypting, the strict decoder throws on invalid UTF-8, and the plain bytes are cleared after use.</summary>
+        public static T Load<T>(string path, int limit, string invalid) where T : class
         {
             if (!File.Exists(path)) return null;
-            if (new FileInfo(path).Length > limit) throw new InvalidDataException("Invalid saved data.");
+            if (new FileInfo(path).Length > limit) throw new InvalidDataException(invalid);
             var bytes = ProtectedData.Unprotect(File.ReadAllBytes(path), null, DataProtectionScope.CurrentUser);
             try {
                 var value = new JavaScriptSerializer { MaxJsonLength = limit, RecursionLimit = 8 }.Deserialize<T>(new UTF8Encoding(false, true).GetString(bytes));
-                if (value == null) throw new InvalidDataException("Invalid saved data.");
+                if (value == null) throw new InvalidDataException(invalid);
                 return value;
             } finally { Array.Clear(bytes, 0, bytes.Length); }
         }
 
         /// <summary>Written to a temp file, flushed and swapped in, so a failed save keeps the old file.</summary>
-        public static void Save(string path, object value, int limit)
+        public static void Save(string path, object value, int limit, string tooLarge)
         {
-            var plain = Encoding.UTF8.GetBytes(new JavaScriptSerializer { MaxJsonLength = limit }.Serialize(value));
+            var plain = Encoding.UTF8.GetBytes(new JavaScriptSerializer().Serialize(value));
             byte[] protectedBytes;
             try { protectedBytes = ProtectedData.Protect(plain, null, DataProtectionScope.CurrentUser); } finally { Array.Clear(plain, 0, plain.Length); }
-            if (protectedBytes.Length > limit) throw new InvalidDataException("Saved data exceeds bounds.");
+            if (protectedBytes.Length > limit) throw new InvalidDataException(tooLarge);
             var temporary = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
             try {
                 using (var stream = new FileStream(temporary, FileMode.CreateNew, FileAccess.Write, FileShare.None)) { stream.Write(protectedBytes, 0, protectedBytes.Length); stream.Flush(true); }

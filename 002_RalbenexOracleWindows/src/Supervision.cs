@@ -15,16 +15,15 @@ public sealed class NativeUnattendedStore {
  readonly string path, pin, pausePath;
  public NativeUnattendedStore(string directory,string ownPin){Directory.CreateDirectory(directory);pin=Identity.NormalizePin(ownPin);path=Path.Combine(directory,"unattended-host.dpapi");pausePath=Path.Combine(directory,"unattended-paused");}
  /// <summary>
- /// The size is checked before decrypting. The strict decoder throws on invalid UTF-8. A pause
- /// marker overrides the stored policy. The decrypted bytes are cleared even when validation
- /// throws.
+ /// Read through ProtectedJson (size checked before decrypting, strict UTF-8, decrypted bytes
+ /// cleared). A pause marker overrides the stored policy.
  /// </summary>
- public NativeUnattendedLocal Load(){if(!File.Exists(path))return null;if(new FileInfo(path).Length>16384)throw new InvalidDataException("Invalid saved host policy.");var bytes=ProtectedData.Unprotect(File.ReadAllBytes(path),null,DataProtectionScope.CurrentUser);try{var serializer=new JavaScriptSerializer{MaxJsonLength=16384,RecursionLimit=8};var value=serializer.Deserialize<NativeUnattendedLocal>(new UTF8Encoding(false,true).GetString(bytes));if(value==null)throw new InvalidDataException("Invalid saved host policy.");value.Validate(pin);if(File.Exists(pausePath)){value.Paused=true;value.AllowActivation=false;}return value;}finally{Array.Clear(bytes,0,bytes.Length);}}
+ public NativeUnattendedLocal Load(){var value=ProtectedJson.Load<NativeUnattendedLocal>(path,16384,"Invalid saved host policy.");if(value==null)return null;value.Validate(pin);if(File.Exists(pausePath)){value.Paused=true;value.AllowActivation=false;}return value;}
  /// <summary>
- /// The policy is written to a unique temp file, flushed to disk, then swapped in, so the existing
- /// file is never left half-written. The 16384-byte cap matches the one Load enforces.
+ /// Written through ProtectedJson, so the existing file is never left half-written. The
+ /// 16384-byte cap matches the one Load enforces.
  /// </summary>
- public void Save(NativeUnattendedLocal value){value.Validate(pin);var plain=Encoding.UTF8.GetBytes(new JavaScriptSerializer().Serialize(value));byte[] protectedBytes;try{protectedBytes=ProtectedData.Protect(plain,null,DataProtectionScope.CurrentUser);}finally{Array.Clear(plain,0,plain.Length);}if(protectedBytes.Length>16384)throw new InvalidDataException("Saved policy exceeds bounds.");var temporary=path+"."+Guid.NewGuid().ToString("N")+".tmp";try{using(var stream=new FileStream(temporary,FileMode.CreateNew,FileAccess.Write,FileShare.None)){stream.Write(protectedBytes,0,protectedBytes.Length);stream.Flush(true);}if(File.Exists(path))File.Replace(temporary,path,null);else File.Move(temporary,path);}finally{Array.Clear(protectedBytes,0,protectedBytes.Length);if(File.Exists(temporary))File.Delete(temporary);}}
+ public void Save(NativeUnattendedLocal value){value.Validate(pin);ProtectedJson.Save(path,value,16384,"Saved policy exceeds bounds.");}
  /// <summary>
  /// Only the marker's existence is read, never its content.
  /// </summary>
