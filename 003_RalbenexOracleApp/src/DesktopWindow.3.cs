@@ -206,7 +206,8 @@ sealed partial class DesktopWindow:Form{
   RequireIdle();
   if(!AccountLinked||accountBusy||accountSnapshot==null||accountSnapshot.Unattended==null)throw new InvalidOperationException("Refresh the linked account first.");
   peer=Identity.NormalizePin(peer);
-  var policy=accountSnapshot.Unattended.Policies.FirstOrDefault(p=>p.Host==peer&&p.Controller==session.OwnPin);
+  var access=new UnattendedAccessRequest{Window=this,peer=peer,control=control,full=full};
+  var policy=accountSnapshot.Unattended.Policies.FirstOrDefault(access.MatchesPolicy);
   // Full access needs both full-access and automatic-connection permission on the policy. Control
   // needs control permission.
   if(policy==null||!policy.Enabled||policy.ExpiresAt<=NativeAccountClient.Now||(control&&!policy.AllowControl)||(full&&(!(policy.AllowControl&&policy.AllowClipboard&&policy.AllowFiles)||!policy.AutomaticConnections)))
@@ -219,7 +220,7 @@ sealed partial class DesktopWindow:Form{
   accountTimer.Interval=1500;
   var grant=accountGrant!;accountBusy=true;accountStatus="Authorizing the saved device…";PushState();
   // Only one outstanding request id is kept. A reply the guard refuses is sent for cancellation.
-  new Thread(new UnattendedAccessRequest{epoch=epoch,grant=grant,Window=this,peer=peer,control=control,full=full}.Run){IsBackground=true}.Start();
+  access.epoch=epoch;access.grant=grant;new Thread(access.Run){IsBackground=true}.Start();
  }
  void StartBrowserAccountHost(NativeSessionRequest request){
   var epoch=accountConnectionEpoch;var grant=accountGrant!;var screens=(string[])sharedDisplayIds.Clone();accountBusy=true;accountStatus="Verifying browser session identity…";
