@@ -367,7 +367,7 @@ namespace Ralbenex.Oracle.Windows
         {
             return OnSta(() => {
                 if (!Clipboard.ContainsText(TextDataFormat.UnicodeText)) throw new InvalidDataException("The clipboard does not hold text.");
-                return Clipboard.GetText(TextDataFormat.UnicodeText);
+                return ClipboardText.Validate(Clipboard.GetText(TextDataFormat.UnicodeText));
             });
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -225,22 +226,22 @@ namespace Ralbenex.Oracle.App
                         }
                         break;
                     case "openPortal":
-                        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("https://portal.example/?page=devices") { UseShellExecute = true });
+                        Process.Start(new ProcessStartInfo("https://portal.example/?page=devices") { UseShellExecute = true });
                         break;
                     case "openSharePortal":
                         // Requires a linked account because the page is opened with this PC's own
                         // pin.
                         if (!AccountLinked) throw new InvalidOperationException("Link this PC before sharing access.");
-                        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("https://portal.example/?page=devices#share=" + session.OwnPin) { UseShellExecute = true });
+                        Process.Start(new ProcessStartInfo("https://portal.example/?page=devices#share=" + session.OwnPin) { UseShellExecute = true });
                         break;
                     case "openJoinPortal":
-                        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("https://portal.example/?page=devices#join=1") { UseShellExecute = true });
+                        Process.Start(new ProcessStartInfo("https://portal.example/?page=devices#join=1") { UseShellExecute = true });
                         break;
                     case "openFeedback":
-                        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("https://portal.example/?page=feedback") { UseShellExecute = true });
+                        Process.Start(new ProcessStartInfo("https://portal.example/?page=feedback") { UseShellExecute = true });
                         break;
                     case "openAdministration":
-                        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("https://portal.example/?page=admin") { UseShellExecute = true });
+                        Process.Start(new ProcessStartInfo("https://portal.example/?page=admin") { UseShellExecute = true });
                         break;
                     case "checkUpdates":
                         CheckUpdates();

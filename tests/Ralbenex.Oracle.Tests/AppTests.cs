@@ -69,21 +69,7 @@ namespace Ralbenex.Oracle.Tests
             {
                 try
                 {
-                    var port = Path.Combine(home, ".local", "share", "Ralbenex", "OracleApplication", "WebView", "DevToolsActivePort");
-                    var deadline = DateTime.UtcNow.AddSeconds(120);
-                    string page = null;
-                    while (page == null)
-                    {
-                        Assert.True(DateTime.UtcNow < deadline && !app.HasExited, "The window did not load its page.");
-                        Thread.Sleep(250);
-                        if (!File.Exists(port)) continue;
-                        try
-                        {
-                            var targets = new JavaScriptSerializer().Deserialize<List<Dictionary<string, object>>>(new WebClient().DownloadString("http://127.0.0.1:" + File.ReadAllLines(port)[0] + "/json/list"));
-                            page = targets.Where(t => (string)t["url"] == "https://oracle.localhost/index.html").Select(t => (string)t["webSocketDebuggerUrl"]).FirstOrDefault();
-                        }
-                        catch (WebException) { }
-                    }
+                    var page = Page(Path.Combine(home, ".local", "share"), () => !app.HasExited, Thread.Sleep);
                     var reply = Evaluate(page, @"new Promise((resolve, reject) => {
                         let pin = null; setTimeout(() => reject('no reply'), 45000);
                         chrome.webview.addEventListener('message', e => {
@@ -103,9 +89,33 @@ namespace Ralbenex.Oracle.Tests
         }
 
         /// <summary>
+        /// The DevTools address of the window's page once it has loaded, the app's data folder given;
+        /// wait runs between tries.
+        /// </summary>
+        internal static string Page(string dataFolder, Func<bool> alive, Action<int> wait)
+        {
+            var port = Path.Combine(dataFolder, "Ralbenex", "OracleApplication", "WebView", "DevToolsActivePort");
+            var deadline = DateTime.UtcNow.AddSeconds(120);
+            string page = null;
+            while (page == null)
+            {
+                Assert.True(DateTime.UtcNow < deadline && alive(), "The window did not load its page.");
+                wait(250);
+                if (!File.Exists(port)) continue;
+                try
+                {
+                    var targets = new JavaScriptSerializer().Deserialize<List<Dictionary<string, object>>>(new WebClient().DownloadString("http://127.0.0.1:" + File.ReadAllLines(port)[0] + "/json/list"));
+                    page = targets.Where(t => (string)t["url"] == "https://oracle.localhost/index.html").Select(t => (string)t["webSocketDebuggerUrl"]).FirstOrDefault();
+                }
+                catch (WebException) { }
+            }
+            return page;
+        }
+
+        /// <summary>
         /// Runs one expression in the page over the DevTools protocol and gives its value.
         /// </summary>
-        private static Dictionary<string, object> Evaluate(string target, string expression)
+        internal static Dictionary<string, object> Evaluate(string target, string expression)
         {
             var json = new JavaScriptSerializer();
             using (var socket = new ClientWebSocket())

@@ -88,6 +88,9 @@ namespace Ralbenex.Oracle.Tests
             controller.RequestPermissions(PermissionBatch.Clipboard);
             Grant("checklist", PermissionBatch.Clipboard);
             Pump(() => controller.Clipboard && controller.RequestPending == null, "the clipboard grant");
+            // Text outside the clipboard rule is refused with the rule's words, and the session goes on.
+            ClipboardTextAccess.Write(new string('x', 1025), IntPtr.Zero);
+            Assert.Equal("Use 1–1,024 plain-text characters; files and images are not transferred.", Assert.Throws<InvalidOperationException>(() => controller.TransferClipboard(true)).Message);
             string received = null;
             Set<Func<string>>(controller, "readLocalClipboard", () => "From the controller");
             Set<Action<string>>(controller, "writeLocalClipboard", text => received = text);

@@ -91,6 +91,33 @@ namespace Ralbenex.Oracle.Tests
             return controller;
         }
 
+        /// <summary>Shows the window and gives the DevTools address of its page once the page is ready.</summary>
+        private string ShowPage()
+        {
+            // Should the browser not start, the window's modal notice is closed so the test fails instead of waiting.
+            using (new System.Threading.Timer(state => window.BeginInvoke(new Action(() => { foreach (var form in Application.OpenForms.Cast<Form>().Where(form => form.Modal).ToArray()) form.Close(); })), null, 40000, Timeout.Infinite))
+            {
+                window.Show();
+                Pump(() => Get<bool>(window, "ready"), () => "the page");
+            }
+            return AppTests.Page(data, () => true, milliseconds => { Application.DoEvents(); Thread.Sleep(milliseconds); });
+        }
+
+        /// <summary>Local dictation started from the page lists each heard phrase there, with its kind.</summary>
+        [Fact]
+        public void LocalDictationListsEachHeardPhraseOnThePage()
+        {
+            var phrases = Path.Combine(data, "phrases.txt");
+            File.WriteAllLines(phrases, new[] { "good morning", "see you" });
+            Environment.SetEnvironmentVariable("ORACLE_SPEECH_PHRASES", phrases);
+            var page = ShowPage();
+            AppTests.Evaluate(page, "chrome.webview.postMessage({ command: 'voiceStart', target: 'local', mode: 'dictation', language: 'en-US', consent: true })");
+            string listed = "";
+            // Local voice starts after its ten-second countdown.
+            Pump(() => (listed = (string)AppTests.Evaluate(page, "({ text: [...document.querySelectorAll('#voicePhrases li')].map(li => li.textContent).join('|') })")["text"]).Contains("see you"), () => "the heard phrases: " + listed);
+            Assert.Equal("dictation: see you|dictation: good morning", listed);
+        }
+
         [Fact]
         public void ClosingHidesToTheTrayAndSuspendsThePageTheTrayMenuOpensAndExits()
         {
@@ -99,12 +126,7 @@ namespace Ralbenex.Oracle.Tests
             var tray = Get<TrayWindowLifetime>(window, "tray");
             var items = Get<ContextMenuStrip>(tray, "menu").Items.Cast<ToolStripItem>().ToArray();
             var web = Get<WebView2>(window, "web");
-            // Should the browser not start, the window's modal notice is closed so the test fails instead of waiting.
-            using (new System.Threading.Timer(state => window.BeginInvoke(new Action(() => { foreach (var form in Application.OpenForms.Cast<Form>().Where(form => form.Modal).ToArray()) form.Close(); })), null, 40000, Timeout.Infinite))
-            {
-                window.Show();
-                Pump(() => Get<bool>(window, "ready"), () => "the page");
-            }
+            ShowPage();
 
             window.Close();
             Assert.True(!window.IsDisposed && !window.Visible && tray.Hidden);

@@ -1,8 +1,9 @@
 // Stand-in for System.Diagnostics.Process.Start with UseShellExecute on a web address, which Mono 6.8
 // refuses ("Cannot find the specified file") instead of opening the default browser. Compiled into
-// the app only off Windows, where it shadows the name Process inside DesktopWindow (the window opens
-// the portal pages): a web address goes to xdg-open (the desktop's browser); everything else goes to
-// the framework unchanged.
+// the app only off Windows, where it shadows the name Process inside DesktopWindow: the five portal
+// pages (openPortal, openSharePortal, openJoinPortal, openFeedback, openAdministration) and the account's
+// unattended review page go to xdg-open (the desktop's browser); everything else, such as starting a
+// downloaded installer, goes to the framework unchanged.
 using System.Diagnostics;
 
 namespace Ralbenex.Oracle.App {
