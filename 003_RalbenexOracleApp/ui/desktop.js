@@ -75,7 +75,7 @@
       ' · microphone chat ' + (s.microphoneSending ? 'sending' : s.microphone ? 'approved' : 'off') + (s.microphoneAvailable ? '' : ' · no microphone'));
     enable('voiceStart', !s.unattendedSession && langs.length > 0 && !s.voiceListening && !(s.voiceCountdown > 0));
     enable('voiceStop', s.voiceListening || s.voiceCountdown > 0);
-    enable('microphoneStart', s.microphone && s.microphoneAvailable && !s.microphoneSending);
+    enable('microphoneStart', !s.hosting && s.microphone && s.microphoneAvailable && !s.microphoneSending);
     enable('microphoneStop', s.microphoneSending);
 
     list('devices', s.devices.map(d => [d, idle]), ([d, free]) => {
@@ -96,7 +96,7 @@
     if (s.active && review) { review = null; show('review', false); }
     enable('reviewInvitation', idle); enable('join', idle && !!review);
 
-    text('accountStatus', a.status + (a.linked ? ' · ' + a.email + ' · link valid until ' + when(a.linkExpires) : '') + (a.accepting ? ' · accepting requests' : ''));
+    text('accountStatus', a.status + (a.linked ? ' · ' + a.email + ' · link valid until ' + when(a.linkExpires) : '') + (a.linked && a.accepting ? ' · accepting requests' : ''));
     show('accountLink', !!a.linkCode); text('linkCode', (a.linkCode || '') + (a.linkExpiresAt ? ' (until ' + when(a.linkExpiresAt) + ')' : ''));
     enable('linkAccount', idle && !a.linked && !a.busy); enable('unlinkAccount', idle && a.linked && !a.busy);
     enable('resumeAccountRequests', idle && a.linked); enable('openSharePortal', a.linked);
@@ -211,7 +211,7 @@
   on('updatePrefs', () => { prefsEdited = true; }, 'change');
   on('saveUpdatePreferences', () => { prefsEdited = false; send('saveUpdatePreferences', { checks: $('updateChecks').checked, mode: parseInt($('updateMode').value, 10) }); });
   on('closeToTray', () => send('setCloseToTray', { enabled: $('closeToTray').checked }), 'change');
-  on('phoneStop', () => { if (phone && phone.sessionId && !phone.waiting) phoneRequest('stop', { id: phone.sessionId }); });
+  on('phoneStop', () => { if (phone && phone.sessionId) { if (phone.waiting) phone.stopping = true; else phoneRequest('stop', { id: phone.sessionId }); } });
   on('phoneClose', () => { if (phone) send('closeBrowserViewer', { token: phone.token }); });
 
   // The page owns the theme; the app only recolours its native bars to match.
@@ -246,7 +246,7 @@
   img.addEventListener('load', applyZoom);
   let lastMove = 0;
   img.addEventListener('mousedown', e => {
-    e.preventDefault(); box.focus();
+    e.preventDefault(); box.focus({ preventScroll: true });
     const [a, b] = point(e);
     if (voicePointMode) { voicePointMode = false; show('notice', false); send('voicePointer', { a, b }); return; }
     if (canInput() && (e.button === 0 || e.button === 2)) input(e.button === 0 ? 2 : 4, a, b);
@@ -300,6 +300,8 @@
     const pic = r && typeof r.image === 'string' && /^image\/(png|jpeg)$/.test(r.type) ? 'data:' + r.type + ';base64,' + r.image : null;
     show('phoneFrame', !!pic); if (pic) $('phoneFrame').src = pic;
     text('phoneResult', pic ? '' : JSON.stringify(r, null, 1).slice(0, 4000));
+    // A stop asked for while a read was in flight goes out as soon as that read is answered.
+    if (phone.stopping && action !== 'stop') { phone.stopping = false; phoneRequest('stop', { id: phone.sessionId }); return; }
     if (failed) return;
     if (action === 'configuration') phoneRequest('request', { host: phone.device.fingerprint });
     else if (action === 'request' && r.id) {
@@ -365,7 +367,8 @@
   const handlers = {
     'state': render,
     'frame': m => { if (S && m.displayEpoch === S.displayEpoch && !$('viewerSection').hidden) img.src = 'data:image/jpeg;base64,' + m.jpeg; },
-    'error': m => { text('errorText', m.message); show('error', true); },
+    // A refused command leaves the page showing the saved state again, not the refused choice.
+    'error': m => { text('errorText', m.message); show('error', true); keys.clear(); if (S) render(S); },
     'complete': m => {
       if (m.operation === 'enroll') { $('deviceName').value = ''; $('devicePin').value = ''; $('deviceVerified').checked = false; notice('Trusted device saved.'); }
       if (m.operation === 'gateway') { $('gatewayCredential').value = ''; notice('Gateway settings saved.'); }
@@ -376,7 +379,7 @@
     },
     'session-chat-message': m => addChat(m),
     'session-chat-notice': m => addChat({ epoch: m.epoch, text: m.text, notice: true }),
-    'device-nickname-result': m => text('nicknameResult', m.ok ? 'Nickname saved: ' + m.nickname : 'The nickname could not be saved. Use up to 48 plain characters.'),
+    'device-nickname-result': m => text('nicknameResult', m.ok ? (m.nickname ? 'Nickname saved: ' + m.nickname : 'Nickname cleared.') : 'The nickname could not be saved. Use up to 48 plain characters.'),
     'show-otp': m => { show('accountLink', true); text('linkCode', m.value); },
     'integrations': m => text('integrations', m.ok || m.available ? 'Integrations are healthy.' : 'Integrations are unavailable.'),
     'gateway-probe': m => text('gatewayProbe', m.message || (m.ok ? 'The gateway is reachable.' : 'The gateway did not answer.')),
