@@ -19,12 +19,11 @@ namespace Ralbenex.Oracle.Tests
 {
     /// <summary>
     /// The app as it is started: Ralbenex.Oracle.exe in a profile (HOME) of its own, shared by
-    /// these tests so the device key is made once, and the session broker the window drives.
+    /// these tests so the device key is made once.
     /// </summary>
     public sealed class AppTests
     {
         private static readonly string home = Path.Combine(Path.GetTempPath(), "oracle-app-" + Guid.NewGuid().ToString("N"));
-        private readonly BlockingCollection<Action> ui = new BlockingCollection<Action>();
 
         static AppTests() { AppDomain.CurrentDomain.ProcessExit += (sender, e) => { if (Directory.Exists(home)) Directory.Delete(home, true); }; }
 
@@ -133,50 +132,6 @@ namespace Ralbenex.Oracle.Tests
                     object value;
                     return result.TryGetValue("value", out value) ? value as Dictionary<string, object> : null;
                 }
-            }
-        }
-
-        private SessionBroker Broker(X509Certificate2 identity, List<byte[]> frames)
-        {
-            return new SessionBroker(ui.Add, message => { }, () => { }, frame => { lock (frames) frames.Add(frame); }, DisplayQuality.Balanced, identity);
-        }
-
-        /// <summary>
-        /// Runs the queued UI work on this thread (the brokers' UI thread) until the condition holds.
-        /// </summary>
-        private void Pump(Func<bool> until)
-        {
-            TestUi.Pump(ui, until, () => "the session");
-        }
-
-        [Fact]
-        public void InvitedControllerSeesTheHostScreenOnlyAfterLocalApproval()
-        {
-            var controllerFrames = new List<byte[]>();
-            // The brokers are stopped, not disposed: disposing would dispose the shared identities.
-            var host = Broker(TestIdentities.Host, new List<byte[]>());
-            var controller = Broker(TestIdentities.Controller, controllerFrames);
-            using (var relay = new LoopbackRelay())
-            {
-                try
-                {
-                    host.StartHost(relay.Endpoint.AbsoluteUri, LoopbackRelay.HostKey, new TrustedDevice { Name = "Controller", Pin = TestIdentities.ControllerPin }, new[] { DesktopAdapter.AvailableDisplays()[0].Id });
-                    controller.Connect(new SessionInvitation { Version = 1, Endpoint = relay.Endpoint.AbsoluteUri, HostPin = TestIdentities.HostPin, RecipientPin = TestIdentities.ControllerPin, JoinKey = LoopbackRelay.ControllerKey, ExpiresUtc = DateTime.UtcNow.AddMinutes(4) });
-                    Pump(() => host.PendingScope == "view");
-                    Assert.Empty(controllerFrames);
-                    Assert.False(controller.FrameAvailable);
-                    host.Decide(host.PendingId, true);
-                    Pump(() => controller.FrameAvailable);
-                    Assert.True(host.Viewing && controller.Viewing && !controller.Control);
-                    lock (controllerFrames) JpegBounds.Validate(controllerFrames.Last());
-                    // Input without a control grant is dropped before it reaches the host.
-                    controller.ViewerFocused = true;
-                    controller.Input(InputAction.Move, 100, 100);
-                    Assert.Contains("RejectedAuthority=1,", controller.InputStatistics);
-                    controller.Stop();
-                    Pump(() => !host.Active);
-                }
-                finally { controller.Stop(); host.Stop(); }
             }
         }
     }

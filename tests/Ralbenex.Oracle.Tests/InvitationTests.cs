@@ -13,7 +13,7 @@ namespace Ralbenex.Oracle.Tests
 {
     /// <summary>
     /// The invitation jobs as the window runs them on two session brokers (host and controller):
-    /// through the stand-in gateway (stubs/services, started by .ci/run) and through the in-test relay.
+    /// through rooms of the stand-in gateway (stubs/services, started by .ci/run).
     /// </summary>
     public sealed class InvitationTests : IDisposable
     {
@@ -21,12 +21,13 @@ namespace Ralbenex.Oracle.Tests
         private readonly List<string> hostLog = new List<string>(), controllerLog = new List<string>(), chat = new List<string>();
         private readonly string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "oracle-invitation-" + Guid.NewGuid().ToString("N"))).FullName;
         private readonly SessionBroker host, controller;
+        private byte[] lastFrame;
 
         public InvitationTests()
         {
             // The brokers are stopped, not disposed: disposing would dispose the shared identities.
             host = new SessionBroker(ui.Add, hostLog.Add, () => { }, frame => { }, DisplayQuality.Balanced, TestIdentities.Host);
-            controller = new SessionBroker(ui.Add, controllerLog.Add, () => { }, frame => { }, DisplayQuality.Balanced, TestIdentities.Controller);
+            controller = new SessionBroker(ui.Add, controllerLog.Add, () => { }, frame => lastFrame = frame, DisplayQuality.Balanced, TestIdentities.Controller);
             host.ChatMessage = (epoch, text, outgoing) => chat.Add("host " + (outgoing ? "sent " : "got ") + text);
             controller.ChatMessage = (epoch, text, outgoing) => chat.Add("controller " + (outgoing ? "sent " : "got ") + text);
         }
@@ -44,10 +45,10 @@ namespace Ralbenex.Oracle.Tests
         }
 
         /// <summary>The host starts on its side of the room; the controller joins with the invitation text, as reviewed.</summary>
-        private void Join(string endpoint, string hostKey, string controllerKey, DateTime expires)
+        private void Join(GatewayRoom room)
         {
-            host.StartHost(endpoint, hostKey, new TrustedDevice { Name = "Controller", Pin = TestIdentities.ControllerPin }, new[] { DesktopAdapter.AvailableDisplays()[0].Id });
-            string text = new SessionInvitation { Version = 1, Endpoint = endpoint, HostPin = TestIdentities.HostPin, RecipientPin = TestIdentities.ControllerPin, JoinKey = controllerKey, ExpiresUtc = expires }.Encode();
+            host.StartHost(room.Endpoint, room.HostKey, new TrustedDevice { Name = "Controller", Pin = TestIdentities.ControllerPin }, new[] { DesktopAdapter.AvailableDisplays()[0].Id });
+            string text = TestGateway.Invitation(room).Encode();
             controller.Connect(SessionInvitation.Parse(text, controller.OwnPin, DateTime.UtcNow));
             Pump(() => host.PendingScope == "view", "the viewing prompt");
         }
@@ -60,24 +61,28 @@ namespace Ralbenex.Oracle.Tests
 
         /// <summary>
         /// The gateway is checked and a room is made with the owner credential the stand-in issued; the
-        /// controller then sees frames, sends input, picks a screen and quality, gets clipboard text
+        /// controller sees nothing before the host's local approval and sends no input before control
+        /// is granted; it then sees frames, sends input, picks a screen and quality, gets clipboard text
         /// both ways after a checklist, sends a file each way and chats, until the host revokes and it leaves.
         /// </summary>
         [Fact]
         public void AnInvitationThroughTheStandInGatewayCarriesTheWholeSession()
         {
-            var gateway = new Uri("wss://gateway.remote-desk.example/oracle");
-            GatewayProbe.Check(gateway);
-            string state = Environment.GetEnvironmentVariable("ORACLE_SERVICES_STATE") ?? "/var/tmp/ralbenex-oracle-services";
-            var room = GatewayRoom.Create(gateway, File.ReadAllText(Path.Combine(state, "owner.key")).Trim());
-            Join(room.Endpoint, room.HostKey, room.ControllerKey, room.ExpiresUtc);
+            GatewayProbe.Check(TestGateway.Address);
+            Join(TestGateway.Room());
+            Assert.True(lastFrame == null && !controller.FrameAvailable);
             host.Decide(host.PendingId, true);
             Pump(() => controller.FrameAvailable, "the first frame");
+            JpegBounds.Validate(lastFrame);
+            Assert.True(host.Viewing && controller.Viewing && !controller.Control);
+            // Input without a control grant is dropped before it reaches the host.
+            controller.ViewerFocused = true;
+            controller.Input(InputAction.Move, 100, 100);
+            Assert.Contains("RejectedAuthority=1,", controller.InputStatistics);
 
             controller.RequestControl();
             Grant("control");
             Pump(() => controller.Control && controller.FrameFresh, "control");
-            controller.ViewerFocused = true;
             controller.Input(InputAction.Move, 1000, 2000);
             Pump(() => controller.InputStatistics.Contains("Sent=1,"), "the input");
             controller.SelectDisplay(1);
@@ -133,7 +138,7 @@ namespace Ralbenex.Oracle.Tests
         [Fact]
         public void AWrongOrExpiredInvitationAndARefusedConsentEndTheJoin()
         {
-            var invitation = new SessionInvitation { Version = 1, Endpoint = "wss://gateway.example/oracle/r/" + new string('0', 32), HostPin = TestIdentities.HostPin, RecipientPin = TestIdentities.ControllerPin, JoinKey = LoopbackRelay.ControllerKey, ExpiresUtc = DateTime.UtcNow.AddMinutes(4) };
+            var invitation = new SessionInvitation { Version = 1, Endpoint = "wss://gateway.example/oracle/r/" + new string('0', 32), HostPin = TestIdentities.HostPin, RecipientPin = TestIdentities.ControllerPin, JoinKey = new string('b', 64), ExpiresUtc = DateTime.UtcNow.AddMinutes(4) };
             string text = invitation.Encode();
             Assert.Equal("This invitation is for a different device.", Assert.Throws<InvalidDataException>(() => SessionInvitation.Parse(text, TestIdentities.HostPin, DateTime.UtcNow)).Message);
             Assert.StartsWith("Invitation expired", Assert.Throws<InvalidDataException>(() => SessionInvitation.Parse(text, TestIdentities.ControllerPin, DateTime.UtcNow.AddMinutes(5))).Message);
@@ -144,15 +149,12 @@ namespace Ralbenex.Oracle.Tests
             Assert.StartsWith("Invitation expired", Assert.Throws<InvalidDataException>(() => controller.Connect(reviewed)).Message);
             Assert.False(controller.Active);
 
-            using (var relay = new LoopbackRelay())
-            {
-                Join(relay.Endpoint.AbsoluteUri, LoopbackRelay.HostKey, LoopbackRelay.ControllerKey, DateTime.UtcNow.AddMinutes(4));
-                host.Decide(host.PendingId, false);
-                Pump(() => !host.Active && !controller.Active, "both sides to stop");
-                Assert.Contains("Screen viewing declined locally.", hostLog);
-                Assert.Contains(controllerLog, line => line.StartsWith("Connection ended during Relay", StringComparison.Ordinal));
-                Assert.Equal("Session stopped. Display cleared; all access off.", controller.Status);
-            }
+            Join(TestGateway.Room());
+            host.Decide(host.PendingId, false);
+            Pump(() => !host.Active && !controller.Active, "both sides to stop");
+            Assert.Contains("Screen viewing declined locally.", hostLog);
+            Assert.Contains(controllerLog, line => line.StartsWith("Connection ended during Relay", StringComparison.Ordinal));
+            Assert.Equal("Session stopped. Display cleared; all access off.", controller.Status);
         }
     }
 }

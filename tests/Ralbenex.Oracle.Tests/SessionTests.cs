@@ -35,6 +35,24 @@ namespace Ralbenex.Oracle.Tests
     }
 
     /// <summary>
+    /// Rooms on the stand-in gateway (stubs/services, started by .ci/run), made with the owner
+    /// credential it issued, and the invitation the controller joins one with.
+    /// </summary>
+    internal static class TestGateway
+    {
+        public static readonly Uri Address = new Uri("wss://gateway.remote-desk.example/oracle");
+        public static GatewayRoom Room()
+        {
+            string state = Environment.GetEnvironmentVariable("ORACLE_SERVICES_STATE") ?? "/var/tmp/ralbenex-oracle-services";
+            return GatewayRoom.Create(Address, File.ReadAllText(Path.Combine(state, "owner.key")).Trim());
+        }
+        public static SessionInvitation Invitation(GatewayRoom room)
+        {
+            return new SessionInvitation { Version = 1, Endpoint = room.Endpoint, HostPin = TestIdentities.HostPin, RecipientPin = TestIdentities.ControllerPin, JoinKey = room.ControllerKey, ExpiresUtc = room.ExpiresUtc };
+        }
+    }
+
+    /// <summary>
     /// The brokers' UI thread in the tests: runs the queued UI work on the calling thread until
     /// the condition holds.
     /// </summary>

@@ -76,15 +76,16 @@ namespace Ralbenex.Oracle.Tests
         }
 
         /// <summary>
-        /// The window hosts a controller over a loopback relay, which sees the screen after local
-        /// approval.
+        /// The window hosts a controller through a room of the stand-in gateway, which sees the screen
+        /// after local approval.
         /// </summary>
-        private SessionBroker Host(LoopbackRelay relay)
+        private SessionBroker Host()
         {
             var host = Get<SessionBroker>(window, "session");
             var controller = new SessionBroker(work => window.BeginInvoke(work), message => { }, () => { }, frame => { }, DisplayQuality.Balanced, TestIdentities.Controller);
-            host.StartHost(relay.Endpoint.AbsoluteUri, LoopbackRelay.HostKey, new TrustedDevice { Name = "Controller", Pin = TestIdentities.ControllerPin }, new[] { DesktopAdapter.AvailableDisplays()[0].Id });
-            controller.Connect(new SessionInvitation { Version = 1, Endpoint = relay.Endpoint.AbsoluteUri, HostPin = TestIdentities.HostPin, RecipientPin = TestIdentities.ControllerPin, JoinKey = LoopbackRelay.ControllerKey, ExpiresUtc = DateTime.UtcNow.AddMinutes(4) });
+            var room = TestGateway.Room();
+            host.StartHost(room.Endpoint, room.HostKey, new TrustedDevice { Name = "Controller", Pin = TestIdentities.ControllerPin }, new[] { DesktopAdapter.AvailableDisplays()[0].Id });
+            controller.Connect(TestGateway.Invitation(room));
             Pump(() => host.PendingScope == "view", () => "consent: " + host.Status + " / " + controller.Status);
             host.Decide(host.PendingId, true);
             Pump(() => controller.FrameAvailable);
@@ -156,47 +157,41 @@ namespace Ralbenex.Oracle.Tests
         [Fact]
         public void ALockPausesTheHostedSessionAndAnUnlockResumesIt()
         {
-            using (var relay = new LoopbackRelay())
+            var host = Get<SessionBroker>(window, "session");
+            var controller = Host();
+            try
             {
-                var host = Get<SessionBroker>(window, "session");
-                var controller = Host(relay);
-                try
-                {
-                    SessionChange(7);
-                    Assert.True(host.Active && host.DesktopPaused);
-                    Assert.Equal("Windows locked or protected · display and input paused", Get<Label>(Get<SessionPresenceWindow>(window, "sessionPresence"), "status").Text);
-                    Pump(() => controller.DesktopPaused, () => "the pause: " + host.Status + " / " + controller.Status);
-                    Assert.True(host.Active && controller.Active);
+                SessionChange(7);
+                Assert.True(host.Active && host.DesktopPaused);
+                Assert.Equal("Windows locked or protected · display and input paused", Get<Label>(Get<SessionPresenceWindow>(window, "sessionPresence"), "status").Text);
+                Pump(() => controller.DesktopPaused, () => "the pause: " + host.Status + " / " + controller.Status);
+                Assert.True(host.Active && controller.Active);
 
-                    SessionChange(8);
-                    Pump(() => controller.FrameAvailable && !host.DesktopPaused, () => "the resume: " + host.Status + " / " + controller.Status);
-                }
-                finally { controller.Stop(); host.Stop(); }
+                SessionChange(8);
+                Pump(() => controller.FrameAvailable && !host.DesktopPaused, () => "the resume: " + host.Status + " / " + controller.Status);
             }
+            finally { controller.Stop(); host.Stop(); }
         }
 
         [Fact]
         public void WhileHostingAPresencePanelShowsTheAccessAndItsBlockButtonEndsIt()
         {
-            using (var relay = new LoopbackRelay())
+            var host = Get<SessionBroker>(window, "session");
+            var controller = Host();
+            try
             {
-                var host = Get<SessionBroker>(window, "session");
-                var controller = Host(relay);
-                try
-                {
-                    var presence = Get<SessionPresenceWindow>(window, "sessionPresence");
-                    Assert.True(presence.Visible && presence.TopMost);
-                    Assert.Equal("This PC is shared · viewing only", Get<Label>(presence, "status").Text);
-                    var tray = Get<TrayWindowLifetime>(window, "tray");
-                    Assert.True(Get<ToolStripMenuItem>(tray, "status").Text == "Hosting · remote access active" && Get<ToolStripMenuItem>(tray, "stopItem").Enabled);
+                var presence = Get<SessionPresenceWindow>(window, "sessionPresence");
+                Assert.True(presence.Visible && presence.TopMost);
+                Assert.Equal("This PC is shared · viewing only", Get<Label>(presence, "status").Text);
+                var tray = Get<TrayWindowLifetime>(window, "tray");
+                Assert.True(Get<ToolStripMenuItem>(tray, "status").Text == "Hosting · remote access active" && Get<ToolStripMenuItem>(tray, "stopItem").Enabled);
 
-                    presence.Controls[0].Controls.OfType<Button>().Single(button => button.Text == "Block all access").PerformClick();
-                    Assert.True(!host.Active && presence.IsDisposed && Get<SessionPresenceWindow>(window, "sessionPresence") == null);
-                    Assert.False(Get<DeviceSettings>(window, "settings").AccessRequestsAllowed);
-                    Pump(() => !controller.Active);
-                }
-                finally { controller.Stop(); host.Stop(); }
+                presence.Controls[0].Controls.OfType<Button>().Single(button => button.Text == "Block all access").PerformClick();
+                Assert.True(!host.Active && presence.IsDisposed && Get<SessionPresenceWindow>(window, "sessionPresence") == null);
+                Assert.False(Get<DeviceSettings>(window, "settings").AccessRequestsAllowed);
+                Pump(() => !controller.Active);
             }
+            finally { controller.Stop(); host.Stop(); }
         }
     }
 }

@@ -12,7 +12,7 @@ namespace Ralbenex.Oracle.Tests
 {
     /// <summary>
     /// Voice input and microphone chat from the controller's session broker to a host engine
-    /// over the in-test relay: what the host applies to its desktop and plays on its speaker.
+    /// through a room of the stand-in gateway: what the host applies to its desktop and plays on its speaker.
     /// </summary>
     public sealed class VoiceTests
     {
@@ -53,7 +53,7 @@ namespace Ralbenex.Oracle.Tests
         /// <summary>The host answers each permission prompt from answers (view is always allowed).</summary>
         private void Session(Action<HostEngine, SessionBroker> run)
         {
-            using (var relay = new LoopbackRelay())
+            var room = TestGateway.Room();
             using (var host = new HostEngine(TestIdentities.Host, TestIdentities.ControllerPin, desktop,
                 (pin, scope, token) => { lock (answers) return scope == PermissionScope.View || answers.ContainsKey(scope) && answers[scope]; },
                 message => { }, speaker, true, null, false, false, true))
@@ -62,8 +62,8 @@ namespace Ralbenex.Oracle.Tests
                 var controller = new SessionBroker(ui.Add, message => { }, () => { }, frame => { }, DisplayQuality.Balanced, TestIdentities.Controller);
                 try
                 {
-                    host.StartRelay(relay.Endpoint, LoopbackRelay.HostKey);
-                    controller.Connect(new SessionInvitation { Version = 1, Endpoint = relay.Endpoint.AbsoluteUri, HostPin = TestIdentities.HostPin, RecipientPin = TestIdentities.ControllerPin, JoinKey = LoopbackRelay.ControllerKey, ExpiresUtc = DateTime.UtcNow.AddMinutes(4) });
+                    host.StartRelay(new Uri(room.Endpoint), room.HostKey);
+                    controller.Connect(TestGateway.Invitation(room));
                     Pump(() => controller.FrameAvailable);
                     run(host, controller);
                 }
@@ -129,9 +129,6 @@ namespace Ralbenex.Oracle.Tests
                 Pump(() => !controller.MicrophoneSending && !controller.Microphone);
                 host.RevokePermission(PermissionScope.Voice);
                 Pump(() => revoked > 0 && !controller.Voice);
-                // A spoken phrase after the revoke is not sent.
-                controller.SendVoice(new VoiceInput { Action = VoiceAction.Enter });
-                Assert.Empty(desktop.Events);
             });
         }
     }

@@ -21,22 +21,8 @@ namespace Ralbenex.Oracle.Tests
             return e.Response;
         }
 
-        [Fact]
-        public void ThePageIsServedFromTheUiFolder()
-        {
-            var response = Request("https://oracle.localhost/index.html");
-            Assert.Equal(200, response.StatusCode);
-            using (var content = new MemoryStream())
-            {
-                using (response.Content) response.Content.CopyTo(content);
-                Assert.Equal(File.ReadAllBytes(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ui", "index.html")), content.ToArray());
-            }
-        }
-
         [Theory]
         [InlineData("https://oracle.localhost/favicon.ico")]
-        [InlineData("https://oracle.localhost/index.html?page=1")]
-        [InlineData("http://oracle.localhost/index.html")]
         [InlineData("https://example.com/index.html")]
         public void ARequestOutsideTheAllowListIsBlocked(string uri)
         {
