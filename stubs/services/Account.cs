@@ -1,6 +1,6 @@
 // Stand-in for account.remote-desk.example, the Oracle account API that NativeAccountClient (001) speaks:
-// POST /v1/native/link/start, /link/poll, /challenge, /execute. Every device that links joins one account (its email is
-// ORACLE_ACCOUNT_EMAIL, default owner@remote-desk.example). Link polls and signed actions are verified against the
+// POST /v1/native/link/start, /link/poll, /challenge, /execute. Every device that links joins one account
+// (owner@remote-desk.example). Link polls and signed actions are verified against the
 // device certificate sent at link/start. Where the real service waits for the owner in the portal (link approval,
 // trusted-access review, access verification), this stand-in takes the owner's part and approves at the next poll.
 // Session requests get their relay room on the stand-in gateway (Gateway.cs); the request ends with the room.
@@ -70,7 +70,7 @@ public sealed class Account
     {
         this.path = path; this.gateway = gateway;
         store = File.Exists(path) ? JsonSerializer.Deserialize<Store>(File.ReadAllText(path)) : new Store { OwnerUid = "owner-" + Http.Random(8) };
-        store.Email = Environment.GetEnvironmentVariable("ORACLE_ACCOUNT_EMAIL") ?? store.Email ?? "owner@remote-desk.example";
+        store.Email ??= "owner@remote-desk.example";
         if (!store.Devices.Exists(d => d.Platform == "android"))
             store.Devices.Add(new Device { Pin = Http.Random(32).ToUpperInvariant(), Name = "Stand-in phone", Platform = "android" });
         Save();

@@ -18,10 +18,9 @@ public static class Program
     public static void Main(string[] args)
     {
         string state = Path.GetFullPath(args.Length > 0 ? args[0] : ".");
-        int port = int.Parse(Environment.GetEnvironmentVariable("ORACLE_SERVICES_PORT") ?? "443");
         var builder = WebApplication.CreateBuilder(new WebApplicationOptions { Args = Array.Empty<string>(), ContentRootPath = state });
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
-        builder.WebHost.ConfigureKestrel(options => options.Listen(IPAddress.Loopback, port, listen => {
+        builder.WebHost.ConfigureKestrel(options => options.Listen(IPAddress.Loopback, 443, listen => {
             listen.Protocols = HttpProtocols.Http1;
             listen.UseHttps(Path.Combine(state, "server.pfx"), File.ReadAllText(Path.Combine(state, "pfx.pass")).Trim());
         }));
@@ -34,7 +33,7 @@ public static class Program
         Updates.Map(app, state, account);
         app.Lifetime.ApplicationStarted.Register(() => {
             File.WriteAllText(Path.Combine(state, "ready"), DateTime.UtcNow.ToString("o") + "\n");
-            Console.WriteLine("Oracle stand-in servers listening on 127.0.0.1:" + port);
+            Console.WriteLine("Oracle stand-in servers listening on 127.0.0.1:443");
         });
         app.Run();
     }

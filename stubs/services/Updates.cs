@@ -1,7 +1,7 @@
 // Stand-in for integrations.example (IntegrationProbe in 001) and for downloads.example / updates.example, the
 // release catalog and installers (UpdateDelivery and ReleaseCatalog in 002).
 // The catalog's signing key is not in the code, so this stand-in signs with its own RSA-3072 key (catalog-key.xml in
-// the state dir; its public half is served as updates-stand-in-key.xml): the app's signature check refuses the
+// the state dir): the app's signature check refuses the
 // catalog, as it must. The releases listed are the installers in <state>/installers (Ralbenex.Oracle.Setup-<v>.exe,
 // e.g. the setup build output that ./start copies there); an installer that is not there is 404.
 using System.Security.Cryptography;
@@ -35,10 +35,6 @@ public static class Updates
             byte[] payload = Encoding.UTF8.GetBytes(Http.Text(Catalog(installers)));
             byte[] signature = key.SignData(payload, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
             return Http.Send(context, 200, new JsonObject { ["payload"] = Convert.ToBase64String(payload), ["signature"] = Convert.ToBase64String(signature) });
-        }).RequireHost("downloads.example", "updates.example");
-        app.MapGet("/downloads/windows/updates-stand-in-key.xml", (HttpContext context) => {
-            using var key = RSA.Create(); key.FromXmlString(keyXml);
-            return Results.Text(key.ToXmlString(false), "application/xml");
         }).RequireHost("downloads.example", "updates.example");
         app.MapGet("/downloads/windows/{name}", (HttpContext context, string name) => {
             string path = Path.Combine(installers, name);
