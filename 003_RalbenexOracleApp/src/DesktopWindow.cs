@@ -310,7 +310,7 @@ namespace Ralbenex.Oracle.App {
             try{store.Save(settings);}catch{settings.DisplayQuality=previous;throw;}
             session.SetDisplayQuality(quality);
         }
-        private void SetViewerZoom(int percent) {ViewerZoom.Validate(percent);session.Release();var previous=settings.ViewerZoom;settings.ViewerZoom=percent;try{store.Save(settings);}catch{settings.ViewerZoom=previous;throw;}if(viewer!=null)viewer.SetZoom(percent);PushState();}
+        private void SetViewerZoom(int percent) {ViewerZoom.Validate(percent);session.Release();settings.ViewerZoom=percent;store.Save(settings);if(viewer!=null)viewer.SetZoom(percent);PushState();}
         private void SetViewerFullscreen(bool enabled) {
             if(!enabled){if(viewer!=null)viewer.Close();PushState();return;}
             if(viewer!=null){viewer.Activate();return;}

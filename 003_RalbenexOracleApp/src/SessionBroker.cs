@@ -685,7 +685,7 @@ namespace Ralbenex.Oracle.App
                 Action<ControllerClient> send = delegate(ControllerClient c)
                 {
                     // inputRevision is bumped by Release and by a paused frame. Anything queued
-                    // before that is counted as Superseded and never sent. Every grant is
+                    // before that is counted as RejectedRevision and never sent. Every grant is
                     // rechecked here because it may have changed while the task waited.
                     if (revision != Interlocked.Read(ref inputRevision)) CountInput(InputDiagnosticEvent.RejectedRevision);
                     else if (!Active || !Viewing || !Control || RequestPending != null || !c.HasControl) CountInput(InputDiagnosticEvent.RejectedAuthority);
