@@ -1,7 +1,8 @@
 // Stands in for Microsoft.Web.WebView2.Core (the WebView2 SDK) off Windows, with only the members
 // the app calls. The page runs in chromium's own window; every request of the page is paused
 // (Fetch domain) and answered through WebResourceRequested or the virtual host folder, page
-// messages come through a binding (Runtime.addBinding) behind chrome.webview, and every event is
+// messages come through a binding (Runtime.addBinding) behind chrome.webview, the page's focus (its
+// window's focus and blur, a press of a key or a pointer) through a second one, and every event is
 // raised on the thread that created the control, as WebView2 does.
 using System;
 using System.Collections.Generic;
@@ -110,8 +111,10 @@ namespace Microsoft.Web.WebView2.Core {
         // Runs in the top document of every page before its own scripts. The binding (added to
         // every context by Runtime.addBinding) carries page messages out; messages in arrive as
         // a call of the receive function by Runtime.evaluate.
-        private const string Binding = "__webviewPost", Receive = "__webviewReceive";
-        private const string Bridge = "(function(){if(window!==window.top)return;var send=window." + Binding + ",target=new EventTarget();" +
+        private const string Binding = "__webviewPost", Receive = "__webviewReceive", FocusBinding = "__webviewFocus";
+        private const string Bridge = "(function(){if(window!==window.top)return;var send=window." + Binding + ",focus=window." + FocusBinding + ",target=new EventTarget();" +
+            "['focus','pointerdown','keydown'].forEach(function(type){addEventListener(type,function(){focus('1');},true);});" +
+            "addEventListener('blur',function(e){if(e.target===window)focus('0');});" +
             "Object.defineProperty(window,'" + Receive + "',{value:function(data){target.dispatchEvent(new MessageEvent('message',{data:data}));}});" +
             "window.chrome=window.chrome||{};window.chrome.webview={postMessage:function(message){send(JSON.stringify(message));}," +
             "addEventListener:target.addEventListener.bind(target),removeEventListener:target.removeEventListener.bind(target)};})();";
@@ -127,6 +130,8 @@ namespace Microsoft.Web.WebView2.Core {
         private ulong lastNavigation;
         private ulong? loading;
         private bool loadingFailed, failed;
+        /// <summary>Called on the UI thread when the page gains focus (true) or its window loses it (false).</summary>
+        internal Action<bool> PageFocus;
 
         public event EventHandler<CoreWebView2PermissionRequestedEventArgs> PermissionRequested;
         public event EventHandler<CoreWebView2NewWindowRequestedEventArgs> NewWindowRequested;
@@ -168,7 +173,7 @@ namespace Microsoft.Web.WebView2.Core {
                 devTools.Call("Target.setDiscoverTargets", new { discover = true });
                 devTools.Call("Browser.setDownloadBehavior", new { behavior = "default", eventsEnabled = true });
                 foreach (var domain in new[] { "Page.enable", "Runtime.enable", "Inspector.enable" }) devTools.Call(domain, null, page);
-                devTools.Call("Runtime.addBinding", new { name = Binding }, page);
+                foreach (var name in new[] { Binding, FocusBinding }) devTools.Call("Runtime.addBinding", new { name }, page);
                 devTools.Call("Page.addScriptToEvaluateOnNewDocument", new { source = Bridge }, page);
                 devTools.Call("Fetch.enable", new { patterns = new[] { new { urlPattern = "*", requestStage = "Request" } } }, page);
             } catch { devTools.Dispose(); throw; }
@@ -196,6 +201,7 @@ namespace Microsoft.Web.WebView2.Core {
                     // Only the top document talks to CoreWebView2 (frames would need their own).
                     if ((string)data["name"] == Binding && topContexts.Contains(Convert.ToInt64(data["executionContextId"])))
                         WebMessageReceived?.Invoke(this, new CoreWebView2WebMessageReceivedEventArgs(Source, (string)data["payload"]));
+                    else if ((string)data["name"] == FocusBinding && topContexts.Contains(Convert.ToInt64(data["executionContextId"]))) PageFocus?.Invoke((string)data["payload"] == "1");
                     break;
                 case "Page.frameNavigated":
                     var frame = (Dictionary<string, object>)data["frame"];
@@ -337,10 +343,12 @@ namespace Microsoft.Web.WebView2.Core {
             Answer("Page.setWebLifecycleState", new { state = "active" }, page);
         }
 
-        /// <summary>Shows or minimizes chromium's window along with the control; a shown one is raised
-        /// above the control's form, which a restore from the tray maps again on top.</summary>
-        internal void ShowWindow(bool visible) {
-            if (!failed && !devTools.IsClosed) Answer("Browser.setWindowBounds", new { windowId = int.Parse(windowId), bounds = new { windowState = visible ? "normal" : "minimized" } });
+        /// <summary>Moves chromium's window to the control's place on screen, or off every screen while
+        /// hidden (without a window manager nothing minimizes it); a shown one is raised above the
+        /// control's form, which a restore from the tray maps again on top.</summary>
+        internal void ShowWindow(bool visible, System.Drawing.Point place) {
+            if (!visible) place = new System.Drawing.Point(-32000, -32000);
+            if (!failed && !devTools.IsClosed) Answer("Browser.setWindowBounds", new { windowId = int.Parse(windowId), bounds = new { left = place.X, top = place.Y } });
             if (visible && !failed && !devTools.IsClosed) Answer("Page.bringToFront", new { }, page);
         }
 

@@ -1,8 +1,15 @@
 // Stands in for Microsoft.Web.WebView2.WinForms.WebView2 (the WebView2 SDK's WinForms control) off
 // Windows. The page shows in chromium's own window, opened over the control's place on the same
-// DISPLAY; the control owns that browser, shows or minimizes it with itself and ends it on Dispose.
+// DISPLAY; the control owns that browser, moves it over its place or off screen as the control or
+// its form is shown or hidden, and ends it on Dispose. As the control inside its form on Windows,
+// it holds the WinForms focus while the page has focus: it takes it when the page gains focus, takes
+// it back from a window of the app shown without activation (Mono activates those all the same),
+// and when the page's window loses focus to another application the form holding the focus is
+// deactivated and left without it.
 using System;
 using System.Drawing;
+using System.Linq;
+using System.Reflection;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
@@ -11,6 +18,7 @@ namespace Microsoft.Web.WebView2.WinForms {
     public class WebView2 : Control {
         private Task starting;
         private Uri source;
+        private Form away; // off screen; holds the focus while the user is in another application
 
         /// <summary>null until EnsureCoreWebView2Async has finished.</summary>
         public CoreWebView2 CoreWebView2 { get; private set; }
@@ -30,7 +38,10 @@ namespace Microsoft.Web.WebView2.WinForms {
             var core = await CoreWebView2.StartAsync(environment, window);
             if (IsDisposed) { core.Close(); throw new ObjectDisposedException(nameof(WebView2)); }
             CoreWebView2 = core;
-            if (!Visible) core.ShowWindow(false);
+            core.PageFocus = OnPageFocus;
+            // Mono raises no VisibleChanged on a control whose form is hidden.
+            if (FindForm() is Form form) form.VisibleChanged += delegate { OnVisibleChanged(EventArgs.Empty); };
+            if (!Visible) core.ShowWindow(false, Point.Empty);
             if (source != null) core.Navigate(source.AbsoluteUri);
         }
 
@@ -43,7 +54,24 @@ namespace Microsoft.Web.WebView2.WinForms {
         protected override void OnVisibleChanged(EventArgs e) {
             base.OnVisibleChanged(e);
             // Deferred, so a form shown again (from the tray) is mapped before the browser is raised.
-            if (IsHandleCreated) BeginInvoke(new Action(() => CoreWebView2?.ShowWindow(Visible))); else CoreWebView2?.ShowWindow(Visible);
+            if (IsHandleCreated) BeginInvoke(new Action(() => CoreWebView2?.ShowWindow(Visible, PointToScreen(Point.Empty)))); else if (!Visible) CoreWebView2?.ShowWindow(false, Point.Empty);
+        }
+
+        private void OnPageFocus(bool focused) {
+            if (focused) { if (!Focused) Focus(); return; }
+            var left = Application.OpenForms.Cast<Form>().FirstOrDefault(form => form != away && form.ContainsFocus);
+            if (left == null) return;
+            if (away == null) { away = new Form { Owner = FindForm(), ShowInTaskbar = false, FormBorderStyle = FormBorderStyle.None, StartPosition = FormStartPosition.Manual, Bounds = new Rectangle(-32000, -32000, 1, 1) }; away.Show(); }
+            away.Focus();
+            typeof(Form).GetMethod("OnDeactivate", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(left, new object[] { EventArgs.Empty });
+        }
+
+        protected override void OnLostFocus(EventArgs e) {
+            base.OnLostFocus(e);
+            if (IsHandleCreated) BeginInvoke(new Action(() => {
+                var taker = Application.OpenForms.Cast<Form>().FirstOrDefault(form => form.ContainsFocus);
+                if (taker != null && (bool)typeof(Form).GetProperty("ShowWithoutActivation", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(taker)) Focus();
+            }));
         }
 
         protected override void Dispose(bool disposing) {

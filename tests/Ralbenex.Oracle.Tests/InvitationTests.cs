@@ -83,6 +83,7 @@ namespace Ralbenex.Oracle.Tests
             controller.RequestControl();
             Grant("control");
             Pump(() => controller.Control && controller.FrameFresh, "control");
+            controller.ViewerFocused = true;
             controller.Input(InputAction.Move, 1000, 2000);
             Pump(() => controller.InputStatistics.Contains("Sent=1,"), "the input");
             controller.SelectDisplay(1);

@@ -1,9 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
+using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
 using Ralbenex.Oracle.App;
 using Ralbenex.Oracle.Transport;
@@ -117,6 +119,36 @@ namespace Ralbenex.Oracle.Tests
             // Local voice starts after its ten-second countdown.
             Pump(() => (listed = (string)AppTests.Evaluate(page, "({ text: [...document.querySelectorAll('#voicePhrases li')].map(li => li.textContent).join('|') })")["text"]).Contains("see you"), () => "the heard phrases: " + listed);
             Assert.Equal("dictation: see you|dictation: good morning", listed);
+        }
+
+        /// <summary>
+        /// A press in the page gives the web view the focus (page input counts only then), a notice
+        /// shown without activation does not keep it, and hiding to the tray moves the page off screen.
+        /// </summary>
+        [Fact]
+        public void APressInThePageFocusesTheWebViewANoticeDoesNotKeepItAndTheTrayHidesThePage()
+        {
+            Get<DeviceSettings>(window, "settings").TrayNoticeSeen = true;
+            var web = Get<WebView2>(window, "web");
+            ShowPage();
+            var core = web.CoreWebView2;
+            var devTools = Get<DevToolsConnection>(core, "devTools");
+            var other = new Form { ShowInTaskbar = false };
+            other.Show(); other.Focus();
+            Assert.False(web.ContainsFocus);
+            foreach (var type in new[] { "mousePressed", "mouseReleased" })
+                devTools.Call("Input.dispatchMouseEvent", new { type, x = 5, y = 5, button = "left", clickCount = 1 }, Get<string>(core, "page"));
+            Pump(() => web.ContainsFocus, () => "the web view to take the focus");
+            other.Close();
+
+            var notice = new AudioPrivacyWindow(() => { });
+            notice.Show();
+            Pump(() => web.ContainsFocus, () => "the focus back from the notice");
+            notice.CloseSilently();
+
+            window.Close();
+            var bounds = new { windowId = int.Parse(Get<string>(core, "windowId")) };
+            Pump(() => core.IsSuspended && Equals(((Dictionary<string, object>)devTools.Call("Browser.getWindowBounds", bounds)["bounds"])["left"], -32000), () => "the page off screen");
         }
 
         [Fact]
