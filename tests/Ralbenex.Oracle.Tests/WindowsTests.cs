@@ -10,6 +10,8 @@ using Xunit;
 
 namespace Ralbenex.Oracle.Tests
 {
+    /// <summary>The speech stand-in's phrases file is the process's (ORACLE_SPEECH_PHRASES), as the window's voice tests use it.</summary>
+    [Collection("Windows session")]
     public sealed class WindowsTests : IDisposable
     {
         private readonly string directory = Path.Combine(Path.GetTempPath(), "oracle-windows-" + Guid.NewGuid().ToString("N"));
