@@ -199,9 +199,9 @@ namespace Microsoft.Web.WebView2.Core {
                 case "Runtime.executionContextsCleared": topContexts.Clear(); break;
                 case "Runtime.bindingCalled":
                     // Only the top document talks to CoreWebView2 (frames would need their own).
-                    if ((string)data["name"] == Binding && topContexts.Contains(Convert.ToInt64(data["executionContextId"])))
-                        WebMessageReceived?.Invoke(this, new CoreWebView2WebMessageReceivedEventArgs(Source, (string)data["payload"]));
-                    else if ((string)data["name"] == FocusBinding && topContexts.Contains(Convert.ToInt64(data["executionContextId"]))) PageFocus?.Invoke((string)data["payload"] == "1");
+                    if (!topContexts.Contains(Convert.ToInt64(data["executionContextId"]))) break;
+                    if ((string)data["name"] == Binding) WebMessageReceived?.Invoke(this, new CoreWebView2WebMessageReceivedEventArgs(Source, (string)data["payload"]));
+                    else if ((string)data["name"] == FocusBinding) PageFocus?.Invoke((string)data["payload"] == "1");
                     break;
                 case "Page.frameNavigated":
                     var frame = (Dictionary<string, object>)data["frame"];
