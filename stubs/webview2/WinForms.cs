@@ -4,7 +4,7 @@
 // its form is shown or hidden, and ends it on Dispose. As the control inside its form on Windows,
 // it holds the WinForms focus while the page has focus: it takes it when the page gains focus, takes
 // it back from a window of the app shown without activation (Mono activates those all the same),
-// and when the page's window loses focus to another application the form holding the focus is
+// and when the page's window loses focus to another application its form, if it holds the focus, is
 // deactivated and left without it.
 using System;
 using System.Drawing;
