@@ -59,11 +59,11 @@ namespace Microsoft.Web.WebView2.WinForms {
 
         private void OnPageFocus(bool focused) {
             if (focused) { if (!Focused) Focus(); return; }
-            var left = Application.OpenForms.Cast<Form>().FirstOrDefault(form => form != away && form.ContainsFocus);
-            if (left == null || left != FindForm()) return;
-            if (away == null) { away = new Form { Owner = FindForm(), ShowInTaskbar = false, FormBorderStyle = FormBorderStyle.None, StartPosition = FormStartPosition.Manual, Bounds = new Rectangle(-32000, -32000, 1, 1) }; away.Show(); }
+            var form = FindForm();
+            if (form == null || !form.ContainsFocus) return;
+            if (away == null) { away = new Form { Owner = form, ShowInTaskbar = false, FormBorderStyle = FormBorderStyle.None, StartPosition = FormStartPosition.Manual, Bounds = new Rectangle(-32000, -32000, 1, 1) }; away.Show(); }
             away.Focus();
-            typeof(Form).GetMethod("OnDeactivate", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(left, new object[] { EventArgs.Empty });
+            typeof(Form).GetMethod("OnDeactivate", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { EventArgs.Empty });
         }
 
         protected override void OnLostFocus(EventArgs e) {
