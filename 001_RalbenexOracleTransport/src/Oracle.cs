@@ -49,8 +49,8 @@ public sealed class LiveSession {
     /// </summary>
     public void Touch(){if(IsActive)inactivity.Restart();}
     // Consent, not input, owns a pre-approval timeout. Approval restarts the
-    // later control/viewing inactivity clock exactly once.
-    public void AwaitConsent(bool awaiting){awaitingConsent=awaiting;if(!awaiting)inactivity.Restart();}
+    // later control/viewing inactivity clock exactly once. Like Touch, it does nothing once inactive.
+    public void AwaitConsent(bool awaiting){if(!IsActive)return;awaitingConsent=awaiting;if(!awaiting)inactivity.Restart();}
     public long ControlEpoch{get;private set;}
     public long VoiceEpoch{get;private set;}
     public bool ClipboardAllowed{get{return IsActive && !DesktopPaused && clipboard;}}

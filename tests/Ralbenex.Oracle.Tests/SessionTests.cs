@@ -167,6 +167,23 @@ namespace Ralbenex.Oracle.Tests
         }
 
         [Fact]
+        public void AwaitedConsentOutlastsTheIdleLimitButCannotReviveASessionPastIt()
+        {
+            var session = new LiveSession(new string('A', 64), TimeSpan.FromMinutes(1), TimeSpan.FromMilliseconds(100));
+            session.AwaitConsent(true);
+            Thread.Sleep(250);
+            Assert.True(session.IsActive);
+            session.AwaitConsent(false);
+            Assert.True(session.IsActive);
+            Thread.Sleep(250);
+            Assert.False(session.IsActive);
+            session.AwaitConsent(true);
+            Assert.False(session.IsActive);
+            session.AwaitConsent(false);
+            Assert.False(session.IsActive);
+        }
+
+        [Fact]
         public void ChecklistGrantsOnlyItemsNotRevokedWhileThePromptWasOpen()
         {
             using (var host = NewHost(TestIdentities.ControllerPin))
