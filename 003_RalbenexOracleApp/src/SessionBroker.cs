@@ -1178,7 +1178,7 @@ namespace Ralbenex.Oracle.App
                 }
                 if (type == "quality" && p.Count == 2)
                 {
-                    DisplayQuality requested = (DisplayQuality)(byte)checked((int)Number(p, "quality"));
+                    DisplayQuality requested = (DisplayQuality)checked((byte)Number(p, "quality"));
                     DisplayProfile.For(requested);
                     browserDesktop.ReleaseAll();
                     browserDesktop.SetDisplayQuality(requested); displayQuality = requested;
