@@ -135,7 +135,7 @@ if(command=="setCloseToTray"&&!(data["enabled"] is bool))throw new InvalidDataEx
 if(command=="setSharedDisplays")DisplayIds(data["ids"]);
 if(command=="setViewerFullscreen"&&!(data["enabled"] is bool))throw new InvalidDataException("Full screen requires a boolean choice.");
 // DisplayProfile.For throws for any value that is not a defined preset.
-if(command=="setDisplayQuality"){if(!(data["quality"] is int))throw new InvalidDataException("Display quality requires a profile.");DisplayProfile.For((DisplayQuality)(byte)(int)data["quality"]);}
+if(command=="setDisplayQuality"){if(!(data["quality"] is int))throw new InvalidDataException("Display quality requires a profile.");DisplayProfile.For((DisplayQuality)checked((byte)(int)data["quality"]));}
 if(command=="input"){object action;object a,b;if(!data.TryGetValue("action",out action)||!(action is int)||(int)action<1||(int)action>9||!data.TryGetValue("a",out a)||!(a is int)||!data.TryGetValue("b",out b)||!(b is int)||!LiveSession.ValidateInput((InputAction)(byte)(int)action,(int)a,(int)b))throw new InvalidDataException("Input outside supported bounds.");}}
 /// <summary>
 /// The credential is kept only when asked and the endpoint is unchanged under ordinal comparison.
