@@ -1,4 +1,4 @@
-// Stand-in for account.remote-desk.example, the Oracle account API that NativeAccountClient (001) speaks:
+// Stand-in for account.remote-desk.example, the Oracle account API that NativeAccountClient (Ralbenex.Oracle.Transport) speaks:
 // POST /v1/native/link/start, /link/poll, /challenge, /execute. Every device that links joins one account
 // (owner@remote-desk.example). Link polls and signed actions are verified against the
 // device certificate sent at link/start. Where the real service waits for the owner in the portal (link approval,

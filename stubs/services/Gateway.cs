@@ -1,9 +1,9 @@
 // Stand-in for gateway.remote-desk.example, the Oracle relay gateway that GatewayProbe, GatewayRoom and RelayStream
-// (001) and the account server's `room` action reach.
+// (Ralbenex.Oracle.Transport) and the account server's `room` action reach.
 //   GET  /health      -> 200 "Oracle relay\n"
 //   POST /v1/rooms    (Authorization: Bearer <owner key>) -> 201 {id: 32 hex, hostKey, controllerKey: 64 hex,
 //                     expiresUtc: now + 5 min, invariant round-trip text}. A room that is not paired by then is gone.
-//   GET  /oracle/r/<id>  the relay. Its protocol is ours, shared with RelayStream (001):
+//   GET  /oracle/r/<id>  the relay. Its protocol is ours, shared with RelayStream (Ralbenex.Oracle.Transport):
 //     1. A WebSocket upgrade with the headers `Authorization: Bearer <token>` and `X-Oracle-Relay-Role: host|controller`.
 //        The gateway answers 404 if the room is unknown or expired, 401 without a bearer token, 403 if the role is
 //        not host/controller or the token is not that role's key (hostKey / controllerKey), 409 if that role is

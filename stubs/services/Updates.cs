@@ -1,5 +1,5 @@
-// Stand-in for integrations.example (IntegrationProbe in 001) and for downloads.example / updates.example, the
-// release catalog and installers (UpdateDelivery and ReleaseCatalog in 002).
+// Stand-in for integrations.example (IntegrationProbe in Ralbenex.Oracle.Transport) and for downloads.example / updates.example, the
+// release catalog and installers (UpdateDelivery and ReleaseCatalog in Ralbenex.Oracle.Windows).
 // The catalog's signing key is not in the code, so this stand-in signs with its own RSA-3072 key (catalog-key.xml in
 // the state dir): the app's signature check refuses the
 // catalog, as it must. The releases listed are the installers in <state>/installers (Ralbenex.Oracle.Setup-<v>.exe,

@@ -1,4 +1,4 @@
-// Stand-in for X509Certificate2.GetRSAPrivateKey (RSACertificateExtensions) as 001 calls it. Mono 6.8
+// Stand-in for X509Certificate2.GetRSAPrivateKey (RSACertificateExtensions) as Ralbenex.Oracle.Transport calls it. Mono 6.8
 // hands back an RSACryptoServiceProvider, which refuses OAEP with SHA-256 (NativeAccountClient.PollLink
 // decrypts the account grant that way). Compiled into the assembly only off Windows; declared in the
 // assembly's own namespace, it is found before the framework's extension and wraps the framework's
