@@ -36,7 +36,7 @@ namespace Ralbenex.Oracle.Windows
         [DllImport("gdi32.dll")]
         private static extern bool SetBrushOrgEx(IntPtr dc, int x, int y, out Point previous);
 
-        public static void CopyScreen(System.Drawing.Graphics target, Rectangle source, Rectangle destination)
+        public static void CopyScreen(Graphics target, Rectangle source, Rectangle destination)
         {
             // A zero window gives the whole-screen DC, which must always be released.
             IntPtr screen = GetDC(IntPtr.Zero);
@@ -45,7 +45,7 @@ namespace Ralbenex.Oracle.Windows
             finally { ReleaseDC(IntPtr.Zero, screen); }
         }
 
-        public static void Copy(System.Drawing.Graphics target, IntPtr sourceDc,
+        public static void Copy(Graphics target, IntPtr sourceDc,
             Rectangle source, Rectangle destination, bool layered)
         {
             if (target == null || sourceDc == IntPtr.Zero ||
@@ -437,7 +437,7 @@ namespace Ralbenex.Oracle.Windows
         [DllImport("user32.dll")]
         private static extern bool CloseDesktop(IntPtr desktop);
         [DllImport("user32.dll", CharSet = CharSet.Unicode)]
-        private static extern bool GetUserObjectInformation(IntPtr handle, int index, System.Text.StringBuilder value, int bytes, out int needed);
+        private static extern bool GetUserObjectInformation(IntPtr handle, int index, StringBuilder value, int bytes, out int needed);
         /// <summary>
         /// Captured once, from the session this process started in.
         /// </summary>
@@ -457,7 +457,7 @@ namespace Ralbenex.Oracle.Windows
             IntPtr desktop = OpenInputDesktop(0, false, 0x0001);
             if (desktop == IntPtr.Zero) return false;
             try {
-                var name = new System.Text.StringBuilder(256);
+                var name = new StringBuilder(256);
                 int needed;
                 // Index 2 asks for the name, and the size is in bytes, two per character. Any
                 // desktop other than "Default" returns false.
