@@ -310,14 +310,14 @@ namespace Ralbenex.Oracle.Windows
             // Only a resolved appearance is accepted. Palette names are case-sensitive.
             if (appearance != "light" && appearance != "dark")
                 throw new ArgumentException("Choose a resolved light or dark appearance.");
-            string normal, blind;
+            string accentOnLight, accentOnDark;
             switch (palette) {
-            case "original": normal = "#b44306"; blind = "#ffb17e"; break;
-            case "ocean": normal = "#087b85"; blind = "#6cdbdf"; break;
-            case "forest": normal = "#2a753f"; blind = "#9edbb0"; break;
-            case "plum": normal = "#8550b2"; blind = "#d5b3f2"; break;
-            case "graphite": normal = "#5d6572"; blind = "#e5bd86"; break;
-            case "black": normal = "#b44306"; blind = "#ffb17e"; break;
+            case "original": accentOnLight = "#b44306"; accentOnDark = "#ffb17e"; break;
+            case "ocean": accentOnLight = "#087b85"; accentOnDark = "#6cdbdf"; break;
+            case "forest": accentOnLight = "#2a753f"; accentOnDark = "#9edbb0"; break;
+            case "plum": accentOnLight = "#8550b2"; accentOnDark = "#d5b3f2"; break;
+            case "graphite": accentOnLight = "#5d6572"; accentOnDark = "#e5bd86"; break;
+            case "black": accentOnLight = "#b44306"; accentOnDark = "#ffb17e"; break;
             default: throw new ArgumentException("Choose a supported color palette.");
             }
             bool dark = appearance == "dark";
@@ -329,7 +329,7 @@ namespace Ralbenex.Oracle.Windows
                 Text = ColorTranslator.FromHtml(dark ? "#f2f2f2" : "#191919"),
                 Muted = ColorTranslator.FromHtml(dark ? "#bcbcbc" : "#595959"),
                 Border = ColorTranslator.FromHtml(dark ? "#6c6c6c" : "#777777"),
-                Accent = ColorTranslator.FromHtml(dark ? blind : normal),
+                Accent = ColorTranslator.FromHtml(dark ? accentOnDark : accentOnLight),
                 Danger = ColorTranslator.FromHtml(dark ? "#ffb4ab" : "#a12622"),
             };
             return new ViewerAppearance {
@@ -338,7 +338,7 @@ namespace Ralbenex.Oracle.Windows
                 Text = ColorTranslator.FromHtml(dark ? "#edf2fa" : "#102b50"),
                 Muted = ColorTranslator.FromHtml(dark ? "#b6c5d9" : "#52647b"),
                 Border = ColorTranslator.FromHtml(dark ? "#526078" : "#aebdce"),
-                Accent = ColorTranslator.FromHtml(dark ? blind : normal),
+                Accent = ColorTranslator.FromHtml(dark ? accentOnDark : accentOnLight),
                 Danger = ColorTranslator.FromHtml(dark ? "#ffb4ab" : "#a12622"),
             };
         }
