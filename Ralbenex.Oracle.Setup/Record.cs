@@ -27,14 +27,14 @@ sealed class InstalledProcess : IDisposable {
 	const int MaximumPath = 32768;
 	const string InspectionFailed = "Setup could not verify a running copy of Oracle. Exit Oracle from the Windows system tray and try again.";
 	readonly int pid;
-	readonly Microsoft.Win32.SafeHandles.SafeProcessHandle handle;
+	readonly SafeProcessHandle handle;
 
 	[DllImport("kernel32.dll", SetLastError = true)]
-	static extern Microsoft.Win32.SafeHandles.SafeProcessHandle OpenProcess(uint access, bool inherit, int pid);
+	static extern SafeProcessHandle OpenProcess(uint access, bool inherit, int pid);
 	[DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-	static extern bool QueryFullProcessImageName(SafeProcessHandle process, uint flags, System.Text.StringBuilder name, ref int size);
+	static extern bool QueryFullProcessImageName(SafeProcessHandle process, uint flags, StringBuilder name, ref int size);
 	[DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-	static extern uint GetFinalPathNameByHandle(SafeFileHandle file, System.Text.StringBuilder name, uint size, uint flags);
+	static extern uint GetFinalPathNameByHandle(SafeFileHandle file, StringBuilder name, uint size, uint flags);
 	[DllImport("kernel32.dll", SetLastError = true)]
 	static extern uint WaitForSingleObject(SafeProcessHandle process, uint milliseconds);
 	[DllImport("kernelbase.dll")]
@@ -83,7 +83,7 @@ sealed class InstalledProcess : IDisposable {
 		}
 	}
 	string? ImagePath() {
-		var name = new System.Text.StringBuilder(MaximumPath);
+		var name = new StringBuilder(MaximumPath);
 		var size = name.Capacity;
 		if (QueryFullProcessImageName(handle, 0, name, ref size)) return Path.GetFullPath(name.ToString());
 		int error = Marshal.GetLastWin32Error();
@@ -93,7 +93,7 @@ sealed class InstalledProcess : IDisposable {
 		throw new IOException(InspectionFailed, new Win32Exception(error));
 	}
 	internal static string CanonicalPath(FileStream file) {
-		var name = new System.Text.StringBuilder(MaximumPath);
+		var name = new StringBuilder(MaximumPath);
 		uint length = GetFinalPathNameByHandle(file.SafeFileHandle, name, unchecked((uint)name.Capacity), 0);
 		// A result at least the buffer size is the size the name needs, so the name did not fit
 		// and is rejected.
@@ -102,7 +102,7 @@ sealed class InstalledProcess : IDisposable {
 	}
 	internal static InstalledProcess OpenUpdateParent(int pid, string expectedPath) {
 		Package.NoLinks(Path.GetDirectoryName(expectedPath));
-		if ((File.GetAttributes(expectedPath) & System.IO.FileAttributes.ReparsePoint) != 0)
+		if ((File.GetAttributes(expectedPath) & FileAttributes.ReparsePoint) != 0)
 			throw new IOException(InspectionFailed);
 		var process = Open(pid, QueryAndSynchronize) ?? throw new IOException(InspectionFailed);
 		try {
