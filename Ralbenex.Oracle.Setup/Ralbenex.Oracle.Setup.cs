@@ -25,31 +25,31 @@ namespace Ralbenex.Oracle.Setup {
    FormBorderStyle=FormBorderStyle.FixedDialog;
    MaximizeBox=false;
    StartPosition=FormStartPosition.CenterScreen;
-   Font=new System.Drawing.Font("Segoe UI",10f);
+   Font=new Font("Segoe UI",10f);
    BackColor=Color.FromArgb(255,249,241);
    using(var icon=Assembly.GetExecutingAssembly().GetManifestResourceStream("Oracle.Icon"))
-    Icon=new System.Drawing.Icon(icon);
+    Icon=new Icon(icon);
    var outer=new TableLayoutPanel{AutoSize=true,AutoSizeMode=AutoSizeMode.GrowAndShrink,ColumnCount=1,Dock=DockStyle.Fill,Margin=Padding.Empty};
    Controls.Add(outer);
-   var banner=new Label{Text="ORACLE",Font=new System.Drawing.Font("Segoe UI",25f,FontStyle.Bold),ForeColor=Color.White,BackColor=Color.FromArgb(16,43,80),AutoSize=true,Dock=DockStyle.Fill,Padding=new Padding(30,23,30,23),Margin=Padding.Empty};
+   var banner=new Label{Text="ORACLE",Font=new Font("Segoe UI",25f,FontStyle.Bold),ForeColor=Color.White,BackColor=Color.FromArgb(16,43,80),AutoSize=true,Dock=DockStyle.Fill,Padding=new Padding(30,23,30,23),Margin=Padding.Empty};
    outer.Controls.Add(banner);
-   var title=new Label{Text=remove?"Remove Ralbenex Oracle":update?"Update Ralbenex Oracle":"Install Ralbenex Oracle",Font=new System.Drawing.Font("Segoe UI",21f,FontStyle.Bold),ForeColor=Color.FromArgb(16,43,80),AutoSize=true,Margin=new Padding(30,24,30,16)};
+   var title=new Label{Text=remove?"Remove Ralbenex Oracle":update?"Update Ralbenex Oracle":"Install Ralbenex Oracle",Font=new Font("Segoe UI",21f,FontStyle.Bold),ForeColor=Color.FromArgb(16,43,80),AutoSize=true,Margin=new Padding(30,24,30,16)};
    outer.Controls.Add(title);
    string version=Assembly.GetExecutingAssembly().GetName().Version.ToString(3);
    string installMessage="Install Ralbenex Oracle "+version+" for your Windows account.\n\nNo administrator account, background service or automatic startup.\nViewing, keyboard/mouse, voice input and microphone voice chat stay separate.";
    string updateMessage="Update Ralbenex Oracle to "+version+" for your Windows account.\n\nSetup will ask the current app to close. If it keeps running, you can choose to force close it. Closing Oracle ends active remote sessions and file transfers.";
-   message=new Label{AutoSize=true,MaximumSize=new System.Drawing.Size(590,0),MinimumSize=new System.Drawing.Size(560,135),Margin=new Padding(32,0,32,20),ForeColor=Color.FromArgb(70,87,105),Text=remove?
+   message=new Label{AutoSize=true,MaximumSize=new Size(590,0),MinimumSize=new Size(560,135),Margin=new Padding(32,0,32,20),ForeColor=Color.FromArgb(70,87,105),Text=remove?
 "Remove this app for your Windows account.\n\nYour device identity and protected settings will be kept. No remote session will be started."
 :(update?updateMessage:installMessage)+"\n\nLocation: "+Package.Root};
    outer.Controls.Add(message);
    var actions=new FlowLayoutPanel{AutoSize=true,AutoSizeMode=AutoSizeMode.GrowAndShrink,FlowDirection=FlowDirection.RightToLeft,Dock=DockStyle.Fill,Margin=new Padding(30,0,30,20)};
    outer.Controls.Add(actions);
-   action=new Button{Text=remove?"Remove app":update?"Update Oracle":"Install Oracle",AutoSize=true,MinimumSize=new System.Drawing.Size(160,45),BackColor=Color.FromArgb(216,81,8),ForeColor=Color.White,FlatStyle=FlatStyle.Flat};
+   action=new Button{Text=remove?"Remove app":update?"Update Oracle":"Install Oracle",AutoSize=true,MinimumSize=new Size(160,45),BackColor=Color.FromArgb(216,81,8),ForeColor=Color.White,FlatStyle=FlatStyle.Flat};
    actions.Controls.Add(action);
-   var close=new Button{Text="Close",AutoSize=true,MinimumSize=new System.Drawing.Size(105,45)};
+   var close=new Button{Text="Close",AutoSize=true,MinimumSize=new Size(105,45)};
    close.Click+=delegate{Close();};
    actions.Controls.Add(close);
-   var footer=new Label{Text="RALBENEX TECHNOLOGIES  /  WINDOWS "+System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString(3),ForeColor=Color.FromArgb(104,119,135),AutoSize=true,Font=new System.Drawing.Font("Segoe UI",8f),Margin=new Padding(32,0,32,18)};
+   var footer=new Label{Text="RALBENEX TECHNOLOGIES  /  WINDOWS "+Assembly.GetExecutingAssembly().GetName().Version.ToString(3),ForeColor=Color.FromArgb(104,119,135),AutoSize=true,Font=new Font("Segoe UI",8f),Margin=new Padding(32,0,32,18)};
    outer.Controls.Add(footer);
    action.Click+=delegate{
     // Disabled against double clicks. Every path that leaves the window open enables it again.
