@@ -212,7 +212,7 @@ sealed class InstalledProcess : IDisposable {
 			throw new IOException(InspectionFailed);
 		// A failed terminate is tolerated if the process has exited anyway.
 		if (termination.VerifyForClose(expectedCanonicalPath) &&
-			!TerminateProcess(termination.handle, TerminateAccess) && !termination.WaitForExit(0))
+			!TerminateProcess(termination.handle, 1) && !termination.WaitForExit(0))
 			throw new IOException("Windows could not force close Oracle. Exit it from the Windows system tray and try again.");
 	}
 }
