@@ -67,13 +67,13 @@ sealed class InstalledProcess : IDisposable {
 		try { foreach (var candidate in processes) {
 			var process = Open(candidate.Id, QueryAndSynchronize); if (process == null) continue;
 			// The handle moves to the result list only on a path match. Otherwise it is disposed.
-			bool opened = false;
+			bool kept = false;
 			try {
 				var image = process.ImagePath();
 				if (image != null && string.Equals(path, image, StringComparison.OrdinalIgnoreCase)) {
-					found.Add(process); opened = true;
+					found.Add(process); kept = true;
 				}
-			} finally { if (!opened) process.Dispose(); } }
+			} finally { if (!kept) process.Dispose(); } }
 		return found;
 		} catch {
 			foreach (var process in found) process.Dispose();
