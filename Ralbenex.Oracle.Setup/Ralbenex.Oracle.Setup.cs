@@ -71,7 +71,7 @@ namespace Ralbenex.Oracle.Setup {
      }
      // False means the app is still running and force close was declined or did not work. Install
      // must not run over the running app, so the user can retry.
-     if(!Package.CloseForUpdate(Package.Root,delegate{return ConfirmForceClose();}))
+     if(!Package.CloseForUpdate(Package.Root,ConfirmForceClose))
      {
       message.Text="Setup is ready to retry. You can exit Oracle from the Windows system tray or choose force close when prompted.";
       action.Enabled=true;
