@@ -49,7 +49,7 @@ namespace Ralbenex.Oracle.Setup {
    var close=new Button{Text="Close",AutoSize=true,MinimumSize=new Size(105,45)};
    close.Click+=delegate{Close();};
    actions.Controls.Add(close);
-   var footer=new Label{Text="RALBENEX TECHNOLOGIES  /  WINDOWS "+Assembly.GetExecutingAssembly().GetName().Version.ToString(3),ForeColor=Color.FromArgb(104,119,135),AutoSize=true,Font=new Font("Segoe UI",8f),Margin=new Padding(32,0,32,18)};
+   var footer=new Label{Text="RALBENEX TECHNOLOGIES  /  WINDOWS "+version,ForeColor=Color.FromArgb(104,119,135),AutoSize=true,Font=new Font("Segoe UI",8f),Margin=new Padding(32,0,32,18)};
    outer.Controls.Add(footer);
    action.Click+=delegate{
     // Disabled against double clicks. Every path that leaves the window open enables it again.
