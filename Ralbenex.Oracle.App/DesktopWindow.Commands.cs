@@ -577,7 +577,7 @@ namespace Ralbenex.Oracle.App
 
         private void UpdateTrayIdle()
         {
-            var machine = new TrayIdleStateMachine { builder = System.Runtime.CompilerServices.AsyncVoidMethodBuilder.Create(), window2 = this, state = -1 };
+            var machine = new TrayIdleStateMachine { builder = System.Runtime.CompilerServices.AsyncVoidMethodBuilder.Create(), window = this, state = -1 };
             machine.builder.Start(ref machine);
         }
 

@@ -50,15 +50,15 @@ namespace Ralbenex.Oracle.App {
         private static EventHandler<CoreWebView2PermissionRequestedEventArgs> PermissionRequestedHandler;
         private static EventHandler<CoreWebView2NewWindowRequestedEventArgs> NewWindowRequestedHandler;
         private static EventHandler<CoreWebView2DownloadStartingEventArgs> DownloadStartingHandler;
-        private static EventHandler<CoreWebView2NavigationStartingEventArgs> NavigationStartingHandler;
+        private static EventHandler<CoreWebView2NavigationStartingEventArgs> FrameNavigationBlocker;
         /// <summary>
-        /// Starts the WebView2 set-up, an async void method whose body is AsyncHandlerState.
+        /// Starts the WebView2 set-up, an async void method whose body is InitializeInterfaceStateMachine.
         /// </summary>
-        private void InitializeInterface() { var machine = new AsyncHandlerState { builder = AsyncVoidMethodBuilder.Create(), window3 = this, state = -1 }; machine.builder.Start(ref machine); }
-        private struct AsyncHandlerState : IAsyncStateMachine {
+        private void InitializeInterface() { var machine = new InitializeInterfaceStateMachine { builder = AsyncVoidMethodBuilder.Create(), window = this, state = -1 }; machine.builder.Start(ref machine); }
+        private struct InitializeInterfaceStateMachine : IAsyncStateMachine {
             public int state;
             public AsyncVoidMethodBuilder builder;
-            public DesktopWindow window3;
+            public DesktopWindow window;
             public string userDataFolder;
             public WebViewSetup setup;
             public EventHandler<CoreWebView2NavigationStartingEventArgs> navigationStartingHandler;
@@ -90,7 +90,7 @@ namespace Ralbenex.Oracle.App {
                                 state = -1;
                             } else {
                                 setup = new WebViewSetup();
-                                setup.Owner = window3;
+                                setup.Owner = window;
                                 userDataFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Ralbenex", "OracleApplication", "WebView");
                                 current = setup;
                                 created = CoreWebView2Environment.CreateAsync(null, userDataFolder, null).GetAwaiter();
@@ -105,7 +105,7 @@ namespace Ralbenex.Oracle.App {
                             current.environment = created.GetResult();
                             // setup and current are the same object on both paths, so the
                             // environment stored above is the one used here.
-                            TaskAwaiter interfaceReady = window3.web.EnsureCoreWebView2Async(setup.environment).GetAwaiter();
+                            TaskAwaiter interfaceReady = window.web.EnsureCoreWebView2Async(setup.environment).GetAwaiter();
                             if (!interfaceReady.IsCompleted) {
                                 state = 1;
                                 interfaceAwaiter = interfaceReady;
@@ -114,7 +114,7 @@ namespace Ralbenex.Oracle.App {
                             }
                             interfaceReady.GetResult();
                         }
-                        setup.core = window3.web.CoreWebView2;
+                        setup.core = window.web.CoreWebView2;
                         CoreWebView2 core = setup.core;
                         core.Settings.AreHostObjectsAllowed = false; core.Settings.AreDevToolsEnabled = false; core.Settings.AreDefaultContextMenusEnabled = false;
                         core.Settings.AreDefaultScriptDialogsEnabled = false; core.Settings.AreBrowserAcceleratorKeysEnabled = false;
@@ -126,14 +126,14 @@ namespace Ralbenex.Oracle.App {
                         core.NewWindowRequested += NewWindowRequestedHandler;
                         if (DownloadStartingHandler == null) DownloadStartingHandler = new EventHandler<CoreWebView2DownloadStartingEventArgs>(OnDownloadStarting);
                         core.DownloadStarting += DownloadStartingHandler;
-                        if (navigationStartingHandler == null) navigationStartingHandler = new EventHandler<CoreWebView2NavigationStartingEventArgs>(window3.OnNavigationStarting);
+                        if (navigationStartingHandler == null) navigationStartingHandler = new EventHandler<CoreWebView2NavigationStartingEventArgs>(window.OnNavigationStarting);
                         core.NavigationStarting += navigationStartingHandler;
-                        if (navigationCompletedHandler == null) navigationCompletedHandler = new EventHandler<CoreWebView2NavigationCompletedEventArgs>(window3.OnNavigationCompleted);
+                        if (navigationCompletedHandler == null) navigationCompletedHandler = new EventHandler<CoreWebView2NavigationCompletedEventArgs>(window.OnNavigationCompleted);
                         core.NavigationCompleted += navigationCompletedHandler;
-                        if (NavigationStartingHandler == null) NavigationStartingHandler = new EventHandler<CoreWebView2NavigationStartingEventArgs>(BlockNavigation);
+                        if (FrameNavigationBlocker == null) FrameNavigationBlocker = new EventHandler<CoreWebView2NavigationStartingEventArgs>(BlockNavigation);
                         // Every frame navigation is cancelled. This matches frame-src 'none' in
                         // the served headers.
-                        core.FrameNavigationStarting += NavigationStartingHandler;
+                        core.FrameNavigationStarting += FrameNavigationBlocker;
                         core.ProcessFailed += setup.OnProcessFailed;
                         // Every handler and setting is in place before Source is set below, so the
                         // first navigation is already filtered.
@@ -145,9 +145,9 @@ namespace Ralbenex.Oracle.App {
                         // content.
                         core.AddWebResourceRequestedFilter("*", CoreWebView2WebResourceContext.All);
                         core.WebResourceRequested += setup.OnWebResourceRequested;
-                        core.WebMessageReceived += window3.OnMessage;
-                        window3.web.Source = new Uri(Origin);
-                    } catch { MessageBox.Show(window3, "Oracle could not start its interface. Check that the Microsoft Edge WebView2 Runtime is installed and that all app files were extracted together.", "Oracle startup"); window3.ExitApplication(); }
+                        core.WebMessageReceived += window.OnMessage;
+                        window.web.Source = new Uri(Origin);
+                    } catch { MessageBox.Show(window, "Oracle could not start its interface. Check that the Microsoft Edge WebView2 Runtime is installed and that all app files were extracted together.", "Oracle startup"); window.ExitApplication(); }
                 } catch (Exception exception) { state = -2; builder.SetException(exception); return; }
                 state = -2;
                 builder.SetResult();
@@ -171,7 +171,7 @@ namespace Ralbenex.Oracle.App {
         private struct TrayIdleStateMachine : IAsyncStateMachine {
             public int state;
             public AsyncVoidMethodBuilder builder;
-            public DesktopWindow window2;
+            public DesktopWindow window;
             public CoreWebView2 webCore;
             private YieldAwaitable.YieldAwaiter yieldAwaiter;
             private TaskAwaiter<bool> suspendAwaiter;
@@ -180,8 +180,8 @@ namespace Ralbenex.Oracle.App {
                     bool releasePending = true;
                     bool proceed = true;
                     if (state != 0 && state != 1) {
-                        if (!window2.ready || window2.IsDisposed || window2.web.IsDisposed || window2.web.CoreWebView2 == null) proceed = false;
-                        else webCore = window2.web.CoreWebView2;
+                        if (!window.ready || window.IsDisposed || window.web.IsDisposed || window.web.CoreWebView2 == null) proceed = false;
+                        else webCore = window.web.CoreWebView2;
                     }
                     if (proceed) {
                         try {
@@ -190,9 +190,9 @@ namespace Ralbenex.Oracle.App {
                                 // request while a suspend is pending, or after the view is already
                                 // suspended, does nothing. Otherwise the view is hidden first,
                                 // because WebView2 suspends only a hidden control.
-                                if (!window2.TrayIdle) { window2.web.Visible = true; if (webCore.IsSuspended) webCore.Resume(); proceed = false; }
-                                else if (window2.traySuspendPending || webCore.IsSuspended) proceed = false;
-                                else { window2.traySuspendPending = true; window2.web.Visible = false; }
+                                if (!window.TrayIdle) { window.web.Visible = true; if (webCore.IsSuspended) webCore.Resume(); proceed = false; }
+                                else if (window.traySuspendPending || webCore.IsSuspended) proceed = false;
+                                else { window.traySuspendPending = true; window.web.Visible = false; }
                             }
                             if (proceed) {
                                 try {
@@ -224,7 +224,7 @@ namespace Ralbenex.Oracle.App {
                                         yielded.GetResult();
                                         // Tray state may have changed during the yield, so it is
                                         // checked again before suspending.
-                                        if (window2.ready && window2.TrayIdle) {
+                                        if (window.ready && window.TrayIdle) {
                                             TaskAwaiter<bool> suspension = webCore.TrySuspendAsync().GetAwaiter();
                                             if (!suspension.IsCompleted) {
                                                 state = 1;
@@ -236,10 +236,10 @@ namespace Ralbenex.Oracle.App {
                                             suspension.GetResult();
                                         }
                                     }
-                                } finally { if (releasePending) window2.traySuspendPending = false; }
+                                } finally { if (releasePending) window.traySuspendPending = false; }
                                 // If the window left tray-idle while the suspend was in progress,
                                 // the view is shown and resumed here.
-                                if (window2.ready && !window2.IsDisposed && !window2.web.IsDisposed && !window2.TrayIdle) { window2.web.Visible = true; if (webCore.IsSuspended) webCore.Resume(); }
+                                if (window.ready && !window.IsDisposed && !window.web.IsDisposed && !window.TrayIdle) { window.web.Visible = true; if (webCore.IsSuspended) webCore.Resume(); }
                             }
                         } catch (COMException) { } catch (InvalidOperationException) { }
                     }
