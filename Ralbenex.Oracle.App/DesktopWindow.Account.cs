@@ -181,7 +181,7 @@ sealed partial class DesktopWindow
         var handoff = new SignedUpdateWork { readyEvent = readyEvent!, proceedEvent = proceedEvent!, cancelEvent = cancelEvent!, Window = this, selected = selected, file = file, automatic = automatic };
         handoff.handoffTimer = new System.Windows.Forms.Timer { Interval = 250 };
         handoff.timeout = Stopwatch.StartNew(); handoff.completed = false;
-        handoff.finish = handoff.Finish; handoff.onClose = handoff.OnFormClosing2;
+        handoff.finish = handoff.Finish; handoff.onClose = handoff.OnWindowClosing;
         FormClosing += handoff.onClose;
         handoff.handoffTimer.Tick += handoff.CheckReady;
         handoff.handoffTimer.Start();

@@ -39,7 +39,7 @@ namespace Ralbenex.Oracle.App
             // run are ignored.
             var current = Interlocked.Read(ref voiceRun);
             var voice = new VoiceSession { owner = this, current = current, target = target, mode = mode, language = language };
-            var begin = voice.begin = new Action(voice.StartVoice2);
+            var begin = voice.begin = new Action(voice.StartListening);
             // Local voice waits ten ticks of 1000 ms, so it starts 10 seconds after the request.
             // Every tick except the last pushes state so the interface can show the remaining
             // seconds. While countdown is non-zero, neither TrayIdle nor UpdateIdle counts as

@@ -270,7 +270,7 @@ sealed partial class DesktopWindow:Form{
   else if(action!="configuration"){ReplyBrowserViewer(viewer,id,null);return;}
   viewer.Busy=true;
   // Stop closes the viewer whether the operation succeeds or fails.
-  new Thread(()=>{new BrowserViewerRequest2{viewer=viewer,id=id,action=action,payload=payload,Window=this}.Run();
+  new Thread(()=>{new BrowserViewerOperation{viewer=viewer,id=id,action=action,payload=payload,Window=this}.Run();
    if(action=="stop")Ui(()=>CloseBrowserViewer(viewer.Token));}){IsBackground=true}.Start();
  }
  void ReplyBrowserViewer(BrowserViewerContext viewer,int id,object? result){Post(new{type="browser-viewer-result",token=viewer.Token,id,ok=result!=null,result});}

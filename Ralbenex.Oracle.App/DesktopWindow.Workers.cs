@@ -160,7 +160,7 @@ namespace Ralbenex.Oracle.App
                 finally { readyEvent.Dispose(); proceedEvent.Dispose(); cancelEvent.Dispose(); }
             }
 
-            public void OnFormClosing2(object _, FormClosingEventArgs __)
+            public void OnWindowClosing(object _, FormClosingEventArgs __)
             {
                 finish(false);
             }

@@ -154,7 +154,7 @@ namespace Ralbenex.Oracle.App
             /// </summary>
             public void Run() { try { Window.accountClient.BrowserStop(grant, id); } catch { } }
         }
-        private sealed class BrowserViewerRequest2
+        private sealed class BrowserViewerOperation
         {
             public BrowserViewerContext viewer; public int id; public string action; public Dictionary<string, object> payload; public DesktopWindow Window;
             public void Run()
