@@ -247,16 +247,16 @@ namespace Ralbenex.Oracle.App
 
                 public void Complete()
                 {
-                    var si = Starter.Window;
-                    si.accountBusy = si.accountSyncing = false;
-                    if (si.accountClosing || Starter.grant != si.accountGrant) return;
-                    if (error != null) { si.AccountError(error, true); return; }
-                    si.accountSnapshot = result; si.ApplyUnattendedSnapshot();
-                    var deferred = si.accountBusy ? null : si.accountConnections.TakeDeferredRequest();
+                    var window = Starter.Window;
+                    window.accountBusy = window.accountSyncing = false;
+                    if (window.accountClosing || Starter.grant != window.accountGrant) return;
+                    if (error != null) { window.AccountError(error, true); return; }
+                    window.accountSnapshot = result; window.ApplyUnattendedSnapshot();
+                    var deferred = window.accountBusy ? null : window.accountConnections.TakeDeferredRequest();
                     // When a deferred request is sent, the status text and snapshot processing are
                     // skipped for this round.
-                    if (deferred != null) { try { si.RequestAccountConnection(deferred); } catch (Exception ex) { si.AccountError(ex, false); } }
-                    else { si.accountStatus = "Linked to " + result.Email + (si.accountAccepting ? " · Access requests allowed" : " · Access requests blocked"); si.ProcessAccountSnapshot(); si.PushState(); }
+                    if (deferred != null) { try { window.RequestAccountConnection(deferred); } catch (Exception ex) { window.AccountError(ex, false); } }
+                    else { window.accountStatus = "Linked to " + result.Email + (window.accountAccepting ? " · Access requests allowed" : " · Access requests blocked"); window.ProcessAccountSnapshot(); window.PushState(); }
                 }
             }
         }
@@ -286,22 +286,22 @@ namespace Ralbenex.Oracle.App
 
                 public void Complete()
                 {
-                    var si = SyncStarter.Window;
-                    si.accountBusy = false;
+                    var window = SyncStarter.Window;
+                    window.accountBusy = false;
                     // Only the link request that started this poll may complete it. A cancelled or
                     // replaced link request ignores late answers.
-                    if (si.accountClosing || si.accountLink != Poller.pending) return;
-                    if (error != null) si.AccountError(error, false);
+                    if (window.accountClosing || window.accountLink != Poller.pending) return;
+                    if (error != null) window.AccountError(error, false);
                     else if (result != null) {
                         try {
                             // The grant is saved before it becomes current. If Save throws, no
                             // in-memory state has changed yet.
-                            si.accountStore.Save(result); si.accountGrant = result; si.accountRestricted = false; si.accountRefreshAttempted = false; si.accountLink = null; si.accountSnapshot = null; si.accountTimer.Interval = 3000;
+                            window.accountStore.Save(result); window.accountGrant = result; window.accountRestricted = false; window.accountRefreshAttempted = false; window.accountLink = null; window.accountSnapshot = null; window.accountTimer.Interval = 3000;
                             // Only an explicit false stops access connections. Any other value
                             // resumes them.
-                            if (si.settings.AccessRequestsAllowed == false) si.accountConnections.Stop(); else si.accountConnections.Resume();
-                            si.accountStatus = "Linked to " + result.Email; si.PushState(); si.PollAccount();
-                        } catch (Exception ex) { si.AccountError(ex, false); }
+                            if (window.settings.AccessRequestsAllowed == false) window.accountConnections.Stop(); else window.accountConnections.Resume();
+                            window.accountStatus = "Linked to " + result.Email; window.PushState(); window.PollAccount();
+                        } catch (Exception ex) { window.AccountError(ex, false); }
                     }
                 }
             }
@@ -331,16 +331,16 @@ namespace Ralbenex.Oracle.App
 
                 public void Complete()
                 {
-                    var sr = Saver.Window;
-                    sr.accountBusy = false;
-                    if (sr.accountClosing || sr.accountGrant != Saver.grant) return;
-                    if (error != null) sr.AccountError(error, false);
+                    var window = Saver.Window;
+                    window.accountBusy = false;
+                    if (window.accountClosing || window.accountGrant != Saver.grant) return;
+                    if (error != null) window.AccountError(error, false);
                     else {
                         // The local snapshot is updated at once so the new profile shows before
                         // the next poll. PollAccount then reloads it from the server.
-                        var selected = sr.accountSnapshot == null ? null : sr.accountSnapshot.Devices.FirstOrDefault(MatchesPeer);
+                        var selected = window.accountSnapshot == null ? null : window.accountSnapshot.Devices.FirstOrDefault(MatchesPeer);
                         if (selected != null) { selected.AccessProfile = Saver.profile; selected.AccessProfileSaved = true; }
-                        sr.accountStatus = "Device access profile saved."; sr.PollAccount(); sr.PushState();
+                        window.accountStatus = "Device access profile saved."; window.PollAccount(); window.PushState();
                     }
                 }
 
@@ -376,19 +376,19 @@ namespace Ralbenex.Oracle.App
 
                 public void Complete()
                 {
-                    var ta = Saver.Window;
-                    ta.accountNicknameBusy = false;
-                    if (ta.accountClosing) return;
+                    var window = Saver.Window;
+                    window.accountNicknameBusy = false;
+                    if (window.accountClosing) return;
                     // A nickname counts as saved only if the same grant is still linked and a
                     // snapshot exists. Otherwise the page is told it failed, even if the server
                     // accepted it.
-                    bool exact = success && ta.accountGrant == Saver.grant && ta.AccountLinked && ta.accountSnapshot != null;
-                    if (exact && Saver.own) ta.accountSnapshot.OwnNickname = saved;
-                    else if (exact) { var selected = ta.accountSnapshot.Devices.FirstOrDefault(IsEditableRow); if (selected != null) selected.Nickname = saved; }
+                    bool exact = success && window.accountGrant == Saver.grant && window.AccountLinked && window.accountSnapshot != null;
+                    if (exact && Saver.own) window.accountSnapshot.OwnNickname = saved;
+                    else if (exact) { var selected = window.accountSnapshot.Devices.FirstOrDefault(IsEditableRow); if (selected != null) selected.Nickname = saved; }
                     // The pin is echoed so the page can match the result to its row. The nickname
                     // is null whenever the result is not exact.
-                    ta.Post(new { type = "device-nickname-result", ok = exact, pin = Saver.pin, nickname = exact ? saved : null });
-                    ta.PushState(); ta.PollAccount();
+                    window.Post(new { type = "device-nickname-result", ok = exact, pin = Saver.pin, nickname = exact ? saved : null });
+                    window.PushState(); window.PollAccount();
                 }
 
                 public bool IsEditableRow(NativeAccountDevice row) { return row.Fingerprint == Saver.pin && row.CanEditNickname; }
@@ -427,16 +427,16 @@ namespace Ralbenex.Oracle.App
 
                 public void Complete()
                 {
-                    var tg = Sender.Window;
-                    tg.accountBusy = false;
+                    var window = Sender.Window;
+                    window.accountBusy = false;
                     // A reply for an older connection epoch is cancelled on the server, so the
                     // request does not stay open there.
-                    if (tg.accountClosing || Sender.epoch != tg.accountConnectionEpoch) { if (id != null) tg.CancelAccountRequest(Sender.grant, id); return; }
-                    if (error != null) tg.AccountError(error, false);
-                    else if (!tg.accountConnections.AcceptReply(Sender.epoch, id)) {
-                        tg.CancelAccountRequest(Sender.grant, id);
+                    if (window.accountClosing || Sender.epoch != window.accountConnectionEpoch) { if (id != null) window.CancelAccountRequest(Sender.grant, id); return; }
+                    if (error != null) window.AccountError(error, false);
+                    else if (!window.accountConnections.AcceptReply(Sender.epoch, id)) {
+                        window.CancelAccountRequest(Sender.grant, id);
                     } else {
-                        tg.accountStatus = "Waiting for the host device. Viewing will require host approval."; tg.PushState(); tg.PollAccount();
+                        window.accountStatus = "Waiting for the host device. Viewing will require host approval."; window.PushState(); window.PollAccount();
                     }
                 }
             }
@@ -479,13 +479,13 @@ namespace Ralbenex.Oracle.App
 
                 public void Complete()
                 {
-                    var to = Starter.Window;
-                    to.accountBusy = false;
+                    var window = Starter.Window;
+                    window.accountBusy = false;
                     // A stale result cancels the server request even when the host call failed,
                     // because the request id is known without a reply.
-                    if (to.accountClosing || Starter.epoch != to.accountConnectionEpoch || to.accountRequestId != Starter.request.Id)
-                        to.CancelAccountRequest(Starter.grant, Starter.request.Id);
-                    else if (error != null) to.AccountError(error, false);
+                    if (window.accountClosing || Starter.epoch != window.accountConnectionEpoch || window.accountRequestId != Starter.request.Id)
+                        window.CancelAccountRequest(Starter.grant, Starter.request.Id);
+                    else if (error != null) window.AccountError(error, false);
                     else {
                         // The outer finally drops the reference to the session key on every path,
                         // including a refused start and thrown errors.
@@ -493,20 +493,20 @@ namespace Ralbenex.Oracle.App
                             try {
                                 // If the tracker refuses this epoch and request, the request is
                                 // cancelled and no session starts.
-                                if (!to.accountConnections.Start(Starter.epoch, Starter.request.Id)) {
-                                    to.CancelAccountRequest(Starter.grant, Starter.request.Id);
+                                if (!window.accountConnections.Start(Starter.epoch, Starter.request.Id)) {
+                                    window.CancelAccountRequest(Starter.grant, Starter.request.Id);
                                     return;
                                 }
                                 // A null lease means attended hosting, which waits for local
                                 // viewing approval.
-                                UnattendedLease lease = to.PrepareUnattendedHost(Starter.request, result);
-                                to.session.StartHost(result.Endpoint, result.Key, new TrustedDevice { Name = result.PeerName, Pin = result.Peer },
+                                UnattendedLease lease = window.PrepareUnattendedHost(Starter.request, result);
+                                window.session.StartHost(result.Endpoint, result.Key, new TrustedDevice { Name = result.PeerName, Pin = result.Peer },
                                     Starter.screens, lease, Starter.request.Profile ?? "custom", result.SessionExpiresAt);
-                                to.accountStatus = lease == null
+                                window.accountStatus = lease == null
                                     ? "Verified account device connected. Waiting for local viewing approval."
                                     : "Unattended session authorized by the owner. Voice and microphone are off.";
-                                to.PushState();
-                            } catch (Exception ex) { to.AccountError(ex, false); }
+                                window.PushState();
+                            } catch (Exception ex) { window.AccountError(ex, false); }
                         } finally { result.Key = null; }
                     }
                 }
@@ -538,24 +538,24 @@ namespace Ralbenex.Oracle.App
 
                 public void Complete()
                 {
-                    var ts = Joiner.Window;
-                    ts.accountBusy = false;
-                    if (ts.accountClosing || Joiner.epoch != ts.accountConnectionEpoch || ts.accountRequestId != Joiner.request.Id) {
+                    var window = Joiner.Window;
+                    window.accountBusy = false;
+                    if (window.accountClosing || Joiner.epoch != window.accountConnectionEpoch || window.accountRequestId != Joiner.request.Id) {
                         // A stale join only drops the join key. Unlike hosting, no cancel is sent.
                         if (result != null) result.JoinKey = null;
-                    } else if (error != null) ts.AccountError(error, false);
+                    } else if (error != null) window.AccountError(error, false);
                     else {
                         try {
-                            if (!ts.accountConnections.Start(Joiner.epoch, Joiner.request.Id)) {
+                            if (!window.accountConnections.Start(Joiner.epoch, Joiner.request.Id)) {
                                 result.JoinKey = null;
                                 return;
                             }
-                            ts.session.Connect(result, Joiner.request.Mode == "unattended", Joiner.request.Profile ?? "custom", Joiner.request.Authorization);
-                            ts.accountStatus = Joiner.request.Mode == "unattended"
+                            window.session.Connect(result, Joiner.request.Mode == "unattended", Joiner.request.Profile ?? "custom", Joiner.request.Authorization);
+                            window.accountStatus = Joiner.request.Mode == "unattended"
                                 ? "Connecting with the verified unattended authorization."
                                 : "Connecting to the account-linked device. Waiting for host approval.";
-                            ts.PushState();
-                        } catch (Exception ex) { ts.AccountError(ex, false); }
+                            window.PushState();
+                        } catch (Exception ex) { window.AccountError(ex, false); }
                     }
                 }
             }
@@ -605,32 +605,32 @@ namespace Ralbenex.Oracle.App
 
                 public void Complete()
                 {
-                    var ty = Refresher.Window;
-                    ty.accountBusy = false;
-                    if (ty.accountClosing || ty.accountGrant != Refresher.grant) return;
+                    var window = Refresher.Window;
+                    window.accountBusy = false;
+                    if (window.accountClosing || window.accountGrant != Refresher.grant) return;
                     if (error != null) {
                         var failure = error as NativeAccountException;
                         // Only a NativeAccountException with status 0, 429, 500 or above, or code
                         // "native_proof_expired" retries 15000 later. Any other failure sets
                         // accountRefreshRetryAt to 0 and asks for verification again.
                         bool retry = failure != null && (failure.Status == 0 || failure.Status == 429 || failure.Status >= 500 || failure.Code == "native_proof_expired");
-                        ty.accountRefreshRetryAt = retry ? NativeAccountClient.Now + 15000 : 0;
-                        ty.accountStatus = retry ? "Oracle could not check this saved device link. Retrying." : "Device verification expired or was revoked. Verify this PC to continue.";
-                        ty.PushState();
+                        window.accountRefreshRetryAt = retry ? NativeAccountClient.Now + 15000 : 0;
+                        window.accountStatus = retry ? "Oracle could not check this saved device link. Retrying." : "Device verification expired or was revoked. Verify this PC to continue.";
+                        window.PushState();
                     } else {
                         long previous = Refresher.grant.ExpiresAt;
                         try {
                             Refresher.grant.ExpiresAt = result.Unattended.GrantExpiresAt;
-                            ty.accountStore.Save(Refresher.grant);
-                            ty.accountRestricted = false; ty.accountRefreshAttempted = false;
-                            ty.accountSnapshot = result;
-                            ty.accountStatus = "Saved device link verified.";
-                            ty.PushState(); ty.PollAccount();
+                            window.accountStore.Save(Refresher.grant);
+                            window.accountRestricted = false; window.accountRefreshAttempted = false;
+                            window.accountSnapshot = result;
+                            window.accountStatus = "Saved device link verified.";
+                            window.PushState(); window.PollAccount();
                         } catch (Exception) {
                             Refresher.grant.ExpiresAt = previous;
-                            ty.accountRefreshRetryAt = NativeAccountClient.Now + 15000;
-                            ty.accountStatus = "Oracle could not save the refreshed device link. Retrying.";
-                            ty.PushState();
+                            window.accountRefreshRetryAt = NativeAccountClient.Now + 15000;
+                            window.accountStatus = "Oracle could not save the refreshed device link. Retrying.";
+                            window.PushState();
                         }
                     }
                 }
@@ -659,17 +659,17 @@ namespace Ralbenex.Oracle.App
 
                 public void Complete()
                 {
-                    var uc = Remover.Window;
-                    uc.accountBusy = false;
-                    if (error != null) uc.AccountError(error, false);
+                    var window = Remover.Window;
+                    window.accountBusy = false;
+                    if (error != null) window.AccountError(error, false);
                     else {
                         // The connection is stopped before the stored link and grant are cleared.
                         // A failed server unlink leaves the local link in place.
-                        uc.StopAccountConnection(false);
-                        uc.accountStore.Clear();
-                        uc.accountGrant = null; uc.accountSnapshot = null;
-                        uc.accountStatus = "Device unlinked. No remote access is active.";
-                        uc.PushState();
+                        window.StopAccountConnection(false);
+                        window.accountStore.Clear();
+                        window.accountGrant = null; window.accountSnapshot = null;
+                        window.accountStatus = "Device unlinked. No remote access is active.";
+                        window.PushState();
                     }
                 }
             }
@@ -775,19 +775,19 @@ namespace Ralbenex.Oracle.App
 
                 public void Complete()
                 {
-                    var vf = Starter.Window;
-                    vf.accountBusy = false;
+                    var window = Starter.Window;
+                    window.accountBusy = false;
                     // An enrollment finishing after the unattended policy epoch moved on is
                     // ignored.
-                    if (vf.accountClosing || Starter.grant != vf.accountGrant || Starter.policyEpoch != vf.unattendedEpoch) return;
-                    if (error != null) vf.AccountError(error, false);
+                    if (window.accountClosing || Starter.grant != window.accountGrant || Starter.policyEpoch != window.unattendedEpoch) return;
+                    if (error != null) window.AccountError(error, false);
                     else try {
                         // The store is enabled before the in-memory state. If Enable throws,
                         // unattendedLocal keeps its old value.
-                        vf.unattendedStore.Enable(result); vf.unattendedLocal = result; vf.unattendedReviewCurrent = null;
-                        vf.unattendedStatus = "Complete owner authenticator verification in the portal.";
-                        vf.OpenUnattendedReview(); vf.PushState();
-                    } catch (Exception ex) { vf.AccountError(ex, false); }
+                        window.unattendedStore.Enable(result); window.unattendedLocal = result; window.unattendedReviewCurrent = null;
+                        window.unattendedStatus = "Complete owner authenticator verification in the portal.";
+                        window.OpenUnattendedReview(); window.PushState();
+                    } catch (Exception ex) { window.AccountError(ex, false); }
                 }
             }
         }
@@ -827,16 +827,16 @@ namespace Ralbenex.Oracle.App
 
                 public void Complete()
                 {
-                    var vk = Starter.Window;
+                    var window = Starter.Window;
                     // Both busy flags are cleared before the stale check, so a dropped result
                     // never leaves them set.
-                    vk.unattendedActivationBusy = false;
-                    vk.accountBusy = false;
+                    window.unattendedActivationBusy = false;
+                    window.accountBusy = false;
                     // The result applies only to the same local enrollment, grant and policy epoch
                     // that started it.
-                    if (vk.accountClosing || vk.unattendedLocal != Starter.local || Starter.grant != vk.accountGrant || Starter.policyEpoch != vk.unattendedEpoch) return;
-                    if (error != null) vk.AccountError(error, false);
-                    else { vk.FinishUnattendedActivation(Starter.local, result); vk.PushState(); }
+                    if (window.accountClosing || window.unattendedLocal != Starter.local || Starter.grant != window.accountGrant || Starter.policyEpoch != window.unattendedEpoch) return;
+                    if (error != null) window.AccountError(error, false);
+                    else { window.FinishUnattendedActivation(Starter.local, result); window.PushState(); }
                 }
             }
         }
