@@ -263,18 +263,18 @@ namespace Ralbenex.Oracle.App
 
         private sealed class LinkPollStarter
         {
-            public AccountPollWork Window;
+            public AccountPollWork SyncWork;
             public NativeLinkRequest pending;
 
             public void PollLink()
             {
                 var completion = new LinkPollCompletion();
                 completion.Poller = this;
-                completion.SyncStarter = Window;
+                completion.SyncStarter = SyncWork;
                 completion.result = null; completion.error = null;
-                try { completion.result = Window.Window.accountClient.PollLink(pending); }
+                try { completion.result = SyncWork.Window.accountClient.PollLink(pending); }
                 catch (Exception ex) { completion.error = ex; }
-                Window.Window.Ui(new Action(completion.Complete));
+                SyncWork.Window.Ui(new Action(completion.Complete));
             }
 
             internal sealed class LinkPollCompletion
