@@ -221,7 +221,7 @@ namespace Ralbenex.Oracle.App
                                 try { available = IntegrationProbe.Check(); } catch { }
                                 Ui(new IntegrationCheckContext { owner = this, ok = available }.ReportHealth);
                             };
-                            var thread = new System.Threading.Thread(probe) { IsBackground = true };
+                            var thread = new Thread(probe) { IsBackground = true };
                             thread.Start();
                         }
                         break;
@@ -500,7 +500,7 @@ namespace Ralbenex.Oracle.App
                         // on the UI thread first, so a bad address fails before any thread starts.
                         var checkedAddress = new Uri(ReadText(data, "endpoint", 512));
                         RelayStream.ValidateEndpoint(checkedAddress);
-                        var probeCheck = new System.Threading.Thread(new GatewayCheckContext { address = checkedAddress, owner = this }.RunProbe);
+                        var probeCheck = new Thread(new GatewayCheckContext { address = checkedAddress, owner = this }.RunProbe);
                         probeCheck.IsBackground = true; probeCheck.Start();
                         break;
                     case "createInvitation":
@@ -520,7 +520,7 @@ namespace Ralbenex.Oracle.App
                         PushState();
                         var invitationAddress = settings.Gateway;
                         var invitationKey = ownerKey;
-                        var work = new System.Threading.Thread(new InvitationContext { pin = hostPin, device = selected, requestedScreens = requestedScreens, address = invitationAddress, key = invitationKey, owner = this }.CreateInvitation);
+                        var work = new Thread(new InvitationContext { pin = hostPin, device = selected, requestedScreens = requestedScreens, address = invitationAddress, key = invitationKey, owner = this }.CreateInvitation);
                         work.IsBackground = true; work.Start();
                         break;
                     case "reviewInvitation":

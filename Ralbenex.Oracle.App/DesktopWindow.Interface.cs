@@ -18,7 +18,7 @@ namespace Ralbenex.Oracle.App {
             public NativeAccountGrant Grant; public string Pin; public string SessionId; public readonly string Token = Guid.NewGuid().ToString("N"); public bool Requested, Busy, Closed;
         }
         private sealed class ExpiryTimerDisposer {
-            public System.Windows.Forms.Timer expiry;
+            public Timer expiry;
             /// <summary>
             /// Disposes the expiry timer together with the form.
             /// </summary>

@@ -203,7 +203,7 @@ namespace Ralbenex.Oracle.App {
         /// Nothing is sent while the web view is suspended, and a COM failure from a dying web view
         /// is ignored.
         /// </summary>
-        private void Post(object value){try{if(Local() && !web.CoreWebView2.IsSuspended) web.CoreWebView2.PostWebMessageAsJson(json.Serialize(value));}catch(System.Runtime.InteropServices.COMException){}}
+        private void Post(object value){try{if(Local() && !web.CoreWebView2.IsSuspended) web.CoreWebView2.PostWebMessageAsJson(json.Serialize(value));}catch(COMException){}}
         private void PushFrame(byte[] jpeg) {latestFrame=jpeg;if(viewer!=null)viewer.ShowFrame(jpeg);Post(new{type="frame",displayEpoch=session.DisplayEpoch,jpeg=Convert.ToBase64String(jpeg)});}
         private void PushState() {
             UpdateAccountSessionSafety();
@@ -250,7 +250,7 @@ namespace Ralbenex.Oracle.App {
                 if(core.IsSuspended)core.Resume();
                 core.Navigate(Origin);
             }catch(InvalidOperationException){ShowInterfaceUnavailable();}
-            catch(System.Runtime.InteropServices.COMException){ShowInterfaceUnavailable();}
+            catch(COMException){ShowInterfaceUnavailable();}
         }
         private void CompleteInterfaceRecovery(){
             // Needs both navigation completion and the page's ready message, in either order,

@@ -312,7 +312,7 @@ namespace Ralbenex.Oracle.App
             FormBorderStyle = FormBorderStyle.FixedToolWindow;
             AutoScaleDimensions = new SizeF(96F, 96F); AutoScaleMode = AutoScaleMode.Dpi;
             BackColor = Color.FromArgb(22, 29, 38); Font = new Font("Segoe UI", 9F); AutoSize = true;
-            AutoSizeMode = System.Windows.Forms.AutoSizeMode.GrowAndShrink; StartPosition = FormStartPosition.Manual;
+            AutoSizeMode = AutoSizeMode.GrowAndShrink; StartPosition = FormStartPosition.Manual;
 
             FlowLayoutPanel panel = new FlowLayoutPanel { AutoSize = true, Dock = DockStyle.Fill, Padding = new Padding(12) };
             panel.Controls.Add(status);

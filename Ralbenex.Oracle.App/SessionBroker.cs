@@ -289,7 +289,7 @@ namespace Ralbenex.Oracle.App
             try
             {
                 host = new HostEngine(identity, PeerPin, new DesktopAdapter(sharedIds),
-                    delegate(string peer, PermissionScope scope, System.Threading.CancellationToken token)
+                    delegate(string peer, PermissionScope scope, CancellationToken token)
                     {
                         if (unattended != null) return unattended.Allows(peer, scope) && !token.IsCancellationRequested;
                         bool? saved = profileConsent.SavedDecision(scope);
@@ -346,7 +346,7 @@ namespace Ralbenex.Oracle.App
                 host.ChatAvailabilityChanged = delegate { UpdateChatAvailability(current); };
                 host.ChatReceived = delegate(string text) { ReportChat(current, text, false); };
                 host.ChatSent = delegate(string text) { ReportChat(current, text, true); };
-                host.ChecklistConsent = delegate(string peer, int mask, System.Threading.CancellationToken token)
+                host.ChecklistConsent = delegate(string peer, int mask, CancellationToken token)
                     {
                         // View-only, unattended and invited-view sessions never get a checklist
                         // prompt. Other invited profiles are asked about Control alone, and only
@@ -364,7 +364,7 @@ namespace Ralbenex.Oracle.App
             }
             catch { Stop(); throw; }
         }
-        int AskChecklist(int mask, long current, System.Threading.CancellationToken token)
+        int AskChecklist(int mask, long current, CancellationToken token)
         {
             var item = new Decision { Id = Guid.NewGuid().ToString("N"), Requested = mask };
             ui(delegate
