@@ -860,7 +860,7 @@ sealed partial class DesktopWindow
     /// </summary>
     static string ScreenLayout(string[] ids)
     {
-        var displays = Ralbenex.Oracle.Windows.DesktopAdapter.AvailableDisplays();
+        var displays = DesktopAdapter.AvailableDisplays();
         // For example, a 1920x1080 monitor "1" at 0,0 contributes the line "1:0,0,1920,1080".
         var canonical = string.Join("\n", ids.OrderBy(x => x, StringComparer.Ordinal).Select(new LocalDisplayResolver { displays = displays }.BuildScreenKey));
         // 32 hash bytes become 64 lowercase hex characters once BitConverter's hyphens are

@@ -77,7 +77,7 @@ namespace Ralbenex.Oracle.App
             this.log = log;
             this.changed = changed;
             this.frame = frame;
-            identity = testIdentity ?? Ralbenex.Oracle.Transport.Identity.LoadOrCreate(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Ralbenex", "OraclePilot-v2"));
+            identity = testIdentity ?? Identity.LoadOrCreate(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Ralbenex", "OraclePilot-v2"));
             Status = "No session. No screen or audio is shared.";
         }
         void Update(string value)
@@ -215,7 +215,7 @@ namespace Ralbenex.Oracle.App
             }
         }
         internal X509Certificate2 AccountIdentity { get { return identity; } }
-        public string OwnPin { get { return Ralbenex.Oracle.Transport.Identity.Fingerprint(identity); } }
+        public string OwnPin { get { return Identity.Fingerprint(identity); } }
         public bool Active { get; private set; }
         public bool Viewing { get; private set; }
         public bool Control { get; private set; }
@@ -254,7 +254,7 @@ namespace Ralbenex.Oracle.App
             if (Active) throw new InvalidOperationException("Stop the current session first.");
             // Input counters exist only on the controller side.
             inputDiagnostic = hosting ? null : new InputDiagnostic();
-            pin = Ralbenex.Oracle.Transport.Identity.NormalizePin(pin);
+            pin = Identity.NormalizePin(pin);
             // The pin is normalized before the comparison, so a differently formatted own pin is
             // still refused.
             if (pin == OwnPin) throw new ArgumentException("Select another device.");
@@ -267,7 +267,7 @@ namespace Ralbenex.Oracle.App
             // see a mismatch.
             Interlocked.Increment(ref generation);
         }
-        public void StartHost(string endpoint, string key, Ralbenex.Oracle.Windows.TrustedDevice device, string[] sharedIds, UnattendedLease unattended = null, string accessProfile = "custom", long invitationExpiresAt = 0)
+        public void StartHost(string endpoint, string key, TrustedDevice device, string[] sharedIds, UnattendedLease unattended = null, string accessProfile = "custom", long invitationExpiresAt = 0)
         {
             AccessProfile = accessProfile;
             DeviceAccessProfile.ValidateRequest(accessProfile);
@@ -275,7 +275,7 @@ namespace Ralbenex.Oracle.App
             // throws without leaving a session half started.
             InvitationLease invitation = DeviceAccessProfile.IsInvited(accessProfile) ? new InvitationLease(invitationExpiresAt) : null;
             // Never send stored key material to an accidentally remote plaintext relay URL.
-            Ralbenex.Oracle.Transport.RelayStream.ValidateEndpoint(new Uri(endpoint));
+            RelayStream.ValidateEndpoint(new Uri(endpoint));
             Begin(device.Pin, device.Name, true);
             Unattended = unattended != null;
             // Unattended sessions take file and clipboard rights from the saved lease. Otherwise
@@ -356,7 +356,7 @@ namespace Ralbenex.Oracle.App
                             : AskChecklist(PermissionBatch.Control, current, token) : AskChecklist(mask, current, token);
                     };
                 SharedDisplays = host.SharedDisplays; DisplaySelection = 1; DisplayEpoch = 1;
-                SharedDisplayDescription = string.Join(", ", Array.ConvertAll(SharedDisplays, delegate(Ralbenex.Oracle.Transport.SharedDisplay value) { return value.Label + " (" + value.Width + " × " + value.Height + ")"; }));
+                SharedDisplayDescription = string.Join(", ", Array.ConvertAll(SharedDisplays, delegate(SharedDisplay value) { return value.Label + " (" + value.Width + " × " + value.Height + ")"; }));
                 AttachFiles(host.Files, current);
                 host.StartRelay(new Uri(endpoint), key);
                 Update(unattended == null ? "Host waiting for the invited device. No capture before verified peer and viewing approval."
@@ -526,7 +526,7 @@ namespace Ralbenex.Oracle.App
                         if (jpeg == null) ui(delegate { if (current == generation && Active) { DesktopPaused = true; hasViewFrame = false; Interlocked.Exchange(ref lastFrameTicks, 0); Interlocked.Increment(ref inputRevision); work.ClearPointer(); ViewerFocused = Microphone = Voice = Control = false; SetClipboardGrant(false); microphoneCapture.Stop(); changed(); } });
                         if (jpeg != null)
                         {
-                            Ralbenex.Oracle.Windows.JpegBounds.Validate(jpeg);
+                            JpegBounds.Validate(jpeg);
                             bool control = connection.HasControl, voice = connection.HasVoice, microphone = connection.HasMicrophone;
                             bool clipboard = connection.HasClipboard;
                             long displayEpoch = connection.DisplayEpoch; int displaySelection = connection.DisplaySelection;
@@ -786,7 +786,7 @@ namespace Ralbenex.Oracle.App
                 browserLive.AwaitConsent(true);
                 browserEmit = emit;
                 SharedDisplays = browserDesktop.SharedDisplays;
-                SharedDisplayDescription = string.Join(", ", Array.ConvertAll(SharedDisplays, delegate(Ralbenex.Oracle.Transport.SharedDisplay value) { return value.Label + " (" + value.Width + " × " + value.Height + ")"; }));
+                SharedDisplayDescription = string.Join(", ", Array.ConvertAll(SharedDisplays, delegate(SharedDisplay value) { return value.Label + " (" + value.Width + " × " + value.Height + ")"; }));
                 DisplaySelection = 1;
                 DisplayEpoch = browserEpoch = 1;
                 browserFrameId = 0;
