@@ -303,7 +303,7 @@ namespace Ralbenex.Oracle.App {
             PushState();
         }
         private void SetDisplayQuality(DisplayQuality quality) {
-            var _validated=DisplayProfile.For(quality);
+            DisplayProfile.For(quality);
             if(session.Hosting) throw new InvalidOperationException("Choose quality on the controller.");
             var previous=settings.DisplayQuality;settings.DisplayQuality=(int)quality;
             // On a failed save the previous quality is restored and the session is left unchanged.

@@ -119,7 +119,7 @@ namespace Ralbenex.Oracle.App
                         Window.session.StartBrowserHost(offer.Controller, screens, Window.Post, offer.InvitationProfile, offer.Id);
                         // The page receives the offer only after the local host session exists to
                         // handle its messages.
-                        Window.Post(new { type = "browser-start", id = offer.Id, offer = offer.Offer, iceServers = (object)offer.IceServers });
+                        Window.Post(new { type = "browser-start", id = offer.Id, offer = offer.Offer, iceServers = offer.IceServers });
                         Window.accountStatus = "Verified browser session. Screen viewing requires local approval.";
                         Window.PushState();
                     }

@@ -517,7 +517,7 @@ namespace Ralbenex.Oracle.App
                         long requestedAt = Stopwatch.GetTimestamp();
                         byte[] jpeg = connection.Poll();
                         // The poll time is clamped so the conversion to int cannot overflow.
-                        int elapsed = (int)Math.Min(2147483647.0, (Stopwatch.GetTimestamp() - requestedAt) * 1000.0 / Stopwatch.Frequency);
+                        int elapsed = (int)Math.Min(int.MaxValue, (Stopwatch.GetTimestamp() - requestedAt) * 1000.0 / Stopwatch.Frequency);
                         stage = SessionWorkStage.ValidateFrame;
                         if (current == Interlocked.Read(ref generation) && inputDiagnostic != null) inputDiagnostic.PollMilliseconds(elapsed);
                         // A null poll result means the host paused the desktop. Every grant is
