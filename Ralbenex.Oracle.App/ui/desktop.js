@@ -102,15 +102,15 @@
     enable('resumeAccountRequests', idle && a.linked); enable('openSharePortal', a.linked);
     show('ownNickname', a.linked && a.canEditNickname); value('ownNicknameText', a.nickname || a.originalName);
     enable('saveOwnNickname', !a.nicknameSaving);
-    const u2 = a.unattended;
+    const unattended = a.unattended;
     list('accountDevices', a.devices.map(d => [d.name, d.nickname, d.pin, d.platform, d.available, d.accessProfile, d.canEditNickname, d.browserHosting,
       d.unattendedAccepting, idle && a.linked && !a.connectionBusy, idle && a.linked && !a.busy, a.nicknameSaving, s.sharedDisplayIds.length > 0]), deviceRow);
-    text('unattendedStatus', u2.status + ' · enrolled ' + yes(u2.enrolled) + (u2.enrolled ? ' · active ' + yes(u2.active) + ' · paused ' + yes(u2.paused) +
-      ' · approval ' + (u2.approvalState || 'none') + ' · controller ' + (u2.controller || '') + ' · until ' + when(u2.expiresAt) : ''));
-    enable('reviewUnattended', u2.approvalState === 'pending');
-    enable('resumeUnattended', idle && a.linked && u2.enrolled && !u2.pending && !a.busy);
-    enable('revokeUnattended', idle && u2.enrolled);
-    list('policies', u2.policies.map(p => [p, idle && a.linked]), ([p, free]) => {
+    text('unattendedStatus', unattended.status + ' · enrolled ' + yes(unattended.enrolled) + (unattended.enrolled ? ' · active ' + yes(unattended.active) + ' · paused ' + yes(unattended.paused) +
+      ' · approval ' + (unattended.approvalState || 'none') + ' · controller ' + (unattended.controller || '') + ' · until ' + when(unattended.expiresAt) : ''));
+    enable('reviewUnattended', unattended.approvalState === 'pending');
+    enable('resumeUnattended', idle && a.linked && unattended.enrolled && !unattended.pending && !a.busy);
+    enable('revokeUnattended', idle && unattended.enrolled);
+    list('policies', unattended.policies.map(p => [p, idle && a.linked]), ([p, free]) => {
       const d = a.devices.find(x => x.pin === p.host), li = make('li', 'Trusted access to ' + (d ? d.nickname || d.name : p.host) + ' · ' +
         (p.enabled ? 'enabled' : 'disabled') + ' · control ' + yes(p.control) + ' · clipboard ' + yes(p.clipboard) + ' · files ' + yes(p.files) + ' · until ' + when(p.expiresAt) + ' ');
       li.append(button('Connect, view only', () => send('connectUnattended', { pin: p.host, control: false }), free && p.enabled),
