@@ -62,7 +62,7 @@ namespace Ralbenex.Oracle.Transport {
             try { Wire.Decode(packet.Data, reader => {
                 // The reply must echo this session and the exact poll number, so a stale or
                 // reordered reply is rejected rather than applied.
-                if (new Guid(reader.ReadBytes(MaxInputBurst)) != SessionId || reader.ReadInt64() != request) throw new InvalidDataException("Chat reply has the wrong session or order.");
+                if (new Guid(reader.ReadBytes(16)) != SessionId || reader.ReadInt64() != request) throw new InvalidDataException("Chat reply has the wrong session or order.");
                 result = (SessionChatResult)reader.ReadByte(); if ((byte)result > 2) throw new InvalidDataException("Invalid chat reply result.");
                 // An Unavailable result may never carry text. Only Accepted or Rejected replies
                 // can deliver a message.
@@ -169,8 +169,8 @@ namespace Ralbenex.Oracle.Transport {
 
         private void ReadStatus(byte[] data) {
             Wire.Decode(data, r => {
-                byte[] identity = r.ReadBytes(MaxInputBurst);
-                if (identity.Length != MaxInputBurst) throw new InvalidDataException();
+                byte[] identity = r.ReadBytes(16);
+                if (identity.Length != 16) throw new InvalidDataException();
                 Guid sessionIdentity = new Guid(identity);
                 // The first status fixes the session id. Any later status naming another session
                 // is rejected.
@@ -386,7 +386,7 @@ namespace Ralbenex.Oracle.Transport {
                 // The whole setup batch is written at once. This is refused during a burst or with
                 // acknowledgements pending, because their replies would be misread as setup
                 // replies.
-                using (var batch = new MemoryStream(MaxInputBurst)) {
+                using (var batch = new MemoryStream(16)) {
                     Wire.Send(batch, MessageType.DisplayQuality, new[] { (byte)quality });
                     var empty = new byte[0];
                     if (requestControl) Wire.Send(batch, MessageType.RequestControl, empty);
