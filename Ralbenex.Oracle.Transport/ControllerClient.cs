@@ -63,8 +63,8 @@ namespace Ralbenex.Oracle.Transport {
                 // The reply must echo this session and the exact poll number, so a stale or
                 // reordered reply is rejected rather than applied.
                 if (new Guid(reader.ReadBytes(16)) != SessionId || reader.ReadInt64() != request) throw new InvalidDataException("Chat reply has the wrong session or order.");
-                result = (SessionChatResult)reader.ReadByte(); if ((byte)result > 2) throw new InvalidDataException("Invalid chat reply result.");
-                // An Unavailable result may never carry text. Only Accepted or Rejected replies
+                result = (SessionChatResult)reader.ReadByte(); if (result > SessionChatResult.Limited) throw new InvalidDataException("Invalid chat reply result.");
+                // An Unavailable result may never carry text. Only Accepted or Limited replies
                 // can deliver a message.
                 incoming = SessionChat.ReadText(reader); if (result == SessionChatResult.Unavailable && incoming != null) throw new InvalidDataException("Unavailable chat carried a message.");
             }); } finally { Array.Clear(packet.Data, 0, packet.Data.Length); }
