@@ -446,7 +446,7 @@ namespace Ralbenex.Oracle.Transport {
             if (!inputBurst) DrainInputResponses();
             if (!HasControl || !LiveSession.ValidateInput(action, a, b)) throw new InvalidOperationException("Input is not permitted.");
             // sequence advances when Wire.Encode runs this writer, not when the lambda is created.
-            var generate = (Action<BinaryWriter>)(w => { w.Write(SessionId.ToByteArray()); w.Write(++sequence); w.Write(ControlEpoch); w.Write(DisplayEpoch); w.Write((byte)action); w.Write(a); w.Write(b); });
+            Action<BinaryWriter> generate = w => { w.Write(SessionId.ToByteArray()); w.Write(++sequence); w.Write(ControlEpoch); w.Write(DisplayEpoch); w.Write((byte)action); w.Write(a); w.Write(b); };
             if (inputBurst) {
                 // A burst may hold at most 16 unacknowledged inputs. The count rises only after
                 // the write succeeds.
