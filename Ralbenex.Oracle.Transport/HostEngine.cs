@@ -509,21 +509,21 @@ namespace Ralbenex.Oracle.Transport
                                 (authorityCurrent==null || controlRevision<=0) &&
                                 (!(savedPermissions && controlRevision>0) || pointerConflict);
                             if(!controlOffered)
-                                allowed&=~1;
+                                allowed&=~PermissionBatch.Control;
                             // Voice and microphone are never offered through the checklist in
                             // unattended mode.
                             if(session.VoiceCommandsAllowed || authorityCurrent!=null)
-                                allowed&=~2;
+                                allowed&=~PermissionBatch.Voice;
                             if(session.MicrophoneForwardingAllowed || speaker==null ||
                                 !speaker.Available || authorityCurrent!=null)
-                                allowed&=~4;
+                                allowed&=~PermissionBatch.Microphone;
                             // With saved permissions, clipboard is not offered again once it has
                             // been revoked.
                             bool clipboardOffered=!session.ClipboardAllowed && desktop is IClipboardDesktopAdapter &&
                                 (authorityCurrent==null || trustedClipboardAllowed) &&
                                 (!savedPermissions || scopeRevision[5]<=0);
                             if(!clipboardOffered)
-                                allowed&=~8;
+                                allowed&=~PermissionBatch.Clipboard;
                             // Held input is released, and the session is marked as awaiting
                             // consent, before the host user sees the checklist.
                             session.AwaitConsent(true);desktop.ReleaseAll();
@@ -546,7 +546,7 @@ namespace Ralbenex.Oracle.Transport
                             // Clear the conflict flag only when control was offered and no revoke
                             // happened during the dialog. A fresh conflict raised meanwhile stays
                             // set.
-                            if((allowed&1)!=0 && revisions[0]==controlRevision)pointerConflict=false;
+                            if((allowed&PermissionBatch.Control)!=0 && revisions[0]==controlRevision)pointerConflict=false;
                             // If the session ended, was cancelled or lost authority while the
                             // dialog was open, every grant is discarded.
                             if(stopped || cancellation.IsCancellationRequested || !session.IsActive ||
@@ -555,10 +555,10 @@ namespace Ralbenex.Oracle.Transport
                                 if((granted&(1<<i))!=0)
                                     session.SetPermission((PermissionScope)(i+2),true);
                         }
-                        if((granted&1)!=0)notify("LIVE keyboard/mouse approved locally.");
-                        if((granted&2)!=0)notify("LIVE voice input approved locally.");
-                        if((granted&4)!=0)notify("LIVE microphone voice chat approved locally.");
-                        if((granted&8)!=0)notify("LIVE clipboard text approved locally.");
+                        if((granted&PermissionBatch.Control)!=0)notify("LIVE keyboard/mouse approved locally.");
+                        if((granted&PermissionBatch.Voice)!=0)notify("LIVE voice input approved locally.");
+                        if((granted&PermissionBatch.Microphone)!=0)notify("LIVE microphone voice chat approved locally.");
+                        if((granted&PermissionBatch.Clipboard)!=0)notify("LIVE clipboard text approved locally.");
                         notify("Permission checklist reviewed. Only selected items were approved.");
                         Wire.Send(tls,MessageType.Status,Status());
                     }
@@ -575,7 +575,7 @@ namespace Ralbenex.Oracle.Transport
                             if(conflict && savedPermissions && authorityCurrent==null)
                             {
                                 lock(gate)session.AwaitConsent(true);
-                                try{granted=ChecklistConsent!=null && PermissionBatch.Subset(1,ChecklistConsent(pin,1,cancellation.Token))==1 && !cancellation.IsCancellationRequested;}
+                                try{granted=ChecklistConsent!=null && PermissionBatch.Subset(PermissionBatch.Control,ChecklistConsent(pin,PermissionBatch.Control,cancellation.Token))==PermissionBatch.Control && !cancellation.IsCancellationRequested;}
                                 finally{lock(gate)session.AwaitConsent(false);}
                             }
                             else
