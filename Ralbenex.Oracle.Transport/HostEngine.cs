@@ -521,7 +521,7 @@ namespace Ralbenex.Oracle.Transport
                             // been revoked.
                             bool clipboardOffered=!session.ClipboardAllowed && desktop is IClipboardDesktopAdapter &&
                                 (authorityCurrent==null || trustedClipboardAllowed) &&
-                                (!savedPermissions || scopeRevision[5]<=0);
+                                (!savedPermissions || scopeRevision[(int)PermissionScope.Clipboard]<=0);
                             if(!clipboardOffered)
                                 allowed&=~PermissionBatch.Clipboard;
                             // Held input is released, and the session is marked as awaiting
@@ -600,14 +600,14 @@ namespace Ralbenex.Oracle.Transport
                     {
                         Wire.RequireEmpty(request);
                         long revision;
-                        lock(gate)revision=scopeRevision[5];
+                        lock(gate)revision=scopeRevision[(int)PermissionScope.Clipboard];
                         bool granted=(authorityCurrent==null || trustedClipboardAllowed) &&
                             (!savedPermissions || revision<=0) && desktop is IClipboardDesktopAdapter &&
                             Ask(PermissionScope.Clipboard);
                         lock(gate)
                         {
                             // The same revision check applies to clipboard approval.
-                            granted=granted && revision==scopeRevision[5] && !stopped &&
+                            granted=granted && revision==scopeRevision[(int)PermissionScope.Clipboard] && !stopped &&
                                 session.IsActive;
                             if(!stopped)session.SetPermission(PermissionScope.Clipboard,granted);
                         }
