@@ -744,7 +744,7 @@ namespace Ralbenex.Oracle.Transport
                                         // prompt still open. The flag lets a later request
                                         // re-approve through the checklist.
                                         controlRevision++;pointerConflict=true;
-                                        notify("Control revoked: pointer position changed unexpectedly. Viewing remains active. Review keyboard and mouse access before continuing.");
+                                        notify(VerifiedInput.PointerConflictMessage);
                                     }
                                 }
                                 catch(DesktopFailureException error)
