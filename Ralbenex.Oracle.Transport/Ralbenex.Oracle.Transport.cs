@@ -167,7 +167,7 @@ public static string ValidateRequest(string value){if(value=="custom"||IsInvited
 /// approvedMask starts equal to FullRequest, so until a subset is recorded, every requested bit
 /// counts as approved.
 /// </summary>
-public sealed class DeviceProfileConsent{private readonly string profile;private bool fullApproved;private const int FullRequest=9;private int approvedMask=9;public DeviceProfileConsent(string profile){this.profile=DeviceAccessProfile.ValidateRequest(profile);}
+public sealed class DeviceProfileConsent{private readonly string profile;private bool fullApproved;private const int FullRequest=9;private int approvedMask=FullRequest;public DeviceProfileConsent(string profile){this.profile=DeviceAccessProfile.ValidateRequest(profile);}
 /// <summary>
 /// Returns false to deny outright, a value to reuse a stored answer, or null when the user must be
 /// asked.
