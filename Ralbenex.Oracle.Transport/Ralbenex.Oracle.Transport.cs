@@ -160,8 +160,8 @@ public static class DeviceAccessProfile{public const string ViewOnly="view-only"
 public const string InvitedView="invited-view";public const string InvitedControl="invited-control";
 public static string Validate(string value){if(value!=ViewOnly&&value!=AttendedFull&&value!=UnattendedFull)throw new InvalidDataException("Choose a supported device access profile.");
 return value;}
-public static bool IsInvited(string value){return value=="invited-view"||value=="invited-control";}
-public static bool AllowsInvitationScope(string profile,PermissionScope scope){return !IsInvited(profile)||scope==PermissionScope.View||(profile=="invited-control"&&scope==PermissionScope.Control);}
+public static bool IsInvited(string value){return value==InvitedView||value==InvitedControl;}
+public static bool AllowsInvitationScope(string profile,PermissionScope scope){return !IsInvited(profile)||scope==PermissionScope.View||(profile==InvitedControl&&scope==PermissionScope.Control);}
 public static string ValidateRequest(string value){if(value=="custom"||IsInvited(value))return value;return Validate(value);}}
 /// <summary>
 /// approvedMask starts equal to FullRequest, so until a subset is recorded, every requested bit
@@ -174,14 +174,14 @@ public sealed class DeviceProfileConsent{private readonly string profile;private
 /// </summary>
 public bool? SavedDecision(PermissionScope scope){
 if(!DeviceAccessProfile.AllowsInvitationScope(profile,scope))return false;
-if(profile=="view-only"&&scope!=PermissionScope.View)return false;if(profile=="attended-full"&&fullApproved&&(scope==PermissionScope.Control||scope==PermissionScope.Clipboard))return (approvedMask&PermissionBatch.Bit(scope))!=0;return null;}
-public void RecordViewDecision(bool allowed){fullApproved=profile=="attended-full"&&allowed;}
+if(profile==DeviceAccessProfile.ViewOnly&&scope!=PermissionScope.View)return false;if(profile==DeviceAccessProfile.AttendedFull&&fullApproved&&(scope==PermissionScope.Control||scope==PermissionScope.Clipboard))return (approvedMask&PermissionBatch.Bit(scope))!=0;return null;}
+public void RecordViewDecision(bool allowed){fullApproved=profile==DeviceAccessProfile.AttendedFull&&allowed;}
 /// <summary>
 /// The mask is stored before fullApproved is set, so SavedDecision only reads it once the combined
 /// approval is in place.
 /// </summary>
 public void RecordViewDecision(bool allowed,int selected){PermissionBatch.Subset(FullRequest,selected);approvedMask=selected;RecordViewDecision(allowed);}
-public bool CombinedApproval{get{return profile=="attended-full";}}}
+public bool CombinedApproval{get{return profile==DeviceAccessProfile.AttendedFull;}}}
 public static class DeviceNickname{public const int MaxLength=48;
 public static string Normalize(string value){
 if(value==null)return null;
