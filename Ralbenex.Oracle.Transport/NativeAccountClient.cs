@@ -200,7 +200,7 @@ namespace Ralbenex.Oracle.Transport
 			object value;
 			if (!row.TryGetValue(key, out value) || value == null) return null;
 			string text = value as string;
-			if (text == null || text.Length > 48 || DeviceNickname.Normalize(text) != text) throw new InvalidDataException("Invalid device nickname.");
+			if (text == null || text.Length > DeviceNickname.MaxLength || DeviceNickname.Normalize(text) != text) throw new InvalidDataException("Invalid device nickname.");
 			return text;
 		}
 		private static string ReadOptionalNickname(Dictionary<string, object> row, string key)

@@ -125,9 +125,9 @@ if(command=="browserEvent"){string id=data["id"] as string,kind=data["kind"] as 
 string[] kinds={"answer","packet","closed","chat-send"};if(id==null||!NativeAccountClient.IsHex(id,64)||kind==null||Array.IndexOf(kinds,kind)<0||value==null||
 value.Length>16384)throw new InvalidDataException("Invalid browser event.");}
 if(command=="saveDeviceAccessProfile"){Identity.NormalizePin(data["pin"] as string);DeviceAccessProfile.Validate(data["profile"] as string);}
-if(command=="setDeviceNickname"){Identity.NormalizePin(data["pin"] as string);string nickname=data["nickname"] as string;if(nickname==null||nickname.Length>48)throw new InvalidDataException("Invalid device nickname.");}
+if(command=="setDeviceNickname"){Identity.NormalizePin(data["pin"] as string);string nickname=data["nickname"] as string;if(nickname==null||nickname.Length>DeviceNickname.MaxLength)throw new InvalidDataException("Invalid device nickname.");}
 // JSON numbers may arrive as int or long, so both are accepted here.
-if(command=="sendSessionChat"){object epoch=data["epoch"];string text=data["text"] as string;if((!(epoch is int)&&!(epoch is long))||Convert.ToInt64(epoch)<1||text==null||text.Length>1024)throw new InvalidDataException("Invalid session chat command.");}
+if(command=="sendSessionChat"){object epoch=data["epoch"];string text=data["text"] as string;if((!(epoch is int)&&!(epoch is long))||Convert.ToInt64(epoch)<1||text==null||text.Length>SessionChat.MaxCharacters)throw new InvalidDataException("Invalid session chat command.");}
 if(command=="connectUnattended"&&!(data["control"] is bool))throw new InvalidDataException("Control requires a boolean choice.");
 if(command=="setViewerZoom"){if(!(data["percent"] is int))throw new InvalidDataException("Zoom requires an integer percentage.");ViewerZoom.Validate((int)data["percent"]);}
 if(command=="saveUpdatePreferences"&&(!(data["checks"] is bool)||!(data["mode"] is int)||(int)data["mode"]<0||(int)data["mode"]>2))throw new InvalidDataException("Invalid update preferences.");
