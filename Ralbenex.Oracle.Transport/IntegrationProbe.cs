@@ -11,12 +11,12 @@ namespace Ralbenex.Oracle.Transport {
   public static bool Validate(string body) {
    if(body==null||body.Length>16384) throw new InvalidDataException("Invalid integration status.");
    var serializer=new JavaScriptSerializer{MaxJsonLength=16384,RecursionLimit=4};
-   var value=serializer.Deserialize<Dictionary<string,object>>(body);object schema,service,remote,service_connected,feedback_connected,administration_connected;
+   var value=serializer.Deserialize<Dictionary<string,object>>(body);object schema,service,remote,serviceConnected,feedbackConnected,administrationConnected;
    // JavaScriptSerializer yields int for small whole numbers, so 1.0 or "1" is rejected. The
    // status is invalid if remoteAccessGranted is true.
-   if(value==null||!value.TryGetValue("schemaVersion",out schema)||!(schema is int)||(int)schema!=1||!value.TryGetValue("service",out service)||!Object.Equals(service,"ralbenex-oracle-integrations")||!value.TryGetValue("remoteAccessGranted",out remote)||!(remote is bool)||(bool)remote||!value.TryGetValue("serviceConnected",out service_connected)||!(service_connected is bool)||!value.TryGetValue("feedbackConnected",out feedback_connected)||!(feedback_connected is bool)||!value.TryGetValue("administrationConnected",out administration_connected)||!(administration_connected is bool)) throw new InvalidDataException("Invalid integration status.");
+   if(value==null||!value.TryGetValue("schemaVersion",out schema)||!(schema is int)||(int)schema!=1||!value.TryGetValue("service",out service)||!Object.Equals(service,"ralbenex-oracle-integrations")||!value.TryGetValue("remoteAccessGranted",out remote)||!(remote is bool)||(bool)remote||!value.TryGetValue("serviceConnected",out serviceConnected)||!(serviceConnected is bool)||!value.TryGetValue("feedbackConnected",out feedbackConnected)||!(feedbackConnected is bool)||!value.TryGetValue("administrationConnected",out administrationConnected)||!(administrationConnected is bool)) throw new InvalidDataException("Invalid integration status.");
    // Healthy only when all three connections report true.
-   return (bool)service_connected&&(bool)feedback_connected&&(bool)administration_connected;
+   return (bool)serviceConnected&&(bool)feedbackConnected&&(bool)administrationConnected;
   }
   public static bool Check() {
    // Redirects are not followed; a 3xx response then fails the status check below.
