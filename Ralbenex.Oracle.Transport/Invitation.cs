@@ -57,8 +57,8 @@ namespace Ralbenex.Oracle.Transport {
    using(HttpWebResponse response=(HttpWebResponse)request.GetResponse()){
     // Only 201 Created is accepted.
     if(response.StatusCode!=HttpStatusCode.Created||response.ContentLength>4096)throw new IOException("Gateway could not create a session.");
-    using(Stream stream=response.GetResponseStream())using(MemoryStream mem=new MemoryStream()){byte[] b=new byte[1024];int r;while((r=stream.Read(b,0,b.Length))>0){if(mem.Length+r>4096)throw new InvalidDataException("Gateway response too large.");mem.Write(b,0,r);}
-     var data=(new JavaScriptSerializer{MaxJsonLength=4096,RecursionLimit=8}).Deserialize<Dictionary<string,object>>(Encoding.UTF8.GetString(mem.ToArray()));string id=(string)data["id"];if(!Regex.IsMatch(id,"\\A[a-f0-9]{32}\\z"))throw new InvalidDataException("Invalid room identifier.");
+    using(Stream stream=response.GetResponseStream())using(MemoryStream memory=new MemoryStream()){byte[] buffer=new byte[1024];int count;while((count=stream.Read(buffer,0,buffer.Length))>0){if(memory.Length+count>4096)throw new InvalidDataException("Gateway response too large.");memory.Write(buffer,0,count);}
+     var data=(new JavaScriptSerializer{MaxJsonLength=4096,RecursionLimit=8}).Deserialize<Dictionary<string,object>>(Encoding.UTF8.GetString(memory.ToArray()));string id=(string)data["id"];if(!Regex.IsMatch(id,"\\A[a-f0-9]{32}\\z"))throw new InvalidDataException("Invalid room identifier.");
      // AssumeUniversal with AdjustToUniversal yields a Utc-kind value even without a zone suffix.
      var room=new GatewayRoom{Endpoint=new UriBuilder(gateway){Path="/oracle/r/"+id}.Uri.AbsoluteUri,HostKey=(string)data["hostKey"],ControllerKey=(string)data["controllerKey"],ExpiresUtc=DateTime.Parse((string)data["expiresUtc"],CultureInfo.InvariantCulture,DateTimeStyles.AdjustToUniversal|DateTimeStyles.AssumeUniversal)};
      // The host and controller keys must differ, and the room must expire within the next five
