@@ -8,7 +8,7 @@ namespace Ralbenex.Oracle.Transport {
   long maximumPoll;
   int maximumInputWindow;
   public void PipelineDepth(int value) {
-   if(value<0||value>16) throw new ArgumentOutOfRangeException("value");
+   if(value<0||value>ControllerClient.MaxInputBurst) throw new ArgumentOutOfRangeException("value");
    // The compare-exchange loop only ever raises the maximum and retries if another thread changed
    // it meanwhile.
    int snapshot; do { snapshot=maximumInputWindow; if(snapshot>=value) break; } while(Interlocked.CompareExchange(ref maximumInputWindow,value,snapshot)!=snapshot);
