@@ -22,7 +22,7 @@ namespace Ralbenex.Oracle.Transport {
         private readonly object chatGate = new object();
         private readonly SessionChatOutbox chatOutbox = new SessionChatOutbox();
         private readonly Stopwatch chatClock = Stopwatch.StartNew();
-        private long issuedChatPoll, nextChatPoll;
+        private long issuedChatPoll, nextChatPollAt;
         private bool chatAvailable;
         private volatile bool disposed;
         public bool ChatAvailable { get { lock (chatGate) return !disposed && chatAvailable; } }
@@ -40,10 +40,10 @@ namespace Ralbenex.Oracle.Transport {
         }
         private void SendPollWithChat(out long request, out string outgoing) {
             request = 0; outgoing = null; var now = chatClock.ElapsedMilliseconds;
-            if (SessionChat.Advertises(SessionId) && now >= nextChatPoll) {
+            if (SessionChat.Advertises(SessionId) && now >= nextChatPollAt) {
                 // Chat rides along with at most one poll every 250 ms. Each chat poll gets the
                 // next request number, which the reply has to echo.
-                nextChatPoll = now + 250; request = ++issuedChatPoll;
+                nextChatPollAt = now + 250; request = ++issuedChatPoll;
                 lock (chatGate) outgoing = chatAvailable ? chatOutbox.Take() : null;
             }
             lock (writeGate) {
