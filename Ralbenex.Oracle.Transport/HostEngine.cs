@@ -855,8 +855,7 @@ namespace Ralbenex.Oracle.Transport
                         if(report)notify("Capture completed: "+timer.ElapsedMilliseconds+" ms; "+latestFrame.Length+" bytes.");
                         Wire.Send(tls,MessageType.Frame,Wire.Encode(w=>
                         {
-                            byte[] frameStatus=Status();
-                            w.Write(frameStatus);
+                            w.Write(Status());
                             w.Write(latestFrame);
                         }));
                         // The idle clock is refreshed again after the frame is sent, so slow
