@@ -42,9 +42,9 @@ namespace Ralbenex.Oracle.Transport
             byte[] identifier=reader.ReadBytes(16); if(identifier.Length!=16) throw new InvalidDataException();
             // 720 is an upper bound of 180 characters at 4 UTF-8 bytes each.
             int count=reader.ReadUInt16(); if(count<1 || count>(180*4)) throw new InvalidDataException();
-            byte[] bytesName=reader.ReadBytes(count); if(bytesName.Length!=count) throw new InvalidDataException();
+            byte[] nameBytes=reader.ReadBytes(count); if(nameBytes.Length!=count) throw new InvalidDataException();
             // This decoder throws on invalid UTF-8 instead of substituting characters.
-            FileOffer offer=new FileOffer{Id=new Guid(identifier),Name=new UTF8Encoding(false,true).GetString(bytesName),Length=reader.ReadInt64(),Digest=reader.ReadString()};
+            FileOffer offer=new FileOffer{Id=new Guid(identifier),Name=new UTF8Encoding(false,true).GetString(nameBytes),Length=reader.ReadInt64(),Digest=reader.ReadString()};
             offer.Validate(); return offer;
         }
     }
