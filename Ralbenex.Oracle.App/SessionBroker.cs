@@ -311,7 +311,7 @@ namespace Ralbenex.Oracle.App
                         });
                         // This blocks the host-engine thread for up to 180000 ms (3 minutes). A
                         // timeout, cancellation or an unset Approved all count as a refusal.
-                        int position = WaitHandle.WaitAny(new[] { item.Signal.WaitHandle, token.WaitHandle }, 180000);
+                        int position = WaitHandle.WaitAny(new[] { item.Signal.WaitHandle, token.WaitHandle }, LiveSession.ConsentDecisionMilliseconds);
                         bool result = position == 0 && item.Approved && !token.IsCancellationRequested;
                         if (scope == PermissionScope.View) profileConsent.RecordViewDecision(result, accessProfile == DeviceAccessProfile.AttendedFull ? item.Selected : PermissionBatch.None);
                         // Pending state is cleared and the signal disposed on the UI thread.
@@ -372,7 +372,7 @@ namespace Ralbenex.Oracle.App
                 if (generation != current || !Active) { item.Signal.Set(); return; }
                 decision = item; PendingId = item.Id; PendingScope = "checklist"; PendingMask = mask; changed();
             });
-            int position = WaitHandle.WaitAny(new[] { item.Signal.WaitHandle, token.WaitHandle }, 180000);
+            int position = WaitHandle.WaitAny(new[] { item.Signal.WaitHandle, token.WaitHandle }, LiveSession.ConsentDecisionMilliseconds);
             int result = position == 0 && !token.IsCancellationRequested ? item.Selected : 0;
             ui(delegate { if (decision == item) { decision = null; PendingId = PendingScope = null; PendingMask = 0; changed(); } item.Signal.Dispose(); });
             return result;
