@@ -84,7 +84,8 @@ namespace Ralbenex.Oracle.Tests
         private SessionBroker Host()
         {
             var host = Get<SessionBroker>(window, "session");
-            var controller = new SessionBroker(work => window.BeginInvoke(work), message => { }, () => { }, frame => { }, DisplayQuality.Balanced, TestIdentities.Controller);
+            // Work the controller posts after the window has closed has nowhere to run, and is dropped.
+            var controller = new SessionBroker(work => { try { window.BeginInvoke(work); } catch (InvalidOperationException) { } }, message => { }, () => { }, frame => { }, DisplayQuality.Balanced, TestIdentities.Controller);
             var room = TestGateway.Room();
             host.StartHost(room.Endpoint, room.HostKey, new TrustedDevice { Name = "Controller", Pin = TestIdentities.ControllerPin }, new[] { DesktopAdapter.AvailableDisplays()[0].Id });
             controller.Connect(TestGateway.Invitation(room));
