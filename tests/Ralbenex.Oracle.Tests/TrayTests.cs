@@ -84,8 +84,9 @@ namespace Ralbenex.Oracle.Tests
         private SessionBroker Host()
         {
             var host = Get<SessionBroker>(window, "session");
-            // Work the controller posts after the window has closed has nowhere to run, and is dropped.
-            var controller = new SessionBroker(work => { try { window.BeginInvoke(work); } catch (InvalidOperationException) { } }, message => { }, () => { }, frame => { }, DisplayQuality.Balanced, TestIdentities.Controller);
+            // The window's own dispatcher, which drops work posted after the window has closed.
+            var ui = (Action<Action>)Delegate.CreateDelegate(typeof(Action<Action>), window, typeof(DesktopWindow).GetMethod("Ui", BindingFlags.NonPublic | BindingFlags.Instance));
+            var controller = new SessionBroker(ui, message => { }, () => { }, frame => { }, DisplayQuality.Balanced, TestIdentities.Controller);
             var room = TestGateway.Room();
             host.StartHost(room.Endpoint, room.HostKey, new TrustedDevice { Name = "Controller", Pin = TestIdentities.ControllerPin }, new[] { DesktopAdapter.AvailableDisplays()[0].Id });
             controller.Connect(TestGateway.Invitation(room));
