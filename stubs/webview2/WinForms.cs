@@ -5,11 +5,13 @@
 // it holds the WinForms focus while the page has focus: it takes it when the page gains focus, takes
 // it back from a window of the app shown without activation (Mono activates those all the same),
 // and when the page's window loses focus to another application its form, if it holds the focus, is
-// deactivated and left without it.
+// deactivated and left without it. Where the focus went is asked of the X server, which has moved it
+// before the page hears of the blur; the forms' own focus changes only once Mono has handled that.
 using System;
 using System.Drawing;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
@@ -60,11 +62,38 @@ namespace Microsoft.Web.WebView2.WinForms {
         private void OnPageFocus(bool focused) {
             if (focused) { if (!Focused) Focus(); return; }
             var form = FindForm();
-            if (form == null || !form.ContainsFocus) return;
+            if (form == null || !form.ContainsFocus || FocusInThisApp()) return;
             if (away == null) { away = new Form { Owner = form, ShowInTaskbar = false, FormBorderStyle = FormBorderStyle.None, StartPosition = FormStartPosition.Manual, Bounds = new Rectangle(-32000, -32000, 1, 1) }; away.Show(); }
             away.Focus();
             typeof(Form).GetMethod("OnDeactivate", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { EventArgs.Empty });
         }
+
+        private static IntPtr display;
+
+        /// <summary>Whether the X server's input focus is in a window of one of the app's open forms.</summary>
+        private static bool FocusInThisApp() {
+            if (display == IntPtr.Zero) display = XOpenDisplay(IntPtr.Zero);
+            if (display == IntPtr.Zero) return false;
+            XGetInputFocus(display, out IntPtr focus, out _);
+            IntPtr top = TopWindow(focus);
+            return top != IntPtr.Zero && Application.OpenForms.Cast<Form>().Any(form => form.IsHandleCreated && TopWindow(form.Handle) == top);
+        }
+
+        /// <summary>The window's ancestor just below the root (a window manager's frame, where there is one); zero for none.</summary>
+        private static IntPtr TopWindow(IntPtr window) {
+            while ((long)window > 1) { // 0 and 1 are None and PointerRoot
+                if (XQueryTree(display, window, out IntPtr root, out IntPtr parent, out IntPtr children, out _) == 0) return IntPtr.Zero;
+                if (children != IntPtr.Zero) XFree(children);
+                if (parent == root) return window;
+                window = parent;
+            }
+            return IntPtr.Zero;
+        }
+
+        [DllImport("libX11")] private static extern IntPtr XOpenDisplay(IntPtr name);
+        [DllImport("libX11")] private static extern int XGetInputFocus(IntPtr display, out IntPtr focus, out int revertTo);
+        [DllImport("libX11")] private static extern int XQueryTree(IntPtr display, IntPtr window, out IntPtr root, out IntPtr parent, out IntPtr children, out int count);
+        [DllImport("libX11")] private static extern int XFree(IntPtr data);
 
         protected override void OnLostFocus(EventArgs e) {
             base.OnLostFocus(e);
